@@ -25,8 +25,8 @@ public static class SnsContentBuilder
         var special = global::SukuyoPro.Core.Services.ShukuTables.SpecialDayOf(date.DayOfWeek, shuku.Id);
         return new SnsTodayShukuCard(
             Date: date,
-            Name: shuku.Name,
-            ShortName: shuku.ShortName,
+            ShukuName: shuku.Name,
+            ShukuShortName: shuku.ShortName,
             Keywords: shuku.Keywords,
             ShortSummary: shuku.ShortSummary,
             GroupName: shuku.GroupName,
@@ -46,7 +46,7 @@ public static class SnsContentBuilder
             var special = global::SukuyoPro.Core.Services.ShukuTables.SpecialDayOf(d.DayOfWeek, shuku.Id);
             rows.Add(new SnsWeekShukuRow(
                 Date: d,
-                ShortName: shuku.ShortName,
+                ShukuShortName: shuku.ShortName,
                 SpecialDayLabel: SpecialDayLabel(special)));
         }
         return new SnsWeekShukuCard(weekStart, rows);
@@ -95,8 +95,8 @@ public static class SnsContentBuilder
         // which is why n is added before the second modulo.
         var shuku = ShukuTables.All[idx];
         return new SnsShukuIntroCard(
-            Name: shuku.Name,
-            ShortName: shuku.ShortName,
+            ShukuName: shuku.Name,
+            ShukuShortName: shuku.ShortName,
             Kana: shuku.Kana,
             Sanskrit: shuku.Sanskrit,
             GroupName: shuku.GroupName,

@@ -168,18 +168,18 @@ public sealed class SukuyoCalculationEngine : ISukuyoCalculationEngine
             rows.Add(new DailyFortuneRow(
                 Date: date,
                 Lunar: lunar,
-                Shuku: shuku,
-                DayOfWeek: date.DayOfWeek,
-                Sanku: relation,
+                DayShuku: shuku,
+                Weekday: date.DayOfWeek,
+                Relation: relation,
                 SpecialDay: special,
                 IsRyohan: ryohan.IsRyohan,
-                IsRokugai: isRokugai,
+                IsRokugaiDay: isRokugai,
                 EffectiveKichi: inverted,
-                IsInvertedByRyohan: ryohan.IsRyohan,
+                IsInverted: ryohan.IsRyohan,
                 IsRokugaiKyo: isRokugaiKyo,
                 Score: score,
-                Grade: grade,
-                Reason: reason));
+                Symbol: grade,
+                Note: reason));
         }
         return rows;
     }
@@ -332,14 +332,14 @@ public sealed class SukuyoCalculationEngine : ISukuyoCalculationEngine
             rows.Add(new MonthlyFortuneRow(
                 LunarYear: lunarYear,
                 LunarMonth: lunarMonth,
-                IsLeap: isLeap,
-                Start: startDate,
-                End: endDate,
-                Shuku: shuku,
-                Sanku: relation,
+                IsLeapMonth: isLeap,
+                StartDate: startDate,
+                EndDate: endDate,
+                MonthShuku: shuku,
+                Relation: relation,
                 IsRyohanMonth: ryohanMonth,
                 Score: score,
-                Grade: grade));
+                Symbol: grade));
         }
         return rows;
     }
@@ -376,7 +376,7 @@ public sealed class SukuyoCalculationEngine : ISukuyoCalculationEngine
 
             // The chart's setting chooses between a mansion for the year, scored by the shared
             // routine, and a kuyo derived from age, scored by KuyoScore.
-            if (method == YearFortuneMethod.SukuBasedYear)
+            if (method == YearFortuneMethod.YearShuku27)
             {
                 int shukuId = ShukuTables.YearShukuIdOf(y);
                 var shuku = ShukuTables.Get(shukuId);

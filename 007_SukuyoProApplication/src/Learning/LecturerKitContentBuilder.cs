@@ -38,15 +38,15 @@ public static class LecturerKitContentBuilder
         steps.Add(new LecturerKitStepDto("1", "生年月日を旧暦（天保暦）に変換する",
             "宿曜占星術は旧暦の月・日を基準に本命宿を算出します（月の満ち欠けを基準にした暦）。",
             $"{chart.Profile.BirthDate:yyyy年M月d日}（新暦） → 旧暦へ変換",
-            lunar.Label, IsFocus: false));
+            lunar.Label, IsMasked: false));
         steps.Add(new LecturerKitStepDto("2", "旧暦月の朔日（1日）の宿＝月切りseedを求める",
             "旧暦の月ごとに朔日の宿があらかじめ決まっています（月ごとに固定・27宿の中の1つ）。",
             $"旧暦{lunar.LunarMonth}月の朔日の宿",
-            $"{monthSeed.Name}（{monthSeed.ShortName}）", IsFocus: false));
+            $"{monthSeed.Name}（{monthSeed.ShortName}）", IsMasked: false));
         steps.Add(new LecturerKitStepDto("3", "本命宿を求める（宿曜鑑定すべての起点）",
             "月切りseedの宿を1日目として、生まれた日（旧暦の日）まで27宿を順番に進めます。",
             $"{monthSeed.ShortName}宿を1日目として旧暦{lunar.LunarDay}日目まで進める",
-            $"{chart.Honmei.Name}（{chart.Honmei.ShortName}）", IsFocus: true));
+            $"{chart.Honmei.Name}（{chart.Honmei.ShortName}）", IsMasked: true));
         steps.Add(new LecturerKitStepDto("4", "三九の秘法で業宿・胎宿を求める",
             "本命宿を基準に27宿を9つずつ3ブロックに分け、三九循環上の位置（k）で関係を読みます。業宿はk=10、胎宿はk=19の位置です。",
             "本命宿（" + chart.Honmei.ShortName + "）からk=10-19の位置を数える",
@@ -162,7 +162,7 @@ public static class LecturerKitContentBuilder
     private static string SpecialDayLabel(SpecialDayKind kind) => kind switch
     {
         SpecialDayKind.Kanro => "甘露日",
-        SpecialDayKind.Kongouhou => "金剛峯日",
+        SpecialDayKind.Kongobu => "金剛峯日",
         SpecialDayKind.Rasetsu => "羅刹日",
         _ => string.Empty
     };
