@@ -20,9 +20,9 @@ public sealed class SukuyoCalculationEngine : ISukuyoCalculationEngine
     /// calendar and table sources behind its values.
     /// </summary>
     private const string BoundaryBasisText =
-        "旧暦変換: lunar_calendar_jst.csv v1 (AstronomyEngine生成・天保暦置閏規則)";
+        "旧暦変換: LunarCalendar v1 (朔・中気をJSTで天文計算・天保暦置閏規則)";
     private const string MastersUsedText =
-        "Data/lunar_calendar_jst.csv (embedded, 1900-01-01..2100-12-31, JST暦日) / ShukuTables (C#) v1";
+        "LunarCalendar (computed, 1900-01-01..2100-12-31, JST暦日) / ShukuTables (C#) v1";
 
     /// <summary>
     /// Chains the lookups: birth date to lunar date, lunar month and day to honmeiId, then offsets

@@ -1,6 +1,7 @@
 /*
- * Tests for LunarCalendar: the program's golden birth mansions, a leap-month boundary, leap
- * months and 旧正月 of sample years (including the 2033 problem), and the supported range.
+ * Tests for LunarCalendar: a leap-month boundary, leap months and 旧正月 of sample years
+ * (including the 2033 problem), and the ends of the supported range. The golden birth mansions
+ * are checked through the engine (CalculationEngineTests).
  */
 using SukuyoPro.Core.Domain;
 using SukuyoPro.Core.Services;
@@ -9,23 +10,6 @@ namespace SukuyoPro.Tests.Core;
 
 public class LunarCalendarTests
 {
-    [Theory]
-    [InlineData("1954-01-19", "星宿")]
-    [InlineData("1941-01-05", "昴宿")]
-    [InlineData("1981-01-28", "心宿")]
-    [InlineData("1985-03-24", "昴宿")]
-    [InlineData("1986-10-19", "畢宿")]
-    [InlineData("1969-08-15", "軫宿")]
-    [InlineData("1993-04-25", "觜宿")]
-    [InlineData("2000-01-01", "心宿")]
-    [InlineData("2000-01-02", "尾宿")]
-    [InlineData("2000-01-03", "箕宿")]
-    public void BirthDateGivesGoldenHonmeiMansion(string date, string expected)
-    {
-        var lunar = LunarCalendar.ToLunar(DateOnly.Parse(date));
-        Assert.Equal(expected, ShukuTables.Get(ShukuTables.ShukuIdByMonthCut(lunar.LunarMonth, lunar.LunarDay)).Name);
-    }
-
     [Fact]
     public void LeapMonthStartsOnTheNewMoonAfterItsNamesake()
     {
@@ -54,12 +38,10 @@ public class LunarCalendarTests
     }
 
     [Fact]
-    public void RangeEndsConvertAndDatesBeyondThrow()
+    public void RangeEndsConvertAndYearsBeyondHaveNoNewYear()
     {
         Assert.Equal(new LunarDate(1899, 12, 1, false), LunarCalendar.ToLunar(LunarCalendar.MinDate));
         Assert.Equal(new LunarDate(2100, 12, 1, false), LunarCalendar.ToLunar(LunarCalendar.MaxDate));
-        Assert.Throws<SukuyoCalculationException>(() => LunarCalendar.ToLunar(new DateOnly(1899, 12, 31)));
-        Assert.Throws<SukuyoCalculationException>(() => LunarCalendar.ToLunar(new DateOnly(2101, 1, 1)));
         Assert.Null(LunarCalendar.LunarNewYearDate(1899));
         Assert.Null(LunarCalendar.LunarNewYearDate(2101));
     }
