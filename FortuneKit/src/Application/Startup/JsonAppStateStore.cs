@@ -1,0 +1,53 @@
+/*
+ * Keeps the app state (last PDF folder, first run done) in one JSON file. The file is read once
+ * when the store is made; a missing or broken file gives the defaults (no folder, first run not
+ * done). Each change is written straight away: the folder is created, and errors reach the caller.
+ */
+using System.Text.Json;
+
+namespace FortuneKit.Application.Startup;
+
+public sealed class JsonAppStateStore : IAppStateStore
+{
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+
+    private readonly string _path;
+    private AppState _state;
+
+    public JsonAppStateStore(string path)
+    {
+        _path = path;
+        _state = Load(path);
+    }
+
+    private sealed record AppState(string? LastPdfFolder, bool FirstRunCompleted);
+
+    public string? LastPdfFolder => _state.LastPdfFolder;
+
+    public bool FirstRunCompleted => _state.FirstRunCompleted;
+
+    public void SetLastPdfFolder(string folder) => Save(_state with { LastPdfFolder = folder });
+
+    public void MarkFirstRunCompleted() => Save(_state with { FirstRunCompleted = true });
+
+    private static AppState Load(string path)
+    {
+        try
+        {
+            return File.Exists(path)
+                ? JsonSerializer.Deserialize<AppState>(File.ReadAllText(path), Options) ?? new AppState(null, false)
+                : new AppState(null, false);
+        }
+        catch
+        {
+            return new AppState(null, false);
+        }
+    }
+
+    private void Save(AppState state)
+    {
+        _state = state;
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
+        File.WriteAllText(_path, JsonSerializer.Serialize(state, Options));
+    }
+}
