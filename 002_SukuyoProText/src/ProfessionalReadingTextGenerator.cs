@@ -219,11 +219,11 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
             "宿曜占星術の運勢は、本命宿から見た「その日・その月・その年の宿」への三九関係で読みます。" +
             "三九の秘法では、命・業・胎に加え、栄・衰・安・危・成・壊・友・親の11種の関係があり、" +
             "このうち「栄・親」「友・衰」「安・壊」「危・成」の4ペアはそれぞれ盤上の距離（近距離・中距離・遠距離）によってニュアンスが変わります。");
-        // The three week meanings are concatenated in the fixed order yakudou, hakai, sensei to
+        // The three week meanings are concatenated in the fixed order yakudo, hakai, saisei to
         // match the sentence that introduces them.
         sb.AppendLine(
             $"27日を1周期とする日運は、命を起点とする「躍動の週」、業を起点とする「破壊の週」、胎を起点とする「再生の週」の3つの週に分かれます。" +
-            $"{SukuyoReadingMaster.WeekMeaning(SankuWeek.Yakudou)}{SukuyoReadingMaster.WeekMeaning(SankuWeek.Hakai)}{SukuyoReadingMaster.WeekMeaning(SankuWeek.Sensei)}");
+            $"{SukuyoReadingMaster.WeekMeaning(SankuWeek.Yakudo)}{SukuyoReadingMaster.WeekMeaning(SankuWeek.Hakai)}{SukuyoReadingMaster.WeekMeaning(SankuWeek.Saisei)}");
 
         // The special-day paragraph appears only when the chart's calculation enables special
         // days.
@@ -231,7 +231,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         {
             sb.AppendLine(
                 $"曜日と宿の組み合わせによっては、甘露日・金剛峯日・羅刹日という特別な日が巡ってきます。" +
-                $"{SukuyoReadingMaster.SpecialDayMeaning(SpecialDayKind.Kanro)}{SukuyoReadingMaster.SpecialDayMeaning(SpecialDayKind.Kongouho)}{SukuyoReadingMaster.SpecialDayMeaning(SpecialDayKind.Rasetsu)}");
+                $"{SukuyoReadingMaster.SpecialDayMeaning(SpecialDayKind.Kanro)}{SukuyoReadingMaster.SpecialDayMeaning(SpecialDayKind.Kongobu)}{SukuyoReadingMaster.SpecialDayMeaning(SpecialDayKind.Rasetsu)}");
         }
 
         if (chart.Calculation.UseRyohan)
@@ -254,15 +254,15 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
             }
         }
 
-        // The label only distinguishes Year27Suku from everything else, but the kuyo year detail
-        // below runs only when the method is exactly KuyoRyunenhou.
-        bool isYear27Suku = chart.Calculation.YearFortune == YearFortuneMethod.Year27Suku;
+        // The label only distinguishes YearShuku27 from everything else, but the kuyo year detail
+        // below runs only when the method is exactly KuyoRyunen.
+        bool isYear27Suku = chart.Calculation.YearFortune == YearFortuneMethod.YearShuku27;
         sb.AppendLine(
             "年運は「" + (isYear27Suku ? "27宿year方式" : "九曜流年法") + "」で読んでいます。" +
             (isYear27Suku
                 ? "毎年、旧暦正月を境に年の宿が1つずつ順に移り変わり、本命宿との三九関係でその年の基調を読みます。"
                 : "数え年を9で割った余りに応じて九曜星（羅睺・土・水・金・日・火・計都・月・木）が巡り、9年周期で吉凶の傾向を読みます。"));
-        if (chart.Calculation.YearFortune == YearFortuneMethod.KuyouRyunenhou)
+        if (chart.Calculation.YearFortune == YearFortuneMethod.KuyoRyunen)
         {
             AppendKuyoYear(sb, chart);
         }
@@ -296,9 +296,9 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         // Uses the same local-clock year as AppendKuyoYear, so both sections agree within one run.
         int currentYear = DateTime.Now.Year;
         string? body;
-        if (chart.Calculation.YearFortune == YearFortuneMethod.Year27Suku)
+        if (chart.Calculation.YearFortune == YearFortuneMethod.YearShuku27)
         {
-            // Under Year27Suku, the year shuku depends only on the calendar year, not the chart,
+            // Under YearShuku27, the year shuku depends only on the calendar year, not the chart,
             // and its passage is looked up under "way".
             int yearShukuId = ShukuTables.YearShukuIdOf(currentYear);
             body = AnnualShukuLibrary.Find(yearShukuId, "way")?.Body;
@@ -329,7 +329,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         string domain = DomainForTheme4(themeLabel);
         // The three weeks are queried in fixed order; weeks without an entry for the domain are
         // dropped.
-        var bodies = new[] { SankuWeek.Yakudou, SankuWeek.Hakai, SankuWeek.Sensei }
+        var bodies = new[] { SankuWeek.Yakudo, SankuWeek.Hakai, SankuWeek.Saisei }
             .Select(week => GetsuNichiLibrary.FindNichiun(week, domain))
             .Where(e => e is not null)
             .Select(e => e!.Body)
@@ -523,14 +523,14 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
     {
         sb.AppendLine("【三生から見る宿縁】");
 
-        // Only AtoB.Kind is tested: Gou or Tai gives the strong-bond text, Same gives the
+        // Only AtoB.Kind is tested: Gyo or Tai gives the strong-bond text, Mei gives the
         // shared-honmei text, and every other kind gets the generic paragraph.
-        if (result.AtoB.Kind is SankuKind.Gou or SankuKind.Tai)
+        if (result.AtoB.Kind is SankuKind.Gyo or SankuKind.Tai)
         {
             sb.AppendLine($"{nameA}様と{nameB}様は、本命宿同士が三九循環で業・胎の位置にあたる、強い宿縁で結ばれた組み合わせです。" +
                           "距離という概念を超えた運命的なつながりとされ、出会うべくして出会った関係として意識されることが多いとされます。");
         }
-        else if (result.AtoB.Kind == SankuKind.Same)
+        else if (result.AtoB.Kind == SankuKind.Mei)
         {
             sb.AppendLine($"{nameA}様と{nameB}様は、同じ本命宿同士の組み合わせです。三生でいえば「命」を共有する関係にあたり、同質であるがゆえに深く共感し合いやすい間柄です。");
         }
@@ -659,9 +659,9 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         ShukuGroup.Wazen => "和善宿は、調和と社交性、知性を重んじる気質を持つグループです。人との関わりを大切にし、円滑な人間関係を築く力に優れています。",
         ShukuGroup.Akugai => "悪害宿は、独自の視点を持ち、個性的で極端に振れやすい気質を持つグループです。周囲に流されない強さがあり、時に大きな存在感を放ちます。",
         ShukuGroup.Kyusoku => "急速宿は、行動が速く、臨機応変な対応力を持つ気質のグループです。状況の変化にすばやく適応し、実務をテキパキとこなす力に優れています。",
-        ShukuGroup.Mouaku => "猛悪宿は、気性が激しく、我が道を行く気質を持つグループです。強い理想やエネルギーを持ち、周囲に流されず自分の信じる道を進む力があります。",
-        ShukuGroup.Keisou => "軽燥宿は、機敏で社交的、落ち着きのなさも併せ持つ気質のグループです。感受性が豊かで、変化に敏感に反応する力に優れています。",
-        ShukuGroup.Koujuu => "剛柔宿は、剛と柔の二面性を併せ持つ気質のグループです。状況に応じて強さと柔らかさを使い分けられる、幅の広さが特徴です。",
+        ShukuGroup.Moaku => "猛悪宿は、気性が激しく、我が道を行く気質を持つグループです。強い理想やエネルギーを持ち、周囲に流されず自分の信じる道を進む力があります。",
+        ShukuGroup.Keiso => "軽燥宿は、機敏で社交的、落ち着きのなさも併せ持つ気質のグループです。感受性が豊かで、変化に敏感に反応する力に優れています。",
+        ShukuGroup.Goju => "剛柔宿は、剛と柔の二面性を併せ持つ気質のグループです。状況に応じて強さと柔らかさを使い分けられる、幅の広さが特徴です。",
         _ => "この七科分宿ならではの気質があります。"
     };
 

@@ -42,7 +42,7 @@ public static class SankuRelationLibrary
         // A null result stands for any kind outside the eight that have distance texts; the guard
         // below turns it into a null return.
         var kindKey = KindKey(kind);
-        // DistanceKey likewise yields null for any value other than Near, Mid or Far. That
+        // DistanceKey likewise yields null for any value other than Near, Middle or Far. That
         // includes a value cast from an integer outside the enum, because the switch discard
         // catches it.
         var distKey = DistanceKey(distance);
@@ -57,7 +57,7 @@ public static class SankuRelationLibrary
         // The key is concatenated inside the lambda for each entry and compared with ordinal,
         // case-sensitive string equality. The scan is linear over the list in BuildEntries order
         // and stops at the first match. If two entries ever shared a key, only the earlier one
-        // could be returned, so list order decides which text wins. Example: Sei with Mid builds
+        // could be returned, so list order decides which text wins. Example: Sei with Middle builds
         // "sei-mid" and stops at the twenty-third entry.
         return All.FirstOrDefault(e => e.Key == kindKey + "-" + distKey);
     }
@@ -106,7 +106,7 @@ public static class SankuRelationLibrary
     private static string? DistanceKey(SankuDistance distance) => distance switch
     {
         SankuDistance.Near => "near",
-        SankuDistance.Mid => "mid",
+        SankuDistance.Middle => "mid",
         SankuDistance.Far => "far",
         _ => null
     };
