@@ -223,7 +223,7 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
             {
                 // Only TwentySevenShukuEra gets its own subtitle; every other year-fortune method
                 // is labelled with the other method name.
-                PdfReportComponents.AddHeading(column, ctx, $"{request.Year}年の年間概観", chart.Calculation.YearFortune == YearFortuneMethod.TwentySevenShukuEra ? "27宿year方式" : "九曜流年法");
+                PdfReportComponents.AddHeading(column, ctx, $"{request.Year}年の年間概観", chart.Calculation.YearFortune == YearFortuneMethod.YearShuku27 ? "27宿year方式" : "九曜流年法");
 
                 column.Item().PaddingTop(10).Row(row =>
                 {
@@ -310,7 +310,7 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
                         // Special days always get the highlight color; other rows alternate, with
                         // odd zero-based indices (the 2nd, 4th, ... day) shaded in the theme's
                         // Washi color.
-                        var rowBackground = (d.SpecialDay != SpecialDay.None) ? "#FBF3DC" : (i % 2 == 1 ? p.Washi : "#FFFFFF");
+                        var rowBackground = (d.SpecialDay != SpecialDayKind.None) ? "#FBF3DC" : (i % 2 == 1 ? p.Washi : "#FFFFFF");
                         // Any symbol not listed, including ×, falls through to the last color.
                         var symbolColor = d.Symbol switch
                         {

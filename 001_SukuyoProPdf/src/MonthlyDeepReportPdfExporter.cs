@@ -195,7 +195,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
         string? special = day.SpecialDay switch
         {
             SpecialDayKind.Kanro => "甘露日",
-            SpecialDayKind.Kongo => "金剛峯日",
+            SpecialDayKind.Kongobu => "金剛峯日",
             SpecialDayKind.Rasetsu => "羅刹日",
             _ => null
         };
