@@ -45,8 +45,8 @@ public static class RuleSetAxisLabels
     /// </summary>
     public static readonly (string Label, YearFortuneMethod Value)[] YearFortune =
     [
-        ("27宿year方式（標準・アンカー2011年=女宿）", YearFortuneMethod.StandardYearBased),
-        ("九曜流年法（数え年→羅睺-土-水-金-日-火-計都-月-木）", YearFortuneMethod.KuyoRyunenho),
+        ("27宿year方式（標準・アンカー2011年=女宿）", YearFortuneMethod.YearShuku27),
+        ("九曜流年法（数え年→羅睺-土-水-金-日-火-計都-月-木）", YearFortuneMethod.KuyoRyunen),
     ];
 
     public static readonly (string Label, bool Value)[] UseRyohan =

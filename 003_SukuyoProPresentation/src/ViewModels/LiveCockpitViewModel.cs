@@ -198,9 +198,9 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
                 : "・" + SpecialDayLabel(snapshot.Today.SpecialDay);
             TodayLine = $"{snapshot.Today.Symbol}　{today:M月d日}　{snapshot.Today.DayShuku.ShortName}宿（{snapshot.Today.Relation.Label}）{specialLabel}";
             // Any one of the three conditions turns the caution light on: today is a rokugai bad
-            // day, a Rana special day, or not effectively lucky.
+            // day, a Rasetsu special day, or not effectively lucky.
             IsCautionToday = snapshot.Today.IsRokugaiKyo
-                || snapshot.Today.SpecialDay == SpecialDayKind.Rana
+                || snapshot.Today.SpecialDay == SpecialDayKind.Rasetsu
                 || !snapshot.Today.EffectiveKichi;
 
             SummaryLine = $"{CustomerName} 様　{HonmeiLine}";
@@ -564,8 +564,8 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
     private static string SpecialDayLabel(SpecialDayKind kind) => kind switch
     {
         SpecialDayKind.Kanro => "甘露日",
-        SpecialDayKind.Kongohou => "金剛峯日",
-        SpecialDayKind.Rana => "羅刹日",
+        SpecialDayKind.Kongobu => "金剛峯日",
+        SpecialDayKind.Rasetsu => "羅刹日",
         _ => string.Empty,
     };
 

@@ -30,19 +30,18 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 {
     /// <summary>
     /// Maps the current screen to the nav item that should look selected, because some screens have
-    /// no nav entry of their own. Home and Dashboard highlight the start screen, chart details
+    /// no nav entry of their own. The dashboard highlights the start screen, chart details
     /// highlight the workbench, and master data highlights rule-set settings.
     /// </summary>
     private void SyncNavSelection()
     {
         // Trial builds start at reading execution rather than new-customer entry. This value is
         // also the second fallback when the target screen has no nav item.
-        AppScreen startFallback = IsTrial ? AppScreen.ReadingExecution : AppScreen.NewCustomer;
+        AppScreen startFallback = IsTrial ? AppScreen.IntakeExecution : AppScreen.CustomerManagement;
 
         AppScreen target;
         switch (SelectedScreen)
         {
-            case AppScreen.Home:
             case AppScreen.Dashboard:
                 target = startFallback;
                 break;
@@ -127,7 +126,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         foreach (AnnualFortuneRow a in AnnualFortunes)
         {
             // 九曜年は年宿でなく九曜の名前で出す。
-            string shuku = a.Method != YearFortuneMethod.HukuJu27
+            string shuku = a.Method != YearFortuneMethod.YearShuku27
                 ? (a.KuyoStar is { } ky ? ShukuTables.KuyoDisplayName(ky) : "")
                 : a.YearShuku?.ShortName + "宿";
             AnnualRows.Add(new AnnualRow(a.DisplayYear, a.StartDate.ToString("yyyy/MM/dd"), shuku, a.Label, a.Symbol, a.Score,
@@ -190,7 +189,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             string specialLabel = d.SpecialDay switch
             {
                 SpecialDayKind.Kanro => "甘露日",
-                SpecialDayKind.Kongoho => "金剛峯日",
+                SpecialDayKind.Kongobu => "金剛峯日",
                 SpecialDayKind.Rasetsu => "羅刹日",
                 _ => "",
             };
@@ -404,7 +403,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 RuleSetComparisonRows.Add(new RuleSetComparisonRow(
                     descriptor.DisplayName,
                     $"{chart.Honmei.ShortName}宿",
-                    chart.Calculation.YearFortune == YearFortuneMethod.HukuJu27 ? "27宿year方式" : "九曜流年法",
+                    chart.Calculation.YearFortune == YearFortuneMethod.YearShuku27 ? "27宿year方式" : "九曜流年法",
                     chart.Calculation.UseRyohan ? "採用" : "不採用",
                     chart.Calculation.UseSpecialDays ? "採用" : "不採用",
                     chart.Calculation.UseRokugai ? "採用" : "不採用",
@@ -425,7 +424,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private static string DiffMemo(CalculationProfile p)
     {
         var memo = new List<string>();
-        if (p.YearFortune == YearFortuneMethod.SukuyoYear) memo.Add("年運=九曜流年法");
+        if (p.YearFortune == YearFortuneMethod.KuyoRyunen) memo.Add("年運=九曜流年法");
         if (!p.UseRyohan) memo.Add("凌犯期間なし");
         if (!p.UseSpecialDays) memo.Add("特殊日なし");
         if (!p.UseRokugai) memo.Add("六害宿なし");
@@ -632,11 +631,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private static ReportExportKind MapPreviewKind(string? kind) => (kind ?? "").ToLowerInvariant() switch
     {
-        "summary" => ReportExportKind.ChartSummary,
-        "koyomi" => ReportExportKind.DailyCalendar,
+        "summary" => ReportExportKind.Summary,
+        "koyomi" => ReportExportKind.Koyomi,
         "compatibility" => ReportExportKind.Compatibility,
-        "lifetime" or "lifelong" or "一生" or "一生鑑定書" => ReportExportKind.LifelongReading,
-        _ => ReportExportKind.SukuyoReading,
+        "lifetime" or "lifelong" or "一生" or "一生鑑定書" => ReportExportKind.Lifetime,
+        _ => ReportExportKind.Standard,
     };
 
     /// <summary>
@@ -651,12 +650,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             Theme: IntakeThemeText,
             RuleSetName: SelectedRuleSetName,
             ReadingText: ReadingEditorText ?? PreviewText ?? "",
-            Charts: BuildReportLinesForKind(LastChart, exportKind),
-            OutputFolder: Path.GetTempPath(),
+            SummaryLines: BuildReportLinesForKind(LastChart, exportKind),
+            OutputDirectory: Path.GetTempPath(),
             Kind: exportKind,
             Profile: CurrentProfile(),
-            Svgs: BuildPdfSvgs(exportKind),
-            UseTrialMode: IsTrial,
+            ChartSvgs: BuildPdfSvgs(exportKind),
+            IsTrial: IsTrial,
             DesignThemeId: SelectedDesignThemeId); // 選択中のデザインを反映
     }
 
@@ -696,12 +695,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 Theme: IntakeThemeText,
                 RuleSetName: SelectedRuleSetName,
                 ReadingText: ReadingEditorText ?? PreviewText ?? "",
-                Charts: BuildReportLinesForKind(LastChart, exportKind),
-                OutputFolder: folder,
+                SummaryLines: BuildReportLinesForKind(LastChart, exportKind),
+                OutputDirectory: folder,
                 Kind: exportKind,
                 Profile: CurrentProfile(),
-                Svgs: BuildPdfSvgs(exportKind),
-                UseTrialMode: IsTrial,
+                ChartSvgs: BuildPdfSvgs(exportKind),
+                IsTrial: IsTrial,
                 DesignThemeId: SelectedDesignThemeId); // 選択中のデザインで作成
 
             ReportExportResultDto result = await _exportPdf.ExecuteAsync(request);
@@ -737,7 +736,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         };
         // The twelve months start with the current month, so that month's calendar appears twice:
         // once from the base list and once here.
-        if (kind == ReportExportKind.DailyCalendar)
+        if (kind == ReportExportKind.Koyomi)
         {
             // 今月から先の 12 ヶ月分の日別カレンダーを並べる。
             DateOnly start = DateOnly.FromDateTime(DateTime.Today);

@@ -101,7 +101,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var markers = d.SpecialDay switch
         {
             SpecialDayKind.Kanro => "甘露日",
-            SpecialDayKind.Kongo => "金剛峯日",
+            SpecialDayKind.Kongobu => "金剛峯日",
             SpecialDayKind.Rasetsu => "羅刹日",
             _ => d.IsRokugaiKyo ? "六害日" : (d.IsRyohan ? "凌犯期間" : "")
         };

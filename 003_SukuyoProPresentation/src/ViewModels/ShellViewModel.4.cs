@@ -88,7 +88,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
                 return sel == opp ? $"{sel}" : $"{sel}・{opp}";
             }
             lines.Add(new("特殊日", jp[(int)weekday],
-                $"甘露日={lv(SpecialDayKind.Kanro)}・金剛峯日={lv(SpecialDayKind.Kongo)}・羅刹日={lv(SpecialDayKind.Rasetsu)}", ""));
+                $"甘露日={lv(SpecialDayKind.Kanro)}・金剛峯日={lv(SpecialDayKind.Kongobu)}・羅刹日={lv(SpecialDayKind.Rasetsu)}", ""));
         }
         return lines;
     }
@@ -159,14 +159,14 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         // itself stays as the user chose.
         var lifeChart = engine.Calculate(
             chart.Profile,
-            chart.Calculation with { YearFortune = YearFortuneMethod.Year });
+            chart.Calculation with { YearFortune = YearFortuneMethod.YearShuku27 });
         // 101 consecutive years from the birth year. From here on, the list index is treated as
         // the age.
         var annuals = engine.BuildAnnualRange(lifeChart, birthYear, 101);
         // 九曜流年法の年ごと宿（同じ行に並置）
         var kuyoChart = engine.Calculate(
             chart.Profile,
-            chart.Calculation with { YearFortune = YearFortuneMethod.Kuyo });
+            chart.Calculation with { YearFortune = YearFortuneMethod.KuyoRyunen });
         // A second chart under the Kuyo method, so each age row can show both methods side by
         // side.
         var kuyoAnnuals = engine.BuildAnnualRange(kuyoChart, birthYear, 101);
@@ -234,7 +234,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         lines.Add(new("生涯六害宿指針", "甘露日", "大吉日",
             SukuyoReadingMaster.SpecialDayMeaning(SpecialDayKind.Kanro)));
         lines.Add(new("生涯六害宿指針", "金剛峯日", "吉日",
-            SukuyoReadingMaster.SpecialDayMeaning(SpecialDayKind.Kongo)));
+            SukuyoReadingMaster.SpecialDayMeaning(SpecialDayKind.Kongobu)));
         lines.Add(new("生涯六害宿指針", "羅刹日", "注意日",
             SukuyoReadingMaster.SpecialDayMeaning(SpecialDayKind.Rasetsu)));
 
@@ -270,7 +270,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         int birthYear = chart.Profile.BirthDate.Year;
         // Repeats the Year-method recalculation, because this static method does not share results
         // with BuildLifetimeReportLines.
-        var lifeChart = engine.Calculate(chart.Profile, chart.Calculation with { YearFortune = YearFortuneMethod.Year });
+        var lifeChart = engine.Calculate(chart.Profile, chart.Calculation with { YearFortune = YearFortuneMethod.YearShuku27 });
         var annuals27 = engine.BuildAnnualRange(lifeChart, birthYear, 101);
 
         for (int decadeIdx = 0; decadeIdx < 10; decadeIdx++)
@@ -283,9 +283,9 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
             var maxRow = rows.OrderByDescending(r => r.Score).First();
             if (maxRow.Relation is { } rel)
             {
-                // A Jikan distance is looked up by the "jikan" scene; all other distances are
-                // looked up by kind and distance.
-                var entry = rel.Distance == SankuDistance.Jikan
+                // A relation without a distance (命・業・胎) is looked up by the "jikan" scene; all
+                // other distances are looked up by kind and distance.
+                var entry = rel.Distance == SankuDistance.None
                     ? SankuRelationLibrary.FindByScene(rel.Kind, "jikan")
                     : SankuRelationLibrary.FindByDistance(rel.Kind, rel.Distance);
                 if (entry is not null)
@@ -312,8 +312,8 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         // ── 凌犯 ──
         foreach (var (groupLabel, kind) in new[]
         {
-            ("命", SankuKind.BirthShuku), ("栄親", SankuKind.起栄), ("友衰", SankuKind.起友),
-            ("安壊", SankuKind.起安), ("危成", SankuKind.起危), ("業胎", SankuKind.起業_胎)
+            ("命", SankuKind.Mei), ("栄親", SankuKind.Ei), ("友衰", SankuKind.Yu),
+            ("安壊", SankuKind.An), ("危成", SankuKind.Ki), ("業胎", SankuKind.Gyo)
         })
         {
             // Each pair adds up to two rows under the same label: the Ryohan group text and the
@@ -349,13 +349,13 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
 
         TimeOnly? birthTime = null;
         // An empty or unparsable time is not an error; the request simply has no birth time.
-        if (TimeOnly.TryParse(IntakeBirthTimeText.Trim(), out var t))
+        if (TimeOnly.TryParse(IntakeBirthTimeText?.Trim(), out var t))
         {
             birthTime = t;
         }
 
         // Any other text, including empty text, maps to Unknown.
-        FortuneKit.Domain.Gender gender = IntakeGenderText.Trim() switch
+        FortuneKit.Domain.Gender gender = IntakeGenderText?.Trim() switch
         {
             "男" or "男性" => FortuneKit.Domain.Gender.Male,
             "女" or "女性" => FortuneKit.Domain.Gender.Female,

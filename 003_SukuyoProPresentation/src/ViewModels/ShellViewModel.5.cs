@@ -3,8 +3,7 @@
  * assembles report chapters from a client's chart. Calls to the database-backed use cases block on
  * their tasks, and failures end in a status message rather than an exception. The report builders
  * are static and read only the chart plus the ShukuTables, PremiumLibrary and RyohanLibrary
- * lookups, so they can run without any view state. The fields at the end become source-generated
- * observable properties that these methods read and set.
+ * lookups, so they can run without any view state.
  */
 using System.CodeDom.Compiler;
 using System.ComponentModel;
@@ -151,8 +150,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// Accepts slash or hyphen separators, with or without zero padding, using the invariant
     /// culture after trimming.
     /// </summary>
-    private static bool TryParseDate(string text, out DateOnly date)
-        => DateOnly.TryParseExact(text.Trim(), new[] { "yyyy/MM/dd", "yyyy/M/d", "yyyy-MM-dd", "yyyy-M-d" },
+    private static bool TryParseDate(string? text, out DateOnly date)
+        => DateOnly.TryParseExact(text?.Trim(), new[] { "yyyy/MM/dd", "yyyy/M/d", "yyyy-MM-dd", "yyyy-M-d" },
             System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date);
 
 
@@ -183,10 +182,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         "命" => new[] { SankuKind.Mei },
         "栄親" => new[] { SankuKind.Ei, SankuKind.Shin },
-        "友衰" => new[] { SankuKind.Sui, SankuKind.Yuu },
+        "友衰" => new[] { SankuKind.Sui, SankuKind.Yu },
         "安壊" => new[] { SankuKind.An, SankuKind.Kai },
         "危成" => new[] { SankuKind.Ki, SankuKind.Sei },
-        _ => new[] { SankuKind.Gyou, SankuKind.Tai }
+        _ => new[] { SankuKind.Gyo, SankuKind.Tai }
     };
 
     /// <summary>
@@ -241,54 +240,4 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
         return list;
     }
-
-    /// <summary>
-    /// The toolkit turns each of these fields into a public property that raises change
-    /// notifications. SelectedCustomer is read by the history refresh and set by CreateCustomer.
-    /// </summary>
-    [ObservableProperty]
-    private string? _officeTextExportStatus;
-
-    [ObservableProperty]
-    private string _icsFromDateText;
-
-    [ObservableProperty]
-    private string _icsDaysText;
-
-    [ObservableProperty]
-    private string? _icsExportStatus;
-
-    [ObservableProperty]
-    private AppScreen _selectedScreen;
-
-    [ObservableProperty]
-    private CustomerListItem? _selectedCustomer;
-
-    [ObservableProperty]
-    private CustomerListItem? _selectedCompatibilityCustomerB;
-
-    [ObservableProperty]
-    private string _selectedRuleSetId;
-
-    [ObservableProperty]
-    private string _intakeDisplayName;
-
-    [ObservableProperty]
-    private string _intakeBirthDateText;
-
-    [ObservableProperty]
-    private string _intakeBirthTimeText;
-
-    [ObservableProperty]
-    private string _intakeGenderText;
-
-    [ObservableProperty]
-    private string _intakeThemeText;
-
-    [ObservableProperty]
-    private string? _previewText;
-
-    [ObservableProperty]
-    private string? _readingEditorText;
-
 }

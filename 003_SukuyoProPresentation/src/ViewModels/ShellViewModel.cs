@@ -104,49 +104,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string? _previewText;
     [ObservableProperty] private string? _readingEditorText;
 
-    [ObservableProperty] private ChartPresenter? _presenter;
-    [ObservableProperty] private NavItem? _selectedNavItem;
-
-    [ObservableProperty] private string? _userYearFortune;
-    [ObservableProperty] private string? _userUseRyohan;
-    [ObservableProperty] private string? _userUseSpecialDays;
-    [ObservableProperty] private string? _userUseRokugai;
-    [ObservableProperty] private string? _userRuleSetStatus;
-    private bool _isSyncingNav;
-
-    [ObservableProperty] private AnnualFortuneRow? _currentYearAnnualFortune;
-
-    /// <summary>
-    /// Changing the year also raises a change notification for FortuneFlowTitle, so a title built
-    /// from the year is re-read by bindings.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(FortuneFlowTitle))]
-    private int _fortuneYear;
-
-    [ObservableProperty] private int _fortuneMonth;
     private string? _readingSubjectKey;
 
     private const string TrialTextFooterNotice = "\n\n────────\n※体験版では、命式と鑑定文の閲覧までをお試しいただけます。PDF鑑定書・運勢（年運/月運/日運）・相性鑑定・開運カレンダーは製品版の機能です。";
 
-    [ObservableProperty] private string? _groupSummary;
-    [ObservableProperty] private string? _readingHistoryStatus;
-    [ObservableProperty] private string? _batchCsvPath;
-    [ObservableProperty] private string? _batchStatus;
-    [ObservableProperty] private string? _alertSummary;
-    [ObservableProperty] private string? _mailDraftText;
-    [ObservableProperty] private string? _jsonExportStatus;
-    [ObservableProperty] private string? _newAppointmentName;
-    [ObservableProperty] private string? _newAppointmentDate;
-    [ObservableProperty] private string? _newAppointmentFee;
-    [ObservableProperty] private string? _newAppointmentTheme;
-    [ObservableProperty] private string? _revenueSummaryText;
-    [ObservableProperty] private string? _kaiunFromText;
-    [ObservableProperty] private string? _kaiunToText;
-    [ObservableProperty] private string? _kaiunStatus;
-    [ObservableProperty] private string? _kaiunRyohanSummary;
-    [ObservableProperty] private bool _isPreviewBusy;
-    [ObservableProperty] private string? _previewStatus;
     private string? _previewKind;
 
     public ShellViewModel(
@@ -230,14 +191,26 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         BatchResults = new ObservableCollection<BatchReadingRow>();
         GenderOptions = SukuyoDisplay.ToGenderOptions();
         ReadingThemeOptions = new[] { "全体運", "恋愛", "仕事", "人間関係", "健康", "金運", "決断支援", "開運行動" };
-        MasterRows = BuildMasterRows();
-        GlossaryRows = GlossaryCatalog.All;
-        // Choice lists for the user rule-set fields. Except for the ryohan list, each begins with
-        // SukuyoDisplay.Open.
-        UserYearFortuneOptions = new[] { SukuyoDisplay.Open, SukuyoDisplay.NorthnessYearFortune, SukuyoDisplay.FukudetInnenYearFortune, SukuyoDisplay.SanyoYearFortune };
-        UserUseRyohanOptions = new[] { "両方", "女性本命・男性月命", "女性月命・男性本命" };
-        UserUseSpecialDaysOptions = new[] { SukuyoDisplay.Open, SukuyoDisplay.SpecialDaysAsReference, SukuyoDisplay.SpecialDaysForFortune };
-        UserUseRokugaiOptions = new[] { SukuyoDisplay.Open, SukuyoDisplay.Yes, SukuyoDisplay.No, SukuyoDisplay.RokugaiAsReference };
+        MasterRows = MasterCatalog.BuildMasterRows();
+        GlossaryRows = MasterCatalog.Glossary;
+        // Choice lists for the user rule-set fields: the axis labels Load/SaveUserRuleSet read and
+        // parse back.
+        UserYearFortuneOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.YearFortune);
+        UserUseRyohanOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.UseRyohan);
+        UserUseSpecialDaysOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.UseSpecialDays);
+        UserUseRokugaiOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.UseRokugai);
+        StartShell();
+    }
+
+    /// <summary>
+    /// The start-up load (and the reload after a backup restore): customers, appointments and
+    /// revenue, and the saved user rule set.
+    /// </summary>
+    protected override void LoadShellData()
+    {
+        LoadCustomers();
+        LoadPractice();
+        LoadUserRuleSet();
     }
 
     /// <summary>
@@ -278,7 +251,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 ReadingEditorText ?? PreviewText ?? "",
                 BuildReportLines(LastChart),
                 dir,
-                rich ? TextReportFormat.Rtf : TextReportFormat.PlainText,
+                rich ? TextReportFormat.Rtf : TextReportFormat.Txt,
                 CurrentProfile());
 
             var result = _textReportExporter.Export(request);

@@ -119,7 +119,7 @@ public static class SukuyoSvgBuilder
             string innerFill = rel.Distance switch
             {
                 SankuDistance.Near => Accent,
-                SankuDistance.Mid => Sub,
+                SankuDistance.Middle => Sub,
                 SankuDistance.Far => Line,
                 _ => "#FFFFFF",
             };
@@ -270,7 +270,7 @@ public static class SukuyoSvgBuilder
         // This array runs parallel to groupLabels. One representative kind per group is enough
         // because GroupShade colors by the pair name, so each swatch matches the wedges of that
         // group.
-        SankuKind[] groupKinds = [SankuKind.Honmei, SankuKind.Eon, SankuKind.Yuo, SankuKind.Anne, SankuKind.Kaise, SankuKind.Gyo];
+        SankuKind[] groupKinds = [SankuKind.Mei, SankuKind.Ei, SankuKind.Yu, SankuKind.An, SankuKind.Ki, SankuKind.Gyo];
         const double mSwatch = 14;
         for (var gi = 0; gi < groupLabels.Length; gi++)
         {
@@ -368,9 +368,9 @@ public static class SukuyoSvgBuilder
             // back to the six-harm or ryohan note, or to empty text.
             var special = r.SpecialDay switch
             {
-                SpecialDayKind.KanroBi => "甘露",
-                SpecialDayKind.KongoBu => "金剛峯",
-                SpecialDayKind.RasetsuBi => "羅刹",
+                SpecialDayKind.Kanro => "甘露",
+                SpecialDayKind.Kongobu => "金剛峯",
+                SpecialDayKind.Rasetsu => "羅刹",
                 _ => r.IsRokugaiKyo ? "六害日" : r.IsRyohan ? "凌犯" : "",
             };
             sb.Append($"<text x='{F(xSpecial)}' y='{F(y + 18)}' font-size='11' fill='{Sub}'>{Esc(special)}</text>");
@@ -493,7 +493,7 @@ public static class SukuyoSvgBuilder
             // 方式により下段のラベルを切り替える
             var subLabel = r.Method switch
             {
-                YearFortuneMethod.Shuku27 => r.YearShuku?.ShortName ?? "",
+                YearFortuneMethod.YearShuku27 => r.YearShuku?.ShortName ?? "",
                 _ => r.KuyoStar.HasValue
                     ? ShukuTables.KuyoDisplayName(r.KuyoStar.Value).Substring(0, 1) : "",
             };
