@@ -603,7 +603,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             var pages = await Task.Run(() => _previewer.RenderPagesAsync(request));
             PreviewPages.Clear();
             foreach (var png in pages) PreviewPages.Add(png);
-            var theme = DesignThemeOptions.FirstOrDefault(t => t.Id == SelectedDesignThemeId);
+            var theme = PdfDesignThemeOptions.FirstOrDefault(t => t.Id == SelectedDesignThemeId);
             string themeName = theme?.DisplayName ?? "既定";
             PreviewStatus = $"全{pages.Count}ページ ／ デザイン: {themeName}（出力と同じ実ページ）";
         }
