@@ -66,6 +66,7 @@ internal static class ShellHost
 
     private static ServiceProvider Build()
     {
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, recursive: true);
         Directory.CreateDirectory(Documents);
         Directory.CreateDirectory(Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
