@@ -55,6 +55,7 @@ public partial class App : System.Windows.Application
         var services = new ServiceCollection();
         ConfigureServices(services);
         _serviceProvider = services.BuildServiceProvider();
+        CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.ConfigureServices(_serviceProvider);
 
         // Parse command-line arguments manually for keygen
         var keyGenArg = TryGetArgValue(e.Args, "--license-keygen");
@@ -494,6 +495,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<IMailReadingPdfExporter, MailReadingPdfExporter>();
         services.AddSingleton<ISnsCardImageExporter, SukuyoPro.Desktop.Rendering.SnsCardImageExporter>();
 
+        services.AddSingleton<LiveCockpitViewModel>();
         services.AddSingleton<ShellViewModel>();
         services.AddSingleton<MainWindow>();
     }
@@ -743,7 +745,7 @@ public partial class App : System.Windows.Application
         switch (key)
         {
             case "diagnostics" or "first-run" or "firstrundiagnostics":
-                shell.SelectedScreen = AppScreen.Diagnostics;
+                shell.SelectedScreen = AppScreen.FirstRunDiagnostics;
                 break;
             case "activation" or "manual-activation" or "manualactivation":
                 shell.SelectedScreen = AppScreen.ManualActivation;
@@ -770,7 +772,7 @@ public partial class App : System.Windows.Application
                 shell.SelectedScreen = AppScreen.RuleSetComparison;
                 break;
             case "compatibility":
-                shell.SelectedScreen = AppScreen.CompatibilityCheck;
+                shell.SelectedScreen = AppScreen.Compatibility;
                 break;
             case "readingtexteditor" or "editor" or "reading-editor":
                 shell.SelectedScreen = AppScreen.ReadingTextEditor;
@@ -785,7 +787,7 @@ public partial class App : System.Windows.Application
                 shell.SelectedScreen = AppScreen.MasterDataManagement;
                 break;
             case "takujitsu" or "practice" or "kaiun" or "appointments":
-                shell.SelectedScreen = AppScreen.Takujitsu;
+                shell.SelectedScreen = AppScreen.Practice;
                 break;
             case "aiassistant" or "assistant" or "ai-assistant" or "ai" or "chat":
                 shell.SelectedScreen = AppScreen.AiAssistant;
@@ -800,7 +802,7 @@ public partial class App : System.Windows.Application
                 shell.SelectedScreen = AppScreen.ReportStudio;
                 break;
             case "bunko" or "library" or "library-viewer" or "libraryviewer":
-                shell.SelectedScreen = AppScreen.ReadingLibrary;
+                shell.SelectedScreen = AppScreen.LibraryViewer;
                 break;
             case "livecockpit" or "cockpit" or "live-cockpit" or "live":
                 shell.SelectedScreen = AppScreen.LiveCockpit;
@@ -1115,7 +1117,7 @@ public partial class App : System.Windows.Application
                 ?? (annual.KuyoStar is { } kuyo ? ShukuTables.KuyoDisplayName(kuyo) : null)
                 ?? "-";
             var pairName = annual.Relation?.PairName ?? "-";
-            var yearFortuneLabel = descriptor.Profile.YearFortune == YearFortuneMethod.SankuNineStar ? "九曜流年法" : "27宿year方式";
+            var yearFortuneLabel = descriptor.Profile.YearFortune == YearFortuneMethod.KuyoRyunen ? "九曜流年法" : "27宿year方式";
             entries.Add(new RuleSetComparisonPdfEntry(
                 descriptor.RuleSetId,
                 descriptor.DisplayName,

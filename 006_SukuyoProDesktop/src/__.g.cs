@@ -92,8 +92,8 @@ public partial class MainWindow : FluentWindow
     {
         var key = screen switch
         {
-            AppScreen.Compatibility => AppScreen.ChartWorkbench,
-            AppScreen.Glossary => AppScreen.RuleSetSettings,
+            AppScreen.ChartDetails => AppScreen.ChartWorkbench,
+            AppScreen.MasterDataManagement => AppScreen.RuleSetSettings,
             _ => screen,
         };
         if (_views.TryGetValue(key, out var cached))
@@ -103,15 +103,15 @@ public partial class MainWindow : FluentWindow
 
         FrameworkElement view = key switch
         {
-            AppScreen.FirstRun => new FirstRunView(),
-            AppScreen.Activation => new ActivationView(),
+            AppScreen.FirstRunDiagnostics => new FirstRunView(),
+            AppScreen.ManualActivation => new ActivationView(),
             AppScreen.Dashboard => new DashboardView(),
-            AppScreen.Customers => new CustomersView(),
-            AppScreen.Intake => new IntakeView(),
+            AppScreen.CustomerManagement => new CustomersView(),
+            AppScreen.IntakeExecution => new IntakeView(),
             AppScreen.ChartWorkbench => new ChartWorkbenchView(),
             AppScreen.FortuneCycles => new FortuneCyclesView(),
             AppScreen.RuleSetComparison => new RuleSetComparisonView(),
-            AppScreen.CompatibilityDetail => new CompatibilityView(),
+            AppScreen.Compatibility => new CompatibilityView(),
             AppScreen.ReadingTextEditor => new ReadingTextEditorView(),
             AppScreen.PdfReport => new PdfReportView(),
             AppScreen.RuleSetSettings => new RuleSetSettingsView(),

@@ -123,15 +123,15 @@ public static class SnsCardElementBuilder
     }
 
     /// <summary>
-    /// Returns background, main-text and secondary-text brushes. Blue takes its background from the
-    /// default branding accent colour, and any theme without its own case gets a white background
-    /// with dark text.
+    /// Returns background, main-text and secondary-text brushes. Navy takes its background from the
+    /// default branding accent colour, Kinari a paper tone, and any theme without its own case gets a
+    /// white background with dark text.
     /// </summary>
     private static (Brush bg, Brush fg, Brush muted) ThemeColors(SnsCardColorThemeKind theme) => theme switch
     {
-        SnsCardColorThemeKind.Blue =>
+        SnsCardColorThemeKind.Navy =>
             (Brush(SukuyoBranding.DefaultProfile.AccentColorHex), Brushes.White, Brush(185, 194, 208)),
-        SnsCardColorThemeKind.Paper =>
+        SnsCardColorThemeKind.Kinari =>
             (Brush(243, 235, 221), Brush(31, 36, 48), Brush(124, 115, 99)),
         _ => (Brushes.White, Brush(31, 36, 48), Brush(107, 114, 128))
     };
@@ -141,7 +141,7 @@ public static class SnsCardElementBuilder
 
     /// <summary>
     /// ColorConverter throws on a string it cannot read as a colour, so a bad accent value fails
-    /// when the Blue theme is built.
+    /// when the Navy theme is built.
     /// </summary>
     private static SolidColorBrush Brush(string hex)
         => new((Color)ColorConverter.ConvertFromString(hex));

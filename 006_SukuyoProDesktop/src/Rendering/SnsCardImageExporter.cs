@@ -4,6 +4,7 @@
  * and the file length. Single and week exports differ only in which builder runs and the week flag
  * given to the file-naming helper.
  */
+using System.IO;
 using SukuyoPro.Application.Operations;
 using SukuyoPro.Core.Services;
 using System.Windows;
@@ -72,10 +73,10 @@ public sealed class SnsCardImageExporter : ISnsCardImageExporter
     }
 
     /// <summary>
-    /// Story9x16 gives 1080×1920; every other size kind renders as a 1080 square.
+    /// Portrait gives 1080×1920; every other size kind renders as a 1080 square.
     /// </summary>
     private static (int width, int height) SizeOf(SnsCardSizeKind size)
-        => size == SnsCardSizeKind.Story9x16
+        => size == SnsCardSizeKind.Portrait
             ? (1080, 1920)
             : (1080, 1080);
 

@@ -1,7 +1,7 @@
 /*
  * Code-behind for the chart tabs. Both selectors clamp the requested index into the tab range and
- * fall back to tab 0 when the premium-only tab is requested without premium. The Compatibility
- * screen always opens tab 1.
+ * fall back to tab 0 when the premium-only tab is requested without premium. The chart details
+ * screen always opens tab 1 (the details).
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -21,7 +21,7 @@ public partial class ChartWorkbenchView : UserControl
 
     public void SelectTabFor(AppScreen screen, int requestedIndex)
     {
-        ChartTabs.SelectedIndex = screen == AppScreen.Compatibility
+        ChartTabs.SelectedIndex = screen == AppScreen.ChartDetails
             ? 1
             : ResolveIndex(requestedIndex);
     }
