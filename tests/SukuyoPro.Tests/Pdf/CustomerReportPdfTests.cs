@@ -4,6 +4,7 @@
  * build them (timeline, snapshot and follow-up detector over charts from the engine); each job
  * writes a real PDF whose text and page count are read back.
  */
+using FortuneKit.Application.Practice;
 using FortuneKit.Domain;
 using FortuneKit.Pdf;
 using SukuyoPro.Application.Operations;
@@ -31,25 +32,24 @@ public sealed class CustomerReportPdfTests : PdfJobTestBase
     [Fact]
     public void Prep_sheet_gives_each_appointment_a_page_in_time_order()
     {
-        var chart = CustomerChart("検証 花子", new DateOnly(1985, 8, 1));
-        var changes = SukuyoChangeTimelineBuilder.Build(Engine, chart, Today.AddMonths(-3), Today).Take(3).ToList();
-        DateTimeOffset At(int hour) => new(2025, 6, 2, hour, 0, 0, TimeSpan.FromHours(9));
+        AppointmentDto At(string name, int hour, string memo) => new(name, name, new DateTimeOffset(2025, 6, 2, hour, 0, 0, TimeSpan.FromHours(9)), 5000, "仕事", "予約", memo);
+        var hanako = new PrepSheetContentBuilder.CustomerLookup("c1", "検証 花子", new DateOnly(1985, 8, 1), Gender.Female);
         PrepSheetAppointmentInput[] appointments =
         [
-            new("未登録 次郎", At(15), null, null, null, null, null, null, [], "顧客DBに氏名が一致する登録がありません。"),
-            new("検証 花子", At(10), "仕事", "転職の相談", chart, SukuyoCockpitSnapshotBuilder.Build(Engine, chart, Today), "2025/3/1 総合", null, changes, null),
+            PrepSheetContentBuilder.Build(Engine, At("未登録 次郎", 15, ""), null, Today, null, null, null, isAmbiguous: false),
+            PrepSheetContentBuilder.Build(Engine, At("検証 花子", 10, "転職の相談"), hanako, Today, null, null, null, isAmbiguous: false),
         ];
 
         var result = new PrepSheetPdfExporter().Export(new PrepSheetPdfRequest(Today, appointments, Out));
 
         var text = ReadBack(result.OutputPath, result.PageCount);
+        var chart = appointments[1].Chart!;
         Assert.Equal(2, result.PageCount);
         Assert.InRange(text.IndexOf("検証花子様"), 0, text.IndexOf("未登録次郎様"));
         Assert.Contains("予約メモ転職の相談", text);
         Assert.Contains(Squash($"本命宿{chart.Honmei.Name}（{chart.Honmei.ShortName}）"), text);
-        Assert.NotEmpty(changes);
-        Assert.All(changes, c => Assert.Contains(Squash(c.Date.ToString("yyyy/M/d") + c.Category + c.Title), text));
-        Assert.Contains("顧客DBに氏名が一致する登録がありません。", text);
+        Assert.All(appointments[1].RecentChanges, c => Assert.Contains(Squash(c.Date.ToString("yyyy/M/d") + c.Category + c.Title), text));
+        Assert.Contains(Squash(appointments[0].UnmatchedReason!), text);
     }
 
     [Theory]
