@@ -3,32 +3,9 @@
  * templates, in the manner of JsonUserRuleSetStore: a missing or unreadable file gives the
  * defaults, and Save creates the folder and overwrites the file.
  */
-using System.Text.Json;
+using FortuneKit.Application;
 
 namespace SukuyoPro.Application.Operations;
-
-internal static class JsonFile
-{
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
-
-    public static T? Read<T>(string path) where T : class
-    {
-        try
-        {
-            return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path), Options) : null;
-        }
-        catch
-        {
-            return null;
-        }
-    }
-
-    public static void Write<T>(string path, T value)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        File.WriteAllText(path, JsonSerializer.Serialize(value, Options));
-    }
-}
 
 /// <summary>鑑定書スタジオのレイアウト（report-layout.json）。</summary>
 public sealed class JsonReportLayoutStore(string path) : IReportLayoutStore

@@ -34,23 +34,7 @@ public sealed class JsonPractitionerProfileStore : IPractitionerProfileStore
         _defaultProfile = defaultProfile;
     }
 
-    public PractitionerProfile Load()
-    {
-        try
-        {
-            return File.Exists(_path)
-                ? JsonSerializer.Deserialize<PractitionerProfile>(File.ReadAllText(_path), Options) ?? _defaultProfile
-                : _defaultProfile;
-        }
-        catch
-        {
-            return _defaultProfile;
-        }
-    }
+    public PractitionerProfile Load() => JsonFile.Read<PractitionerProfile>(_path, Options) ?? _defaultProfile;
 
-    public void Save(PractitionerProfile profile)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-        File.WriteAllText(_path, JsonSerializer.Serialize(profile, Options));
-    }
+    public void Save(PractitionerProfile profile) => JsonFile.Write(_path, profile, Options);
 }

@@ -3,21 +3,17 @@
  * when the store is made; a missing or broken file gives the defaults (no folder, first run not
  * done). Each change is written straight away: the folder is created, and errors reach the caller.
  */
-using System.Text.Json;
-
 namespace FortuneKit.Application.Startup;
 
 public sealed class JsonAppStateStore : IAppStateStore
 {
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
-
     private readonly string _path;
     private AppState _state;
 
     public JsonAppStateStore(string path)
     {
         _path = path;
-        _state = Load(path);
+        _state = JsonFile.Read<AppState>(path) ?? new AppState(null, false);
     }
 
     private sealed record AppState(string? LastPdfFolder, bool FirstRunCompleted);
@@ -30,24 +26,9 @@ public sealed class JsonAppStateStore : IAppStateStore
 
     public void MarkFirstRunCompleted() => Save(_state with { FirstRunCompleted = true });
 
-    private static AppState Load(string path)
-    {
-        try
-        {
-            return File.Exists(path)
-                ? JsonSerializer.Deserialize<AppState>(File.ReadAllText(path), Options) ?? new AppState(null, false)
-                : new AppState(null, false);
-        }
-        catch
-        {
-            return new AppState(null, false);
-        }
-    }
-
     private void Save(AppState state)
     {
         _state = state;
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-        File.WriteAllText(_path, JsonSerializer.Serialize(state, Options));
+        JsonFile.Write(_path, state);
     }
 }
