@@ -16,28 +16,12 @@ namespace SukuyoPro.Pdf;
 /// <summary>「今日の宿曜」（前回記録からの変化＋これからの変わり目）PDF エクスポーター。</summary>
 public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
 {
-    private const string FontName = "SukuyoMincho";
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
-
     public DiffReportPdfResult Export(DiffReportPdfRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.CustomerName)) throw new ArgumentException("Customer name is required.", nameof(request));
         if (string.IsNullOrWhiteSpace(request.OutputDirectory)) throw new ArgumentException("Output directory is required.", nameof(request));
 
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-        var ctx = new PdfReportContext(
-            request.Profile ?? SukuyoBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            SukuyoPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE",
-            "【体験版・SAMPLE】 ");
+        var ctx = ReportFile.Prepare(request.OutputDirectory, request.Profile, request.IsTrial, request.DesignThemeId);
 
         var document = Document.Create(container => container.Page(page =>
         {
@@ -77,12 +61,7 @@ public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
             PdfReportComponents.AddFooter(page, ctx);
         }));
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_今日の宿曜.pdf");
-        var outputPath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(outputPath);
-
-        var pageCount = PdfPageCounter.Count(outputPath);
-        var bytes = new FileInfo(outputPath).Length;
+        var (outputPath, bytes, pageCount) = ReportFile.Write(document, request.OutputDirectory, $"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_今日の宿曜.pdf");
         var changes = request.HasFromDate ? $"前回からの変化 {request.ChangesSinceFrom.Count} 件・" : "";
         return new DiffReportPdfResult(outputPath, bytes, pageCount, DateTimeOffset.Now, $"今日の宿曜（{request.Today:yyyy年M月d日}）を作成しました（{changes}これからの変わり目 {request.Upcoming.Count} 件）。");
     }

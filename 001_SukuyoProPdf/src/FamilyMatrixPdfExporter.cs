@@ -16,15 +16,6 @@ namespace SukuyoPro.Pdf;
 /// <summary>家族相性マトリクス PDF エクスポーター（3〜6名）。</summary>
 public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
 {
-    private const string FontName = "SukuyoMincho";
-
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
-
     public FamilyMatrixPdfResult Export(FamilyMatrixPdfRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.FamilyLabel)) throw new ArgumentException("Family label is required.", nameof(request));
@@ -34,15 +25,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
             throw new ArgumentException($"A family matrix needs {FamilyMatrixLimits.MinMembers} to {FamilyMatrixLimits.MaxMembers} members.", nameof(request));
         }
 
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-        var ctx = new PdfReportContext(
-            request.Profile ?? SukuyoBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            SukuyoPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE",
-            "【体験版・SAMPLE】 ");
+        var ctx = ReportFile.Prepare(request.OutputDirectory, request.Profile, request.IsTrial, request.DesignThemeId);
 
         var members = request.Members;
         var document = Document.Create(container => container.Page(page =>
@@ -131,12 +114,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
             PdfReportComponents.AddFooter(page, ctx);
         }));
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"{request.FamilyLabel}_{DateTime.Now:yyyyMMdd_HHmmss}_家族相性マトリクス.pdf");
-        var outputPath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(outputPath);
-
-        var pageCount = PdfPageCounter.Count(outputPath);
-        var bytes = new FileInfo(outputPath).Length;
+        var (outputPath, bytes, pageCount) = ReportFile.Write(document, request.OutputDirectory, $"{request.FamilyLabel}_{DateTime.Now:yyyyMMdd_HHmmss}_家族相性マトリクス.pdf");
         return new FamilyMatrixPdfResult(outputPath, bytes, pageCount, DateTimeOffset.Now, $"家族相性マトリクス（{members.Count}名）を作成しました。");
     }
 }

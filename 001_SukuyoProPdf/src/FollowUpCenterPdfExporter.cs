@@ -16,28 +16,11 @@ namespace SukuyoPro.Pdf;
 /// <summary>フォローセンター（ダッシュボード＋顧客ごとのお便り文面）PDF エクスポーター。</summary>
 public sealed class FollowUpCenterPdfExporter : IFollowUpCenterPdfExporter
 {
-    private const string FontName = "SukuyoMincho";
-
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
-
     public FollowUpCenterPdfResult Export(FollowUpCenterPdfRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.OutputDirectory)) throw new ArgumentException("Output directory is required.", nameof(request));
 
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-        var ctx = new PdfReportContext(
-            request.Profile ?? SukuyoBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            SukuyoPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE",
-            "【体験版・SAMPLE】 ");
+        var ctx = ReportFile.Prepare(request.OutputDirectory, request.Profile, request.IsTrial, request.DesignThemeId);
 
         var eventCount = request.Letters.Sum(l => l.Events.Count);
         var document = Document.Create(container =>
@@ -47,12 +30,7 @@ public sealed class FollowUpCenterPdfExporter : IFollowUpCenterPdfExporter
                 AddLetterPage(container, ctx, request, letter);
         });
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"{request.Today:yyyyMMdd}_{DateTime.Now:HHmmss}_フォローセンター.pdf");
-        var outputPath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(outputPath);
-
-        var pageCount = PdfPageCounter.Count(outputPath);
-        var bytes = new FileInfo(outputPath).Length;
+        var (outputPath, bytes, pageCount) = ReportFile.Write(document, request.OutputDirectory, $"{request.Today:yyyyMMdd}_{DateTime.Now:HHmmss}_フォローセンター.pdf");
         return new FollowUpCenterPdfResult(outputPath, bytes, pageCount, DateTimeOffset.Now, $"フォローセンターを作成しました（対象 {request.Letters.Count} 名・予定 {eventCount} 件・{pageCount}頁）。");
     }
 

@@ -13,29 +13,12 @@ namespace SukuyoPro.Pdf;
 /// <summary>メール鑑定（あいさつ・本文・結び・免責事項）PDF エクスポーター。</summary>
 public sealed class MailReadingPdfExporter : IMailReadingPdfExporter
 {
-    private const string FontName = "SukuyoMincho";
-
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
-
     public MailReadingPdfResult Export(MailReadingPdfRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.CustomerName)) throw new ArgumentException("Customer name is required.", nameof(request));
         if (string.IsNullOrWhiteSpace(request.OutputDirectory)) throw new ArgumentException("Output directory is required.", nameof(request));
 
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-        var ctx = new PdfReportContext(
-            request.Profile ?? SukuyoBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            SukuyoPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE",
-            "【体験版・SAMPLE】 ");
+        var ctx = ReportFile.Prepare(request.OutputDirectory, request.Profile, request.IsTrial, request.DesignThemeId);
 
         var document = Document.Create(container => container.Page(page =>
         {
@@ -69,12 +52,7 @@ public sealed class MailReadingPdfExporter : IMailReadingPdfExporter
             PdfReportComponents.AddFooter(page, ctx);
         }));
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_メール鑑定_{request.CategoryLabel}.pdf");
-        var outputPath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(outputPath);
-
-        var pageCount = PdfPageCounter.Count(outputPath);
-        var bytes = new FileInfo(outputPath).Length;
+        var (outputPath, bytes, pageCount) = ReportFile.Write(document, request.OutputDirectory, $"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_メール鑑定_{request.CategoryLabel}.pdf");
         return new MailReadingPdfResult(outputPath, bytes, pageCount, DateTimeOffset.Now, $"メール鑑定（{request.CategoryLabel}・本文 {request.BodyText.Length}字）のPDFを作成しました。");
     }
 }

@@ -6,6 +6,7 @@
  */
 using System.Text;
 using FortuneKit.Application.Operations;
+using FortuneKit.Pdf;
 
 namespace SukuyoPro.Application.Operations;
 
@@ -81,13 +82,11 @@ internal static class TextReportContent
         yield return (Kind.Body, $"流派：{request.RuleSetName}");
         yield return (Kind.Body, $"作成日：{DateTime.Now:yyyy年M月d日}　{profile.Brand}");
 
-        foreach (var line in request.ReadingText.Replace("\r\n", "\n").Split('\n'))
+        foreach (var (heading, body) in PdfReportComponents.SplitReadingTextOrdered(request.ReadingText))
         {
-            var t = line.Trim();
-            if (t.StartsWith('【') && t.EndsWith('】'))
-                yield return (Kind.Heading, t.Trim('【', '】'));
-            else if (t.Length > 0)
-                yield return (Kind.Body, t);
+            if (heading.Length > 0) yield return (Kind.Heading, heading);
+            foreach (var line in body.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                yield return (Kind.Body, line);
         }
 
         foreach (var group in request.Lines.GroupBy(l => l.Group))
