@@ -29,21 +29,13 @@ public sealed class CreateManualActivationRequestUseCase
         [property: JsonPropertyName("machineHash")] string MachineHash);
 }
 
-public sealed class ActivateLicenseUseCase
+public sealed class ActivateLicenseUseCase(ILicenseManager manager)
 {
-    private readonly ILicenseManager _manager;
-
-    public ActivateLicenseUseCase(ILicenseManager manager) => _manager = manager;
-
     /// <summary>署名・このPCとの紐付けを確認して保存する。失敗時は Detail に理由。</summary>
-    public LicenseStatus Execute(string token) => _manager.Activate(token);
+    public LicenseStatus Execute(string token) => manager.Activate(token);
 }
 
-public sealed class GetLicenseStatusUseCase
+public sealed class GetLicenseStatusUseCase(ILicenseManager manager)
 {
-    private readonly ILicenseManager _manager;
-
-    public GetLicenseStatusUseCase(ILicenseManager manager) => _manager = manager;
-
-    public LicenseStatus Execute() => _manager.GetStatus();
+    public LicenseStatus Execute() => manager.GetStatus();
 }

@@ -3,20 +3,12 @@
  */
 namespace FortuneKit.Security;
 
-public sealed class CreateBackupUseCase
+public sealed class CreateBackupUseCase(IApplicationBackupService backup)
 {
-    private readonly IApplicationBackupService _backup;
-
-    public CreateBackupUseCase(IApplicationBackupService backup) => _backup = backup;
-
-    public Task<BackupInfo> ExecuteAsync(string backupPath) => _backup.CreateBackupAsync(backupPath);
+    public Task<BackupInfo> ExecuteAsync(string backupPath) => backup.CreateBackupAsync(backupPath);
 }
 
-public sealed class RestoreBackupUseCase
+public sealed class RestoreBackupUseCase(IApplicationBackupService backup)
 {
-    private readonly IApplicationBackupService _backup;
-
-    public RestoreBackupUseCase(IApplicationBackupService backup) => _backup = backup;
-
-    public Task<BackupInfo> ExecuteAsync(string backupPath) => _backup.RestoreBackupAsync(backupPath);
+    public Task<BackupInfo> ExecuteAsync(string backupPath) => backup.RestoreBackupAsync(backupPath);
 }

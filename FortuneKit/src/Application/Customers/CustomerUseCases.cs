@@ -7,77 +7,49 @@ using FortuneKit.Application.Readings;
 
 namespace FortuneKit.Application.Customers;
 
-public sealed class InitializeCustomerStoreUseCase
+public sealed class InitializeCustomerStoreUseCase(ICustomerRepository repository)
 {
-    private readonly ICustomerRepository _repository;
-
-    public InitializeCustomerStoreUseCase(ICustomerRepository repository) => _repository = repository;
-
-    public Task ExecuteAsync() => _repository.InitializeAsync();
+    public Task ExecuteAsync() => repository.InitializeAsync();
 }
 
-public sealed class SearchCustomersUseCase
+public sealed class SearchCustomersUseCase(ICustomerRepository repository)
 {
-    private readonly ICustomerRepository _repository;
-
-    public SearchCustomersUseCase(ICustomerRepository repository) => _repository = repository;
-
-    public Task<IReadOnlyList<CustomerSummaryDto>> ExecuteAsync(CustomerSearchQuery query) => _repository.SearchAsync(query);
+    public Task<IReadOnlyList<CustomerSummaryDto>> ExecuteAsync(CustomerSearchQuery query) => repository.SearchAsync(query);
 }
 
-public sealed class CreateCustomerUseCase
+public sealed class CreateCustomerUseCase(ICustomerRepository repository)
 {
-    private readonly ICustomerRepository _repository;
-
-    public CreateCustomerUseCase(ICustomerRepository repository) => _repository = repository;
-
     public Task<CustomerDetailDto> ExecuteAsync(CreateCustomerRequest request)
     {
         CustomerRules.RequireName(request.DisplayName);
-        return _repository.CreateAsync(request);
+        return repository.CreateAsync(request);
     }
 }
 
-public sealed class UpdateCustomerUseCase
+public sealed class UpdateCustomerUseCase(ICustomerRepository repository)
 {
-    private readonly ICustomerRepository _repository;
-
-    public UpdateCustomerUseCase(ICustomerRepository repository) => _repository = repository;
-
     public Task<CustomerDetailDto> ExecuteAsync(UpdateCustomerRequest request)
     {
         CustomerRules.RequireName(request.DisplayName);
-        return _repository.UpdateAsync(request);
+        return repository.UpdateAsync(request);
     }
 }
 
 /// <summary>顧客とその鑑定履歴をすべて削除する（元に戻せない）。</summary>
-public sealed class DeleteCustomerUseCase
+public sealed class DeleteCustomerUseCase(ICustomerRepository repository)
 {
-    private readonly ICustomerRepository _repository;
-
-    public DeleteCustomerUseCase(ICustomerRepository repository) => _repository = repository;
-
-    public Task ExecuteAsync(string customerId) => _repository.DeleteAsync(customerId);
+    public Task ExecuteAsync(string customerId) => repository.DeleteAsync(customerId);
 }
 
-public sealed class CreateReadingSessionUseCase
+public sealed class CreateReadingSessionUseCase(ICustomerRepository repository)
 {
-    private readonly ICustomerRepository _repository;
-
-    public CreateReadingSessionUseCase(ICustomerRepository repository) => _repository = repository;
-
-    public Task<ReadingSessionDto> ExecuteAsync(CreateReadingSessionRequest request) => _repository.AddReadingSessionAsync(request);
+    public Task<ReadingSessionDto> ExecuteAsync(CreateReadingSessionRequest request) => repository.AddReadingSessionAsync(request);
 }
 
-public sealed class ListReadingSessionsUseCase
+public sealed class ListReadingSessionsUseCase(ICustomerRepository repository)
 {
-    private readonly ICustomerRepository _repository;
-
-    public ListReadingSessionsUseCase(ICustomerRepository repository) => _repository = repository;
-
     public Task<IReadOnlyList<ReadingSessionDto>> ExecuteAsync(string customerId, int limit)
-        => _repository.ListReadingSessionsAsync(customerId, limit);
+        => repository.ListReadingSessionsAsync(customerId, limit);
 }
 
 internal static class CustomerRules

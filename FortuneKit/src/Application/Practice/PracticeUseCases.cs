@@ -4,63 +4,43 @@
  */
 namespace FortuneKit.Application.Practice;
 
-public sealed class InitializePracticeStoreUseCase
+public sealed class InitializePracticeStoreUseCase(IPracticeRepository repository)
 {
-    private readonly IPracticeRepository _repository;
-
-    public InitializePracticeStoreUseCase(IPracticeRepository repository) => _repository = repository;
-
-    public Task ExecuteAsync() => _repository.InitializeAsync();
+    public Task ExecuteAsync() => repository.InitializeAsync();
 }
 
-public sealed class CreateAppointmentUseCase
+public sealed class CreateAppointmentUseCase(IPracticeRepository repository)
 {
-    private readonly IPracticeRepository _repository;
-
-    public CreateAppointmentUseCase(IPracticeRepository repository) => _repository = repository;
-
     public Task<AppointmentDto> ExecuteAsync(CreateAppointmentRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.CustomerName))
         {
             throw new ArgumentException("予約者名を入力してください。", nameof(request));
         }
-        return _repository.CreateAsync(request);
+        return repository.CreateAsync(request);
     }
 }
 
-public sealed class ListAppointmentsUseCase
+public sealed class ListAppointmentsUseCase(IPracticeRepository repository)
 {
-    private readonly IPracticeRepository _repository;
-
-    public ListAppointmentsUseCase(IPracticeRepository repository) => _repository = repository;
-
-    public Task<IReadOnlyList<AppointmentDto>> ExecuteAsync(int limit) => _repository.ListAsync(limit);
+    public Task<IReadOnlyList<AppointmentDto>> ExecuteAsync(int limit) => repository.ListAsync(limit);
 }
 
-public sealed class GetRevenueSummaryUseCase
+public sealed class GetRevenueSummaryUseCase(IPracticeRepository repository)
 {
-    private readonly IPracticeRepository _repository;
-
-    public GetRevenueSummaryUseCase(IPracticeRepository repository) => _repository = repository;
-
     public async Task<RevenueSummaryDto> ExecuteAsync()
     {
         var now = DateTimeOffset.Now;
         var monthStart = RevenueMonths.StartOfMonth(now, 0);
-        var month = await _repository.SumFeesAsync(monthStart, RevenueMonths.StartOfMonth(now, 1));
-        var total = await _repository.SumFeesAsync(DateTimeOffset.MinValue, DateTimeOffset.MaxValue);
-        var upcoming = await _repository.SumFeesAsync(now, DateTimeOffset.MaxValue);
+        var month = await repository.SumFeesAsync(monthStart, RevenueMonths.StartOfMonth(now, 1));
+        var total = await repository.SumFeesAsync(DateTimeOffset.MinValue, DateTimeOffset.MaxValue);
+        var upcoming = await repository.SumFeesAsync(now, DateTimeOffset.MaxValue);
         return new RevenueSummaryDto(month.Count, month.Revenue, total.Count, total.Revenue, upcoming.Count);
     }
 }
 
-public sealed class GetMonthlyRevenueUseCase
+public sealed class GetMonthlyRevenueUseCase(IPracticeRepository repository)
 {
-    private readonly IPracticeRepository _repository;
-
-    public GetMonthlyRevenueUseCase(IPracticeRepository repository) => _repository = repository;
-
     /// <summary>今月までの直近 months か月分を古い月から順に返す（予約の無い月は0件）。</summary>
     public async Task<IReadOnlyList<MonthlyRevenueDto>> ExecuteAsync(int months)
     {
@@ -69,7 +49,7 @@ public sealed class GetMonthlyRevenueUseCase
         for (var back = Math.Max(months, 0) - 1; back >= 0; back--)
         {
             var from = RevenueMonths.StartOfMonth(now, -back);
-            var (count, revenue) = await _repository.SumFeesAsync(from, RevenueMonths.StartOfMonth(now, -back + 1));
+            var (count, revenue) = await repository.SumFeesAsync(from, RevenueMonths.StartOfMonth(now, -back + 1));
             result.Add(new MonthlyRevenueDto(from.ToString("yyyy/MM", System.Globalization.CultureInfo.InvariantCulture), count, revenue));
         }
         return result;

@@ -13,27 +13,18 @@ public enum StartupRoute
     Dashboard
 }
 
-public sealed class GetStartupRouteUseCase
+public sealed class GetStartupRouteUseCase(ILicenseManager licenseManager, IAppStateStore appState)
 {
-    private readonly ILicenseManager _licenseManager;
-    private readonly IAppStateStore _appState;
-
-    public GetStartupRouteUseCase(ILicenseManager licenseManager, IAppStateStore appState)
-    {
-        _licenseManager = licenseManager;
-        _appState = appState;
-    }
-
     /// <summary>
     /// 未認証なら ManualActivation。体験利用を認めるシェルは、それを体験版の開始画面へ読み替える。
     /// </summary>
     public StartupRoute Execute()
     {
-        if (!_appState.FirstRunCompleted)
+        if (!appState.FirstRunCompleted)
         {
             return StartupRoute.FirstRunDiagnostics;
         }
 
-        return _licenseManager.GetStatus().IsActivated ? StartupRoute.Dashboard : StartupRoute.ManualActivation;
+        return licenseManager.GetStatus().IsActivated ? StartupRoute.Dashboard : StartupRoute.ManualActivation;
     }
 }
