@@ -715,9 +715,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     /// <summary>
     /// Compatibility reports get only the compatibility graphics, or none when no compatibility
-    /// result exists. Every other kind gets the mandala, the annual and monthly graphs from the
-    /// cached series, this month's calendar, and then either twelve monthly calendars or the
-    /// lifetime wheel.
+    /// result exists. Koyomi gets the mandala and then twelve monthly calendars. Every other kind
+    /// gets the mandala, the annual and monthly graphs from the cached series, this month's
+    /// calendar, and the lifetime wheel.
     /// </summary>
     private IReadOnlyList<string>? BuildPdfSvgs(ReportExportKind kind)
     {
@@ -734,11 +734,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // 今月（＝今日の属する月）のカレンダー
             SukuyoSvgBuilder.BuildDailyCalendarSvg(_engine.BuildDailyFortunes(_lastChart!, today, DateTime.Now.Month), today, DateTime.Now.Month),
         };
-        // The twelve months start with the current month, so that month's calendar appears twice:
-        // once from the base list and once here.
         if (kind == ReportExportKind.Koyomi)
         {
             // 今月から先の 12 ヶ月分の日別カレンダーを並べる。
+            list = [SukuyoSvgBuilder.BuildMandalaSvg(_lastChart!)];
             DateOnly start = DateOnly.FromDateTime(DateTime.Today);
             for (int mi = 0; mi < 12; mi++)
             {

@@ -42,6 +42,8 @@ public sealed class ShellReportTests
         Assert.DoesNotContain("SAMPLE", text);
         using var pdf = PdfDocument.Open(path);
         Assert.Contains(pdf.GetPages(), p => p.GetImages().Any());
+        // The koyomi has one panel per month: the twelve calendars, with no graph counted as a month.
+        if (kind == "koyomi") Assert.Equal(12, System.Text.RegularExpressions.Regex.Count(text, "ヶ月目"));
     }
 
     [Fact]

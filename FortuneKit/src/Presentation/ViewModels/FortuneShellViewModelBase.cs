@@ -82,6 +82,7 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
             if (!SetProperty(ref _isActivated, value)) return;
             OnPropertyChanged(nameof(IsTrial));
             OnPropertyChanged(nameof(IsLocked));
+            OnPropertyChanged(nameof(ProductName));
             OnPropertyChanged(nameof(IsNavigationEnabled));
             OnActivationStateChanged();
         }
