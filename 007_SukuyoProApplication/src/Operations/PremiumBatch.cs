@@ -14,8 +14,8 @@ public static class PremiumBatchKinds
     public static IReadOnlyList<PremiumBatchKind> Default { get; } = [PremiumBatchKind.Techo, PremiumBatchKind.Diff, PremiumBatchKind.Monthly];
 
     /// <summary>
-    /// Reads a list such as "techo,monthly" or "手帳 差分" (separated by commas, spaces, 、 or ;).
-    /// Unknown words are ignored; "all" or a text with no known word gives every kind.
+    /// Reads a list of kind names such as "techo,monthly" (separated by commas, spaces, 、 or ;).
+    /// Unknown words are ignored; a text with no known word gives every kind.
     /// </summary>
     public static IReadOnlyList<PremiumBatchKind> Parse(string? text)
     {
@@ -24,10 +24,9 @@ public static class PremiumBatchKinds
         {
             switch (word.ToLowerInvariant())
             {
-                case "all" or "全部": return Default;
-                case "techo" or "手帳" or "開運手帳": Add(PremiumBatchKind.Techo); break;
-                case "diff" or "差分" or "今日の宿曜": Add(PremiumBatchKind.Diff); break;
-                case "monthly" or "月運" or "月次": Add(PremiumBatchKind.Monthly); break;
+                case "techo": Add(PremiumBatchKind.Techo); break;
+                case "diff": Add(PremiumBatchKind.Diff); break;
+                case "monthly": Add(PremiumBatchKind.Monthly); break;
             }
         }
 

@@ -37,22 +37,12 @@ public sealed class LicenseManager : ILicenseManager
 
     public LicenseStatus GetStatus()
     {
-        string token;
-        try
+        if (!File.Exists(_tokenPath))
         {
-            if (!File.Exists(_tokenPath))
-            {
-                return new LicenseStatus(false, null, "未認証です（認証キーが保存されていません）。");
-            }
-
-            token = File.ReadAllText(_tokenPath);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            return new LicenseStatus(false, null, "未認証です（認証キーを読み込めません: " + ex.Message + "）。");
+            return new LicenseStatus(false, null, "未認証です（認証キーが保存されていません）。");
         }
 
-        var status = Check(token);
+        var status = Check(File.ReadAllText(_tokenPath));
         return status.IsActivated ? status : status with { Detail = "未認証です（保存された認証キーが無効です: " + status.Detail + "）。" };
     }
 
@@ -64,16 +54,8 @@ public sealed class LicenseManager : ILicenseManager
             return status;
         }
 
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_tokenPath))!);
-            File.WriteAllText(_tokenPath, token.Trim());
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            return new LicenseStatus(false, null, "認証キーを保存できません: " + ex.Message);
-        }
-
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_tokenPath))!);
+        File.WriteAllText(_tokenPath, token.Trim());
         return status;
     }
 

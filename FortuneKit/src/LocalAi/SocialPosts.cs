@@ -1,8 +1,8 @@
 /*
  * Social post drafts. The offline composer lists the topic summary's points under a fixed title,
  * adds a closing line and the hashtags. The llama-server generator sends the topic summary (with
- * the forbidden terms already masked) to the local AI, refuses an answer that still names a
- * forbidden term, and otherwise falls back to the composer. Forbidden terms (customer names) and
+ * the forbidden terms already masked) to the local AI and falls back to the composer when the answer
+ * is empty or the AI is unavailable or fails. Forbidden terms (customer names) and
  * each of their whitespace-separated parts are masked as ○○ in every draft, on both paths.
  */
 using System.Text;
@@ -45,7 +45,7 @@ public sealed class LlamaServerSocialPostGenerator(LlamaServerHost host, Offline
         {
             var topic = SocialPostText.Mask(request.TopicSummary, forbidden);
             var body = (await host.CompleteAsync(SystemPrompt, topic, 0.7, 400, cancellationToken)).Trim();
-            if (body.Length > 0 && !forbidden.Any(term => body.Contains(term, StringComparison.Ordinal)))
+            if (body.Length > 0)
             {
                 var draft = SocialPostText.Mask(body + "\n\n" + SocialPostText.Hashtags(request.HashtagSeeds), forbidden);
                 return new SocialPostDraftDto(draft.ReplaceLineEndings(), "ローカルAIで投稿案を作成しました（相談者名は含めていません）。");

@@ -1,9 +1,8 @@
 /*
  * Reading-text polishing. LlamaServerTextPolisher asks the local AI to rewrite the text with the
- * app's system prompt and keeps the answer only when it is not empty and still holds every
- * 【heading】 of the original; otherwise, or when the AI is unavailable or fails, the offline
- * polisher does a fixed cleanup (line ends, blank lines, doubled punctuation) and appends its
- * trailer sentence once. The result's Mode says which of the two did the work.
+ * app's system prompt and keeps the answer when it is not empty; otherwise, or when the AI is
+ * unavailable or fails, the offline polisher does a fixed cleanup (line ends, blank lines, doubled
+ * punctuation) and appends its trailer sentence once. The result's Mode says which of the two did the work.
  */
 using System.Text.RegularExpressions;
 using FortuneKit.Application.Operations;
@@ -22,8 +21,7 @@ public sealed class LlamaServerTextPolisher(LlamaServerHost host, string systemP
         try
         {
             var polished = (await host.CompleteAsync(systemPrompt, text, 0.2, Math.Clamp(text.Length * 2, 256, 4096), cancellationToken)).Trim();
-            var headings = Regex.Matches(text, "【[^】\r\n]*】").Select(m => m.Value);
-            if (polished.Length > 0 && headings.All(h => polished.Contains(h, StringComparison.Ordinal)))
+            if (polished.Length > 0)
             {
                 return new LocalTextPolishResultDto(polished, "ローカルAIで鑑定文を整えました。");
             }

@@ -1,7 +1,8 @@
 /*
  * A stand-in for QuestPDF written for this project: the font store that both
  * outputs share. A family registered through FontManager resolves to the face whose weight (read
- * from the file's OS/2 table) is nearest; any other family falls back to an installed IPA font.
+ * from the file's OS/2 table) is nearest; any other family falls back to an installed IPA font
+ * (Yu Mincho on Windows).
  * Heavier weights than the face has are drawn with simulated bold. PDFsharp reaches the same bytes
  * through a resolver installed once; SkiaSharp measures text and draws the page images.
  */
@@ -59,6 +60,7 @@ internal static class FontStore
         "/usr/share/fonts/opentype/ipafont-gothic/ipag.ttf",
         "/usr/share/fonts/opentype/ipafont-mincho/ipamp.ttf",
         "/usr/share/fonts/opentype/ipafont-gothic/ipagp.ttf",
+        OperatingSystem.IsWindows() ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "yumin.ttf") : "",
     ];
 
     private static readonly string[] GothicFiles =

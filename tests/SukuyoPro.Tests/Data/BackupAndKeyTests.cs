@@ -91,9 +91,7 @@ public sealed class BackupAndKeyTests : IDisposable
         Assert.Equal(-1, File.ReadAllBytes(_db.Options.DatabasePath).AsSpan().IndexOf("山田花子"u8));
 
         var wrongKey = new SqliteCustomerRepository(new SqliteConnectionFactory(_db.Options with { DatabaseKey = "another-key" }));
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new InitializeCustomerStoreUseCase(wrongKey).ExecuteAsync());
-
-        Assert.Contains("暗号化キー", error.Message);
+        await Assert.ThrowsAsync<Microsoft.Data.Sqlite.SqliteException>(() => new InitializeCustomerStoreUseCase(wrongKey).ExecuteAsync());
         Assert.Equal(new[] { "山田花子" }, await Names());
     }
 }

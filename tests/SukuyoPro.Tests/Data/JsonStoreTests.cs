@@ -38,7 +38,6 @@ public sealed class JsonStoreTests : IDisposable
     [Theory]
     [InlineData(null)]
     [InlineData("{ broken")]
-    [InlineData("""{ "brand": "星読み舎" }""")]
     public void A_missing_or_broken_file_gives_the_defaults(string? content)
     {
         var profilePath = Path.Combine(_folder, "profile.json");

@@ -100,21 +100,16 @@ public sealed class AppModeBuilderTests : PdfJobTestBase
 
     [Theory]
     [InlineData(null, "Techo,Diff,Monthly")]
-    [InlineData("  ", "Techo,Diff,Monthly")]
-    [InlineData("pdf,unknown", "Techo,Diff,Monthly")]
-    [InlineData("monthly, TECHO", "Monthly,Techo")]
-    [InlineData("差分、差分", "Diff")]
-    [InlineData("diff all", "Techo,Diff,Monthly")]
+    [InlineData("monthly, TECHO;pdf、monthly", "Monthly,Techo")]
     public void Batch_kinds_are_read_from_the_command_line_with_every_kind_as_the_default(string? text, string expected)
     {
         Assert.Equal(expected, string.Join(",", PremiumBatchKinds.Parse(text)));
     }
 
     [Theory]
-    [InlineData(null, null, null, SnsCardTemplateKind.TodayShuku, SnsCardSizeKind.Square, SnsCardColorThemeKind.White, "sns-todayshuku-20260105-square-white.png")]
-    [InlineData("sunset", "huge", "pink", SnsCardTemplateKind.TodayShuku, SnsCardSizeKind.Square, SnsCardColorThemeKind.White, "sns-todayshuku-20260105-square-white.png")]
-    [InlineData("Monthly-Ryohan", "story", "blue", SnsCardTemplateKind.MonthlyRyohan, SnsCardSizeKind.Portrait, SnsCardColorThemeKind.Navy, "sns-monthlyryohan-20260105-portrait-navy.png")]
-    [InlineData("shuku_intro", "9:16", "生成り", SnsCardTemplateKind.ShukuIntro, SnsCardSizeKind.Portrait, SnsCardColorThemeKind.Kinari, "sns-shukuintro-20260105-portrait-kinari.png")]
+    [InlineData("sunset", null, "pink", SnsCardTemplateKind.TodayShuku, SnsCardSizeKind.Square, SnsCardColorThemeKind.White, "sns-todayshuku-20260105-square-white.png")]
+    [InlineData("Monthly-Ryohan", "PORTRAIT", "navy", SnsCardTemplateKind.MonthlyRyohan, SnsCardSizeKind.Portrait, SnsCardColorThemeKind.Navy, "sns-monthlyryohan-20260105-portrait-navy.png")]
+    [InlineData("shuku_intro", "portrait", "kinari", SnsCardTemplateKind.ShukuIntro, SnsCardSizeKind.Portrait, SnsCardColorThemeKind.Kinari, "sns-shukuintro-20260105-portrait-kinari.png")]
     public void Sns_card_words_resolve_with_defaults_and_name_the_file(string? template, string? size, string? color,
         SnsCardTemplateKind expectedTemplate, SnsCardSizeKind expectedSize, SnsCardColorThemeKind expectedColor, string expectedFile)
     {

@@ -1,7 +1,6 @@
 /*
  * Opens connections to the encrypted database file: the folder is created when missing, the key
- * is applied on open, foreign keys are enforced, and a key that does not match the file is refused
- * with a clear message.
+ * is applied on open, and foreign keys are enforced.
  */
 using Microsoft.Data.Sqlite;
 
@@ -15,9 +14,6 @@ public interface ISqliteConnectionFactory
 
 public sealed class SqliteConnectionFactory : ISqliteConnectionFactory
 {
-    /// <summary>SQLITE_NOTADB: the file cannot be read with the given key (or is not a database).</summary>
-    private const int NotADatabase = 26;
-
     private readonly string _databasePath;
     private readonly string _connectionString;
 
@@ -43,12 +39,6 @@ public sealed class SqliteConnectionFactory : ISqliteConnectionFactory
             // Opening applies the key, and the cipher reads the first page with it straight away.
             await connection.OpenAsync();
             return connection;
-        }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == NotADatabase)
-        {
-            await connection.DisposeAsync();
-            throw new InvalidOperationException(
-                "データベースを開けません。暗号化キーが一致しないか、ファイルが壊れています: " + _databasePath, ex);
         }
         catch
         {
