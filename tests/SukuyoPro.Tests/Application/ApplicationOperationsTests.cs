@@ -1,15 +1,12 @@
 /*
- * The application-layer jobs that need no PDF: lecturer-kit content per level, the office text
- * report (plain text and RTF), the .ics calendar, the three JSON stores, and the reading use
- * case's user-defined rule set.
+ * The application-layer rules the shell tests do not reach: lecturer-kit content per level, and
+ * the three JSON stores read back by new stores after a restart.
  */
 using FortuneKit.Application.Operations;
-using FortuneKit.Application.Practice;
 using FortuneKit.Domain;
 using SukuyoPro.Application.Learning;
 using SukuyoPro.Application.Operations;
 using SukuyoPro.Application.Readings;
-using SukuyoPro.Core.Domain;
 using SukuyoPro.Core.Services;
 using SukuyoPro.Rulesets;
 using SukuyoPro.Text;
@@ -49,43 +46,6 @@ public sealed class ApplicationOperationsTests : IDisposable
     }
 
     [Fact]
-    public void Text_reports_hold_the_reading_sections_and_the_grouped_lines()
-    {
-        var request = new TextReportExportRequest("検証 花子", "仕事", "標準", "【総論】\n本文です。\n\n【結びに】\n以上です。",
-            [new ReadingLineDto("本命宿", "本命宿", "昴宿", "剛柔宿"), new ReadingLineDto("六害宿", "六害宿（6宿）", "亢・参", "")],
-            _dir.FullName, TextReportFormat.Txt);
-
-        var text = PlainTextReportBuilder.Build(request);
-        Assert.Contains("■ 総論\n本文です。", text.Replace("\r\n", "\n"));
-        Assert.Contains("本命宿：昴宿（剛柔宿）", text);
-        Assert.Contains("六害宿（6宿）：亢・参\n", text.Replace("\r\n", "\n"));
-        Assert.Contains(SukuyoBranding.DefaultProfile.Disclaimer, text);
-
-        var rtf = RtfReportBuilder.Build(request with { Format = TextReportFormat.Rtf });
-        Assert.StartsWith(@"{\rtf1", rtf);
-        Assert.EndsWith("}", rtf);
-        Assert.All(rtf, c => Assert.True(c < 0x80));
-        Assert.Contains(@"\b\fs24 \u32207?\u-29994?\par", rtf); // 総論 (論 is U+8AD6, signed)
-    }
-
-    [Fact]
-    public void Ics_lists_only_the_windows_appointments_as_events()
-    {
-        AppointmentDto At(string id, int day, string memo = "") =>
-            new(id, "山田, 太郎", new DateTimeOffset(2026, 3, day, 10, 0, 0, TimeSpan.FromHours(9)), 5000, "仕事", "予約", memo);
-        var built = IcsCalendarBuilder.Build([At("a", 1), At("b", 10, "初回;要確認"), At("c", 11), At("d", 28)], new DateOnly(2026, 3, 1), 10);
-
-        Assert.Equal(2, built.EventCount);
-        Assert.Equal(2, built.Content.Split("BEGIN:VEVENT").Length - 1);
-        Assert.Contains("UID:b@sukuyo-pro", built.Content);
-        Assert.DoesNotContain("UID:c@", built.Content);
-        Assert.Contains("DTSTART:20260301T010000Z", built.Content);
-        Assert.Contains(@"山田\, 太郎", built.Content);
-        Assert.Contains(@"初回\;要確認", built.Content.Replace("\r\n ", ""));
-        Assert.All(built.Content.Split("\r\n"), l => Assert.True(System.Text.Encoding.UTF8.GetByteCount(l) <= 75));
-    }
-
-    [Fact]
     public void Json_stores_keep_what_was_saved_and_fall_back_to_defaults()
     {
         var layout = new JsonReportLayoutStore(PathOf("report-layout.json"));
@@ -113,19 +73,5 @@ public sealed class ApplicationOperationsTests : IDisposable
         File.WriteAllText(PathOf("cockpit-notes.json"), "[1,2");
         Assert.Same(JsonMailTemplateStore.Defaults, mail.Load());
         Assert.Empty(notes.Load("c1"));
-    }
-
-    [Fact]
-    public void User_defined_rule_set_takes_the_profile_saved_after_start()
-    {
-        var reading = Reading();
-        var saved = new CalculationProfile(YearFortuneMethod.KuyoRyunen, UseRyohan: false, UseSpecialDays: false, UseRokugai: true);
-        new JsonUserRuleSetStore(PathOf("user-ruleset.json")).Save(saved);
-
-        var chart = reading.ComputeChart(Hanako with { RuleSetId = JsonUserRuleSetStore.RuleSetId });
-
-        Assert.Equal(saved, chart.Calculation);
-        Assert.Equal(JsonUserRuleSetStore.RuleSetId, chart.RuleSetId);
-        Assert.Throws<InvalidOperationException>(() => reading.ComputeChart(Hanako with { RuleSetId = "NOPE" }));
     }
 }

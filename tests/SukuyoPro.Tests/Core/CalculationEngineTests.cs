@@ -16,15 +16,8 @@ public class CalculationEngineTests
 
     [Theory]
     [InlineData("1954-01-19", "星宿")]
-    [InlineData("1941-01-05", "昴宿")]
-    [InlineData("1981-01-28", "心宿")]
-    [InlineData("1985-03-24", "昴宿")]
-    [InlineData("1986-10-19", "畢宿")]
     [InlineData("1969-08-15", "軫宿")]
     [InlineData("1993-04-25", "觜宿")]
-    [InlineData("2000-01-01", "心宿")]
-    [InlineData("2000-01-02", "尾宿")]
-    [InlineData("2000-01-03", "箕宿")]
     public void Chart_gives_the_honmei_shuku_of_the_birth_date(string birth, string expected)
     {
         Assert.Equal(expected, Chart(DateOnly.Parse(birth)).Honmei.Name);

@@ -14,27 +14,4 @@ public class RuleSetCatalogTests
         Assert.Equal(YearFortuneMethod.KuyoRyunen, catalog.GetRequired("SUKUYO_KUYO_NENUN").Profile.YearFortune);
         Assert.Throws<InvalidOperationException>(() => catalog.GetRequired("NOPE"));
     }
-
-    [Fact]
-    public void User_rule_set_is_saved_and_loaded_into_the_next_catalog()
-    {
-        var dir = Directory.CreateTempSubdirectory();
-        try
-        {
-            var path = Path.Combine(dir.FullName, "sub", "user-ruleset.json");
-            var store = new JsonUserRuleSetStore(path);
-            Assert.Null(store.Load());
-
-            var saved = new CalculationProfile(YearFortuneMethod.KuyoRyunen, UseRyohan: false, UseSpecialDays: true, UseRokugai: false);
-            store.Save(saved);
-
-            Assert.Equal(saved, new DefaultRuleSetCatalog(new JsonUserRuleSetStore(path)).GetRequired("USER_DEFINED").Profile);
-            File.WriteAllText(path, "{ broken");
-            Assert.Null(store.Load());
-        }
-        finally
-        {
-            dir.Delete(true);
-        }
-    }
 }

@@ -1,7 +1,7 @@
 /*
- * Backup and restore of the keyed database file, and the key check: a restore brings back the
- * backed-up customers, a damaged or foreign file is refused and leaves the database as it was, and
- * the database opened with another key is refused.
+ * The restore's refusals that the shell test (a truncated file) does not reach: a backup with one
+ * byte changed inside the database entry, and another application's backup; each leaves the
+ * database as it was. And the key: the file is encrypted, and opening it with another key fails.
  */
 using FortuneKit.Application.Customers;
 using FortuneKit.Data.Customers;
@@ -34,25 +34,8 @@ public sealed class BackupAndKeyTests : IDisposable
     private async Task<string[]> Names() => (await new SearchCustomersUseCase(_db.Customers)
         .ExecuteAsync(new CustomerSearchQuery("", 100, 0))).Select(c => c.DisplayName).Order().ToArray();
 
-    [Fact]
-    public async Task Restore_brings_back_the_backed_up_state()
-    {
-        await Register("山田花子");
-        var created = await new CreateBackupUseCase(_service).ExecuteAsync(BackupPath);
-        await Register("佐藤一郎");
-        Assert.Equal(2, (await Names()).Length);
-
-        var restored = await new RestoreBackupUseCase(_service).ExecuteAsync(BackupPath);
-
-        Assert.Equal(new[] { "山田花子" }, await Names());
-        Assert.Equal(created.CreatedAt, restored.CreatedAt);
-        Assert.Equal(new FileInfo(_db.Options.DatabasePath).Length, restored.DatabaseBytes);
-        Assert.Empty(Directory.GetFiles(_db.Folder, "sukuyo-pro-*", SearchOption.AllDirectories)); // no temp file left
-    }
-
     [Theory]
     [InlineData("damaged")]
-    [InlineData("foreign")]
     [InlineData("other-magic")]
     public async Task A_damaged_or_foreign_file_is_refused_and_the_database_is_kept(string kind)
     {
@@ -68,9 +51,6 @@ public sealed class BackupAndKeyTests : IDisposable
                 var bytes = File.ReadAllBytes(BackupPath);
                 bytes[bytes.Length / 3] ^= 0x5A;
                 File.WriteAllBytes(BackupPath, bytes);
-                break;
-            case "foreign":
-                File.WriteAllText(BackupPath, "これはバックアップではありません。");
                 break;
             case "other-magic":
                 var other = new EncryptedBackupService(_db.Options.DatabasePath, Format with { Magic = "OTHER_APP_V1" }, null);

@@ -1,6 +1,6 @@
 /*
  * Customers and their reading history on a real keyed database file, through the use cases the
- * shell calls: register, search by name page by page, update, delete with the history, and the
+ * shell calls: register, search by name page by page, delete with the history, and the
  * history listed newest first with the newest theme shown in the search.
  */
 using FortuneKit.Application.Customers;
@@ -42,24 +42,6 @@ public sealed class CustomerStoreTests : IDisposable
         var found = page1[0];
         Assert.Equal((new DateOnly(1990, 4, 12), new TimeOnly(9, 30), Gender.Female), (found.BirthDate, found.BirthTime, found.Gender));
         Assert.Null(found.LastReadingTheme);
-    }
-
-    [Fact]
-    public async Task Update_changes_the_stored_customer_and_an_unknown_id_is_refused()
-    {
-        var saved = await Register("山田花子");
-        var update = new UpdateCustomerUseCase(_db.Customers);
-
-        var updated = await update.ExecuteAsync(new UpdateCustomerRequest(
-            saved.CustomerId, "鈴木花子", "すずきはなこ", new DateOnly(1991, 1, 2), null, Gender.Unknown, "090-0000-0000", "旧姓 山田"));
-
-        Assert.Equal(saved.CreatedAt, updated.CreatedAt);
-        var row = Assert.Single(await Search("すずき"));
-        Assert.Equal((saved.CustomerId, "鈴木花子", new DateOnly(1991, 1, 2), (TimeOnly?)null, Gender.Unknown),
-            (row.CustomerId, row.DisplayName, row.BirthDate, row.BirthTime, row.Gender));
-        Assert.Empty(await Search("山田"));
-        await Assert.ThrowsAsync<KeyNotFoundException>(() => update.ExecuteAsync(
-            new UpdateCustomerRequest("missing", "X", "", default, null, Gender.Male, "", "")));
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 /*
- * The practitioner profile and app-state files: what was saved is read back by a new store, and a
- * missing or broken file gives the defaults.
+ * The app-state file: what was saved is read back by a new store (the shell test covers the
+ * profile), and a missing or broken profile or app-state file gives the defaults.
  */
 using FortuneKit.Application.Operations;
 using FortuneKit.Application.Startup;
@@ -19,18 +19,13 @@ public sealed class JsonStoreTests : IDisposable
     }
 
     [Fact]
-    public void Saved_profile_and_app_state_are_read_back_by_new_stores()
+    public void Saved_app_state_is_read_back_by_a_new_store()
     {
-        var profilePath = Path.Combine(_folder, "SukuyoPro", "practitioner-profile.json");
         var statePath = Path.Combine(_folder, "SukuyoPro", "app-state.json");
-        var profile = new PractitionerProfile("星読み舎", "山田 星子", "info@example.jp", "免責事項", "#7A2331");
-
-        new JsonPractitionerProfileStore(profilePath, Default).Save(profile);
         var state = new JsonAppStateStore(statePath);
         state.SetLastPdfFolder("/tmp/pdf");
         state.MarkFirstRunCompleted();
 
-        Assert.Equal(profile, new JsonPractitionerProfileStore(profilePath, Default).Load());
         var reread = new JsonAppStateStore(statePath);
         Assert.Equal(("/tmp/pdf", true), (reread.LastPdfFolder, reread.FirstRunCompleted));
     }

@@ -1,10 +1,9 @@
 /*
  * The builders only the desktop program's command-line modes call: the mail draft cut from a real
- * reading text, the prep sheet's appointments matched to customers by name as the export does it,
+ * reading text, the prep sheet's content for a matched, an ambiguous and an unmatched appointment,
  * the batch planner's targets, and the batch kinds and SNS card words read from the command line
  * (with their defaults for empty or unknown text) and the card file names built from them.
  */
-using FortuneKit.Application.Customers;
 using FortuneKit.Application.Practice;
 using FortuneKit.Application.Readings;
 using FortuneKit.Domain;
@@ -37,28 +36,22 @@ public sealed class AppModeBuilderTests : PdfJobTestBase
     }
 
     [Fact]
-    public void Prep_sheet_matches_appointments_by_name_and_explains_ambiguous_and_unmatched_ones()
+    public void Prep_sheet_reads_a_matched_appointment_and_explains_ambiguous_and_unmatched_ones()
     {
         var target = new DateOnly(2025, 6, 2);
         var lastVisit = new DateTimeOffset(2025, 3, 1, 10, 0, 0, TimeSpan.FromHours(9));
-        CustomerSummaryDto[] customers =
-        [
-            new("c1", "検証 花子", "けんしょう はなこ", new DateOnly(1985, 8, 1), null, Gender.Female, "仕事"),
-            new("c2", "同名 太郎", "", new DateOnly(1970, 1, 1), null, Gender.Male, null),
-            new("c3", "同名 太郎", "", new DateOnly(1971, 2, 2), null, Gender.Male, null),
-        ];
         var session = new ReadingSessionDto("s1", "c1", "SUKUYO_STANDARD", "仕事", lastVisit);
         var note = new CockpitNoteEntry(lastVisit, "仕事", 1800, "転職の時期を\n相談された。", "n1");
         AppointmentDto Booking(string name) => new("a-" + name, name, new DateTimeOffset(2025, 6, 2, 10, 0, 0, TimeSpan.FromHours(9)), 5000, "仕事", "予約", "");
 
-        // The matching App.ExportPrepSheetPdf does: one customer with the trimmed name, or none.
-        var inputs = new[] { Booking(" 検証 花子 "), Booking("同名 太郎"), Booking("未登録 次郎") }.Select(a =>
+        // As App.ExportPrepSheetPdf calls it: a lookup, history and note for the one customer of
+        // that name; no lookup for a name two customers share (ambiguous) or none has.
+        var inputs = new[]
         {
-            var matching = customers.Where(c => c.DisplayName == a.CustomerName.Trim()).ToList();
-            var matched = matching.Count == 1 ? matching[0] : null;
-            var lookup = matched is null ? null : new PrepSheetContentBuilder.CustomerLookup(matched.CustomerId, matched.DisplayName, matched.BirthDate, matched.Gender);
-            return PrepSheetContentBuilder.Build(Engine, a, lookup, target, matched is null ? null : session, matched is null ? null : note, null, matching.Count > 1);
-        }).ToList();
+            PrepSheetContentBuilder.Build(Engine, Booking("検証 花子"), new PrepSheetContentBuilder.CustomerLookup("c1", "検証 花子", new DateOnly(1985, 8, 1), Gender.Female), target, session, note, null, false),
+            PrepSheetContentBuilder.Build(Engine, Booking("同名 太郎"), null, target, null, null, null, true),
+            PrepSheetContentBuilder.Build(Engine, Booking("未登録 次郎"), null, target, null, null, null, false),
+        };
 
         var found = inputs[0];
         Assert.Equal("検証 花子", found.CustomerName);
