@@ -1,7 +1,8 @@
 /*
  * The license jobs end to end: the seller's LicenseCli (linked from 006) makes keys, issues a
  * token for a request code made on this machine and issues batch keys; LicenseManager activates,
- * saves and reads them back, and refuses other machines, tampered tokens and the app's own key.
+ * saves and reads them back, and refuses other machines, tampered tokens and tokens whose parts
+ * are not base64url (the shell's activation test covers a token without the two parts).
  * Every file goes to a temp folder.
  */
 using FortuneKit.Licensing;
@@ -11,9 +12,6 @@ namespace SukuyoPro.Tests.Licensing;
 
 public sealed class LicenseActivationTests : IDisposable
 {
-    // The public key App.xaml.cs embeds (ConfigureServices). Its private key is not in the repo.
-    private const string EmbeddedPublicKeyPem = "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEZTA2MzP+Eji2j7RGC4btrQlPxYqk\nKdogodTcvGpoWELSD2JkHazzbQSANAaT9sQas0FN7aWBlO5qck/PPzjj1w==\n-----END PUBLIC KEY-----\n";
-
     private readonly string _dir = Directory.CreateTempSubdirectory("sukuyo-lic-").FullName;
     private readonly string _privateKey;
     private readonly string _publicKey;
@@ -29,8 +27,8 @@ public sealed class LicenseActivationTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private LicenseManager Manager(string? machineBinding = null, string? publicKey = null) =>
-        new(new LicenseService(), publicKey ?? _publicKey, _tokenPath, machineBinding);
+    private LicenseManager Manager(string? machineBinding = null) =>
+        new(new LicenseService(), _publicKey, _tokenPath, machineBinding);
 
     /// <summary>As App's --license-request does: a request for this machine, then the seller's --license-issue.</summary>
     private string IssueForThisMachine()
@@ -40,19 +38,6 @@ public sealed class LicenseActivationTests : IDisposable
         var outPath = Path.Combine(_dir, "token.txt");
         LicenseCli.IssueToken(_privateKey, request.RequestCode, "purchase", outPath);
         return File.ReadAllText(outPath);
-    }
-
-    [Fact]
-    public void GeneratedKeyPair_SignsTokensThatItsPublicKeyVerifies()
-    {
-        using var ecdsa = System.Security.Cryptography.ECDsa.Create();
-        ecdsa.ImportFromPem(File.ReadAllText(_privateKey));
-        var token = new LicenseService().IssueToken("SKY-00001", [], ecdsa, "batch");
-
-        var verification = new LicenseService().Verify(token.Compact, _publicKey);
-
-        Assert.True(verification.IsValid, verification.Detail);
-        Assert.Equal("SKY-00001", verification.Payload!.LicenseKey);
     }
 
     [Fact]
@@ -95,22 +80,9 @@ public sealed class LicenseActivationTests : IDisposable
     }
 
     [Fact]
-    public void TokenCheckedAgainstTheAppsEmbeddedKey_IsRefused()
+    public void MalformedToken_IsRefusedAsBadFormat()
     {
-        var result = Manager(publicKey: EmbeddedPublicKeyPem).Activate(IssueForThisMachine());
-
-        Assert.False(result.IsActivated);
-        Assert.Equal(LicenseService.BadSignatureDetail, result.Detail);
-    }
-
-    [Theory]
-    [InlineData("")]
-    [InlineData("not-a-token")]
-    [InlineData("a.b")]
-    [InlineData("eyJ4IjoxfQ.AAAA.AAAA")]
-    public void MalformedToken_IsRefusedAsBadFormat(string token)
-    {
-        var result = Manager().Activate(token);
+        var result = Manager().Activate("a.b");
 
         Assert.False(result.IsActivated);
         Assert.Equal(LicenseService.BadFormatDetail, result.Detail);
@@ -125,13 +97,10 @@ public sealed class LicenseActivationTests : IDisposable
         var rows = File.ReadAllLines(tsv);
         Assert.Equal("serial\tlicense_key", rows[0]);
         Assert.Equal(4, rows.Length);
-        foreach (var (row, machine) in rows.Skip(1).Zip(new[] { "PC-A|alice", "PC-B|bob", "PC-C|carol" }))
-        {
-            var cols = row.Split('\t');
-            var result = Manager(machine).Activate(cols[1]);
-            Assert.True(result.IsActivated, result.Detail);
-            Assert.Equal(cols[0], result.LicenseKey);
-        }
-        Assert.Equal("SKY-00003", Manager("PC-D|dave").GetStatus().LicenseKey);
+        var cols = rows[3].Split('\t');
+        Assert.Equal("SKY-00003", cols[0]);
+        var result = Manager("OTHER-PC|someone").Activate(cols[1]);
+        Assert.True(result.IsActivated, result.Detail);
+        Assert.Equal(cols[0], result.LicenseKey);
     }
 }

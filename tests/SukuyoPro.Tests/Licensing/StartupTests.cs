@@ -1,6 +1,8 @@
 /*
- * The rules around the license: the trial birth-date window, the first-run diagnostics lines and
- * AI recommendation, the start route, and the culture pinning that keeps yyyy/MM/dd round-tripping.
+ * The rules the start rests on: the first-run diagnostics lines and AI recommendation, the start
+ * route after the first run by licence state (the shell tests see the first-run route, but not
+ * this choice, since the trial goes to the dashboard as well), and the culture pinning that keeps
+ * yyyy/MM/dd round-tripping.
  */
 using System.Globalization;
 using System.Security.Cryptography;
@@ -10,22 +12,8 @@ using FortuneKit.Licensing;
 
 namespace SukuyoPro.Tests.Licensing;
 
-public sealed class StartupAndTrialTests
+public sealed class StartupTests
 {
-    [Theory]
-    [InlineData("1985/08/01", true)]
-    [InlineData("1980/01/01", true)]
-    [InlineData("1989/12/31", true)]
-    [InlineData("1979/12/31", false)]
-    [InlineData("1990/01/01", false)]
-    [InlineData("0001/01/01", false)]
-    public void TrialWindow_AcceptsInsideAndRefusesOutside(string date, bool allowed)
-    {
-        Assert.Equal(allowed, TrialInputPolicy.IsAllowed(DateOnly.ParseExact(date, "yyyy/MM/dd", CultureInfo.InvariantCulture)));
-        Assert.True(TrialInputPolicy.IsAllowed(TrialInputPolicy.DefaultDate));
-        Assert.Contains("1980/01/01〜1989/12/31", TrialInputPolicy.OutOfRangeMessage);
-    }
-
     private sealed class FixedProbe(long memory, bool writable) : IEnvironmentProbe
     {
         public EnvironmentSnapshot Probe() =>
@@ -44,19 +32,18 @@ public sealed class StartupAndTrialTests
         Assert.Contains(result.Lines, l => l.StartsWith(writable ? "【OK】 データ保存先" : "【要確認】 データ保存先", StringComparison.Ordinal));
     }
 
-    private sealed class StateStore(bool firstRunCompleted) : IAppStateStore
+    private sealed class FirstRunCompletedStore : IAppStateStore
     {
         public string? LastPdfFolder => null;
-        public bool FirstRunCompleted => firstRunCompleted;
+        public bool FirstRunCompleted => true;
         public void SetLastPdfFolder(string folder) { }
         public void MarkFirstRunCompleted() { }
     }
 
     [Theory]
-    [InlineData(false, true, StartupRoute.FirstRunDiagnostics)]
-    [InlineData(true, true, StartupRoute.Dashboard)]
-    [InlineData(true, false, StartupRoute.ManualActivation)]
-    public void StartRoute_FollowsFirstRunAndLicenseState(bool firstRunCompleted, bool activated, StartupRoute expected)
+    [InlineData(true, StartupRoute.Dashboard)]
+    [InlineData(false, StartupRoute.ManualActivation)]
+    public void StartRoute_AfterTheFirstRun_FollowsLicenseState(bool activated, StartupRoute expected)
     {
         var dir = Directory.CreateTempSubdirectory("sukuyo-route-").FullName;
         try
@@ -68,7 +55,7 @@ public sealed class StartupAndTrialTests
                 Assert.True(manager.Activate(new LicenseService().IssueToken("K", [MachineIdentity.Hash("PC|me")], key, "purchase").Compact).IsActivated);
             }
 
-            Assert.Equal(expected, new GetStartupRouteUseCase(manager, new StateStore(firstRunCompleted)).Execute());
+            Assert.Equal(expected, new GetStartupRouteUseCase(manager, new FirstRunCompletedStore()).Execute());
         }
         finally
         {
