@@ -1,12 +1,11 @@
 /*
- * The PDF jobs of the customer book: the prep sheet, 「今日の宿曜」 (diff report), the family matrix,
- * the follow-up center and the mail reading. Inputs are built as the program's command-line modes
- * build them (timeline, snapshot and follow-up detector over charts from the engine); each job
- * writes a real PDF whose text and page count are read back.
+ * The PDF jobs of the customer book: the prep sheet, 「今日の宿曜」 (diff report), the family matrix
+ * and the follow-up center (the mail reading PDF is tested through the shell). Inputs are built
+ * as the program's command-line modes build them (timeline, snapshot and follow-up detector over
+ * charts from the engine); each job writes a real PDF whose text and page count are read back.
  */
 using FortuneKit.Application.Practice;
 using FortuneKit.Domain;
-using FortuneKit.Pdf;
 using SukuyoPro.Application.Operations;
 using SukuyoPro.Core.Domain;
 using SukuyoPro.Core.Services;
@@ -116,24 +115,5 @@ public sealed class CustomerReportPdfTests : PdfJobTestBase
             Assert.Contains(Squash(l.Greeting), text);
             Assert.Contains(Squash(l.SnapshotSummary + "これからの節目" + string.Concat(l.Events.Select(e => $"・{e.Date:yyyy年M月d日}{e.Title}（{e.Detail}）")) + l.Closing + templates.Disclaimer), text);
         });
-    }
-
-    [Fact]
-    public void Mail_reading_prints_greeting_body_sections_closing_and_disclaimer()
-    {
-        var reading = Reading().Execute(Request() with { Theme = "仕事・転職" }).ReadingText;
-        var templates = JsonMailTemplateStore.Defaults;
-        string Fill(string template) => template.Replace("{customerName}", "検証 花子").Replace("{category}", "仕事・転職");
-
-        var result = new MailReadingPdfExporter().Export(new MailReadingPdfRequest(
-            "検証 花子", "仕事・転職", 1600, reading, Fill(templates.Greeting), Fill(templates.Closing), Fill(templates.Disclaimer), Out));
-
-        var text = ReadBack(result.OutputPath, result.PageCount);
-        var sections = PdfReportComponents.SplitReadingTextOrdered(reading).Where(s => s.Heading.Length > 0).ToList();
-        Assert.True(result.PageCount > 1);
-        Assert.NotEmpty(sections);
-        Assert.Contains(Squash("メール鑑定" + "検証 花子 様　仕事・転職（目安 1600字）" + Fill(templates.Greeting)), text);
-        Assert.All(sections, s => Assert.Contains(Squash(s.Heading), text));
-        Assert.Contains(Squash(Fill(templates.Closing) + "免責事項" + Fill(templates.Disclaimer)), text);
     }
 }

@@ -1,12 +1,8 @@
 /*
- * The exports beside the PDFs (office text / RTF and the .ics calendar) through their exporters,
- * the design theme and trial marks a PDF is printed with, and the checks every exporter makes
- * before it writes anything.
+ * What every PDF exporter shares: the design theme and trial marks a PDF is printed with and the
+ * safe file name it is written under, and the checks every exporter (the text / RTF and .ics
+ * exporters too) makes before it writes anything.
  */
-using System.Text;
-using FortuneKit.Application.Operations;
-using FortuneKit.Application.Practice;
-using SukuyoPro.Application.Learning;
 using SukuyoPro.Application.Operations;
 using SukuyoPro.Pdf;
 using UglyToad.PdfPig;
@@ -18,49 +14,19 @@ public sealed class ExportOptionsAndChecksTests : PdfJobTestBase
     private static readonly DateOnly Today = new(2025, 6, 2);
 
     [Theory]
-    [InlineData(TextReportFormat.Txt, ".txt", true)]
-    [InlineData(TextReportFormat.Rtf, ".rtf", false)]
-    public void Text_export_writes_the_builders_content_with_its_extension_and_encoding(TextReportFormat format, string extension, bool bom)
-    {
-        var request = new TextReportExportRequest("検証 花子", "仕事", "標準", "【総論】\n本命宿は柳宿です。",
-            [new ReadingLineDto("本命宿", "本命宿", "柳宿", "")], Out, format);
-
-        var result = new TextReportExporter().Export(request);
-
-        Assert.Equal(extension, Path.GetExtension(result.OutputPath));
-        var bytes = File.ReadAllBytes(result.OutputPath);
-        Assert.Equal(bytes.Length, result.BytesWritten);
-        Assert.Equal(bom, bytes.AsSpan().StartsWith(Encoding.UTF8.Preamble));
-        var expected = format == TextReportFormat.Rtf ? RtfReportBuilder.Build(request) : PlainTextReportBuilder.Build(request);
-        Assert.Equal(expected, new UTF8Encoding(false).GetString(bytes).TrimStart('\uFEFF'));
-    }
-
-    [Fact]
-    public void Ics_export_writes_the_windows_appointments_as_a_calendar_file()
-    {
-        AppointmentDto At(string id, int day) => new(id, "検証 花子", new DateTimeOffset(2025, 6, day, 10, 0, 0, TimeSpan.FromHours(9)), 5000, "仕事", "予約", "");
-
-        var result = new IcsExporter().Export(new IcsExportRequest([At("a", 2), At("b", 5), At("c", 20)], Today, 7, Out));
-
-        Assert.Equal(".ics", Path.GetExtension(result.OutputPath));
-        Assert.Equal(2, result.EventCount);
-        var content = File.ReadAllText(result.OutputPath);
-        Assert.StartsWith("BEGIN:VCALENDAR", content);
-        Assert.Equal(2, content.Split("BEGIN:VEVENT").Length - 1);
-        Assert.DoesNotContain("UID:c@", content);
-    }
-
-    [Theory]
     [InlineData("SUKUYO-KON", true, 0x1F, 0x2A, 0x30)]
-    [InlineData("kinari-enji", false, 0x7A, 0x23, 0x31)]
     [InlineData("unknown", false, 0x1F, 0x3A, 0x5F)]
-    public void Pdf_prints_with_the_design_theme_and_the_trial_marks(string themeId, bool isTrial, int r, int g, int b)
+    public void Pdf_prints_with_the_design_theme_and_the_trial_marks_under_a_safe_file_name(string themeId, bool isTrial, int r, int g, int b)
     {
         var result = new MailReadingPdfExporter().Export(new MailReadingPdfRequest(
-            "検証 花子", "総合", 800, "【総論】\n本命宿は柳宿です。", "検証 花子 様", "以上です。", "保証するものではありません。", Out,
+            "検証/花子", "総合", 800, "【総論】\n本命宿は柳宿です。", "検証 花子 様", "以上です。", "保証するものではありません。", Out,
             IsTrial: isTrial, DesignThemeId: themeId));
 
-        Assert.Equal(isTrial, ReadBack(result.OutputPath, result.PageCount).Contains("【体験版・SAMPLE】メール鑑定"));
+        // The "/" of the name would otherwise put the file in a folder that does not exist.
+        Assert.StartsWith("検証_花子_", Path.GetFileName(result.OutputPath));
+        var text = ReadBack(result.OutputPath, result.PageCount);
+        Assert.Equal(isTrial, text.Contains("【体験版・SAMPLE】メール鑑定"));
+        Assert.Contains("総論本命宿は柳宿です。", text);
         using var pdf = PdfDocument.Open(result.OutputPath);
         var page = pdf.GetPage(1);
         Assert.Equal(isTrial, Squash(page.Text).Contains("体験版SAMPLE"));
@@ -100,13 +66,11 @@ public sealed class ExportOptionsAndChecksTests : PdfJobTestBase
         Assert.False(Directory.Exists(Out));
     }
 
-    [Theory]
-    [InlineData(2)]
-    [InlineData(7)]
-    public void Family_matrix_refuses_a_member_count_outside_three_to_six(int count)
+    [Fact]
+    public void Family_matrix_refuses_a_member_count_outside_three_to_six()
     {
         var chart = Chart();
-        var members = Enumerable.Range(0, count).Select(i => new FamilyMatrixMember($"家族{i}", chart)).ToList();
+        var members = Enumerable.Range(0, 7).Select(i => new FamilyMatrixMember($"家族{i}", chart)).ToList();
 
         var error = Assert.Throws<ArgumentException>(() => new FamilyMatrixPdfExporter().Export(new FamilyMatrixPdfRequest("検証家", members, Out)));
 

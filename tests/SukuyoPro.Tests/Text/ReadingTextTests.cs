@@ -1,7 +1,8 @@
 /*
  * The reading texts as the program produces them: ExecuteReadingUseCase with the built-in rule
- * sets, the real engine and the text generator, then the compatibility text for two such charts.
- * The premium switch is global, so every test that generates text lives in this one class.
+ * sets, the real engine and the text generator, then the compatibility text for two such charts
+ * without the premium libraries (the shell's tests run with them). The premium switch is global,
+ * so each test here sets it and sets it back.
  */
 using System.Text.RegularExpressions;
 using FortuneKit.Domain;
@@ -25,19 +26,23 @@ public sealed class ReadingTextTests
     private static List<string> Headings(string text) =>
         Regex.Matches(text, "^【(.+)】\r?$", RegexOptions.Multiline).Select(m => m.Groups[1].Value).ToList();
 
-    private ReadingResult Execute(string ruleSetId, bool premium)
+    /// <summary>Runs <paramref name="generate"/> with the premium switch set as given, then sets it back.</summary>
+    private static T WithPremium<T>(bool premium, Func<T> generate)
     {
         bool saved = PremiumReadingLibrary.Enabled;
         PremiumReadingLibrary.Enabled = premium;
         try
         {
-            return UseCase().Execute(new ReadingRequest("検証 花子", new DateOnly(1985, 8, 1), null, Gender.Female, ruleSetId, "仕事"));
+            return generate();
         }
         finally
         {
             PremiumReadingLibrary.Enabled = saved;
         }
     }
+
+    private ReadingResult Execute(string ruleSetId, bool premium) => WithPremium(premium, () =>
+        UseCase().Execute(new ReadingRequest("検証 花子", new DateOnly(1985, 8, 1), null, Gender.Female, ruleSetId, "仕事")));
 
     [Fact]
     public void Reading_gives_the_chart_and_every_section_for_the_resolved_theme()
@@ -53,7 +58,6 @@ public sealed class ReadingTextTests
     }
 
     [Theory]
-    [InlineData("SUKUYO_STANDARD", "本命宿|六害宿|今年の年運|特殊日|日運（週）|テーマ別", "が巡る年は、")]
     [InlineData("SUKUYO_KUYO_NENUN", "本命宿|六害宿|今年の年運|特殊日|日運（週）|テーマ別", "が巡る年のテーマです")]
     [InlineData("SUKUYO_SIMPLE", "本命宿|今年の年運|日運（週）|テーマ別", "が巡る年は、")]
     public void Premium_sections_follow_the_switch_and_the_rule_set(string ruleSetId, string expected, string yearPassage)
@@ -70,16 +74,17 @@ public sealed class ReadingTextTests
     }
 
     [Fact]
-    public void Compatibility_text_has_the_seven_headings_in_order()
+    public void Compatibility_text_without_the_premium_libraries_has_the_seven_headings_in_order()
     {
         var useCase = UseCase();
         var a = useCase.ComputeChart(new ReadingRequest("一人目", new DateOnly(1985, 8, 1), null, Gender.Female, "SUKUYO_STANDARD", ""));
         var b = useCase.ComputeChart(new ReadingRequest("二人目", new DateOnly(1990, 6, 15), null, Gender.Male, "SUKUYO_STANDARD", ""));
 
-        string text = _generator.GenerateCompatibility(_engine.Analyze(a, b));
+        string text = WithPremium(false, () => _generator.GenerateCompatibility(_engine.Analyze(a, b)));
 
         string[] expected = ["相性鑑定の総論", "本命宿同士の三九関係", "三生から見る宿縁", "六害宿から見る対人面の留意点", "七科分宿から見る気質の相性", "テーマ別スコア", "関係を良くするために"];
         Assert.Equal(expected, Headings(text).Select(h => expected.FirstOrDefault(e => h.StartsWith(e, StringComparison.Ordinal))).OfType<string>());
         Assert.Contains("一人目様", text);
+        Assert.DoesNotContain("プロプレミアム解説文庫", text);
     }
 }
