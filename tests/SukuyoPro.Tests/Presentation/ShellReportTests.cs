@@ -112,7 +112,9 @@ public sealed class ShellReportTests
 
         shell.PdfSaveFolder = Path.Combine(ShellHost.Root, "pdf-mail");
         pack.ExportPdfCommand.Execute(null);
-        Assert.True(File.Exists(pack.Status.Split('\n')[1]));
+        var (text, _, _) = ReadPdf(pack.Status);
+        Assert.Contains("便り 一子 様", text);
+        Assert.Contains("免責事項", text);
     }
 
     [Fact]
