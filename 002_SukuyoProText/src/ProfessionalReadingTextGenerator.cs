@@ -34,8 +34,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         ArgumentNullException.ThrowIfNull(chart);
 
         var sb = new StringBuilder();
-        // This fallback name is passed to the overview, theme and closing sections, which address
-        // the reader by it.
+        // This fallback name is passed to every section that addresses the reader by name.
         string name = string.IsNullOrWhiteSpace(chart.Profile.DisplayName)
             ? "ご相談者"
             : chart.Profile.DisplayName;
@@ -46,10 +45,10 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         AppendHonmei(sb, chart);
         AppendHonmeiPremiumDeepDive(sb, chart);
         AppendSansho(sb, chart);
-        AppendRokugai(sb, chart);
+        AppendRokugai(sb, chart, name);
         AppendRokugaiPremiumDeepDive(sb, chart);
-        AppendShichika(sb, chart);
-        AppendUnsei(sb, chart);
+        AppendShichika(sb, chart, name);
+        AppendUnsei(sb, chart, name);
         AppendYearPremiumDeepDive(sb, chart);
         AppendSpecialDayPremiumDeepDive(sb, chart, themeLabel);
         AppendWeekPremiumDeepDive(sb, chart, themeLabel);
@@ -150,7 +149,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         AppendBlank(sb);
     }
 
-    private static void AppendRokugai(StringBuilder sb, SukuyoChart chart)
+    private static void AppendRokugai(StringBuilder sb, SukuyoChart chart, string name)
     {
         sb.AppendLine("【六害宿】");
         // When UseRokugai is off, the heading is still written, followed only by a notice pointing
@@ -158,7 +157,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         if (chart.Calculation.UseRokugai)
         {
             // Lists the chart's own RokugaiShuku names in the order that collection yields them.
-            sb.AppendLine($"{chart.Profile.DisplayName}様の六害宿（命・意・事・克・聚・同の6宿）は、{string.Join("・", chart.RokugaiShuku.Select(s => s.Name))}です。");
+            sb.AppendLine($"{name}様の六害宿（命・意・事・克・聚・同の6宿）は、{string.Join("・", chart.RokugaiShuku.Select(s => s.Name))}です。");
             sb.AppendLine(
                 "六害宿は、平時には特別な凶意を持たない宿ですが、後述する凌犯期間と重なったときにのみ、注意が必要とされる「六害日」として意味を持ちます。" +
                 "6宿それぞれの意味を知っておくことで、該当する日が巡ってきたときに落ち着いて備えることができます。");
@@ -199,20 +198,20 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         AppendBlank(sb);
     }
 
-    private static void AppendShichika(StringBuilder sb, SukuyoChart chart)
+    private static void AppendShichika(StringBuilder sb, SukuyoChart chart, string name)
     {
         sb.AppendLine("【七科分宿（性質グループ）】");
         ShukuInfo honmei = chart.Honmei;
         // ShichikaDescription supplies the group-specific sentence appended after the
         // classification.
-        sb.AppendLine($"{chart.Profile.DisplayName}様の本命宿（{honmei.ShortName}宿）は、七科分宿では「{honmei.GroupName}」に分類されます。{ShichikaDescription(honmei.Group)}");
+        sb.AppendLine($"{name}様の本命宿（{honmei.ShortName}宿）は、七科分宿では「{honmei.GroupName}」に分類されます。{ShichikaDescription(honmei.Group)}");
         sb.AppendLine(
             "七科分宿は、27宿を気質の似通ったグループに分けたもので、対人関係や相性を読む際の副読みとして活用できます。" +
             "同じグループに属する宿の人とは根底の気質が通じやすく、異なるグループの人とは、違いを補い合う関係になりやすいとされます。");
         AppendBlank(sb);
     }
 
-    private static void AppendUnsei(StringBuilder sb, SukuyoChart chart)
+    private static void AppendUnsei(StringBuilder sb, SukuyoChart chart, string name)
     {
         sb.AppendLine("【日運・月運・年運の読み方】");
         sb.AppendLine(
@@ -264,14 +263,14 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
                 : "数え年を9で割った余りに応じて九曜星（羅睺・土・水・金・日・火・計都・月・木）が巡り、9年周期で吉凶の傾向を読みます。"));
         if (chart.Calculation.YearFortune == YearFortuneMethod.KuyoRyunen)
         {
-            AppendKuyoYear(sb, chart);
+            AppendKuyoYear(sb, chart, name);
         }
         // This pointer to the calendars is written regardless of which year method is in use.
         sb.AppendLine("具体的な日運・月運・年運カレンダーは、運勢シートや開運カレンダー（択日ナビ）でご確認いただけます。");
         AppendBlank(sb);
     }
 
-    private static void AppendKuyoYear(StringBuilder sb, SukuyoChart chart)
+    private static void AppendKuyoYear(StringBuilder sb, SukuyoChart chart, string name)
     {
         // The year comes from the local clock at generation time, so the same chart yields
         // different text in different years.
@@ -285,7 +284,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         // KuyoOf maps the counting age to a kuyo; the same value feeds both the display name and
         // the meaning text.
         Kuyo kuyo = ShukuTables.KuyoOf(senzai);
-        sb.AppendLine($"{currentYear}年の{chart.Profile.DisplayName}様は数え{senzai}歳で、九曜流年法では「{ShukuTables.KuyoDisplayName(kuyo)}」の年にあたります。");
+        sb.AppendLine($"{currentYear}年の{name}様は数え{senzai}歳で、九曜流年法では「{ShukuTables.KuyoDisplayName(kuyo)}」の年にあたります。");
         sb.AppendLine(SukuyoReadingMaster.KuyoYearMeaning(kuyo));
     }
 

@@ -1446,7 +1446,8 @@ public partial class App : System.Windows.Application
             }
             catch
             {
-                // 顧客単位の検知失敗は全体を止めない。
+                // 顧客単位の検知失敗は全体を止めず、対象外の顧客として数える。
+                unscannableNames.Add(c.DisplayName);
             }
         }
 

@@ -581,7 +581,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [RelayCommand]
     private async Task RefreshPreviewAsync(string? kind = null)
     {
-        // A request that arrives while a render is running is dropped, not queued.
+        // A request that arrives while a render is running is dropped, not queued; only a design
+        // change made meanwhile renders again when it ends.
         if (IsPreviewBusy) return;
         // A blank kind reuses the last kind, so refreshes without an argument keep the report type
         // chosen earlier.
@@ -615,14 +616,21 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         {
             IsPreviewBusy = false;
         }
+        // A design change that came in during this render is rendered once more.
+        if (_previewThemeChangedWhileBusy)
+        {
+            _previewThemeChangedWhileBusy = false;
+            await RefreshPreviewAsync(_previewKind);
+        }
     }
 
     /// <summary>デザイン変更はプレビューにも即反映する。</summary>
     protected override void OnDesignThemeChanged()
     {
-        // Re-renders only when a preview exists or one is running. The task is not awaited, and
-        // errors surface through PreviewStatus.
-        if (PreviewPages.Count > 0 || IsPreviewBusy) RefreshPreviewAsync(_previewKind);
+        // Re-renders when a preview exists; while one is running, the render is repeated when it
+        // ends. The task is not awaited, and errors surface through PreviewStatus.
+        if (IsPreviewBusy) _previewThemeChangedWhileBusy = true;
+        else if (PreviewPages.Count > 0) RefreshPreviewAsync(_previewKind);
     }
 
     /// <summary>
@@ -649,7 +657,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             CustomerName: LastChart.Profile.DisplayName,
             Theme: IntakeThemeText,
             RuleSetName: SelectedRuleSetName,
-            ReadingText: ReadingEditorText ?? PreviewText ?? "",
+            ReadingText: string.IsNullOrEmpty(ReadingEditorText) ? PreviewText ?? "" : ReadingEditorText,
             SummaryLines: BuildReportLinesForKind(LastChart, exportKind),
             OutputDirectory: Path.GetTempPath(),
             Kind: exportKind,
@@ -694,7 +702,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 CustomerName: LastChart.Profile.DisplayName,
                 Theme: IntakeThemeText,
                 RuleSetName: SelectedRuleSetName,
-                ReadingText: ReadingEditorText ?? PreviewText ?? "",
+                ReadingText: string.IsNullOrEmpty(ReadingEditorText) ? PreviewText ?? "" : ReadingEditorText,
                 SummaryLines: BuildReportLinesForKind(LastChart, exportKind),
                 OutputDirectory: folder,
                 Kind: exportKind,

@@ -391,8 +391,9 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
                     string.IsNullOrWhiteSpace(dto.LastReadingTheme) ? "未実行" : dto.LastReadingTheme));
             }
         }
-        catch
+        catch (Exception ex)
         {
+            StatusMessage = "顧客データの読み込みに失敗しました: " + ex.Message;
             // DB初期化に失敗しても起動は継続する。
             // 診断起動中はスクリーンショット用にサンプル履歴を同梱する。
         }

@@ -114,21 +114,21 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var item = new CustomerListItem($"C-{DateTime.Now:HHmmssfff}", req.DisplayName, "",
             req.BirthDate, req.BirthTime, GenderLabel(g), "未実行");
         // DB永続化（失敗しても一覧には追加。フォールバック時はメモリのみの旨を表示）
+        string? saveError = null;
         try
         {
             CustomerDetailDto saved = _createCustomer.ExecuteAsync(new CreateCustomerRequest(
                 req.DisplayName, "", req.BirthDate, req.BirthTime, g, "", "")).GetAwaiter().GetResult();
             item = item with { CustomerId = saved.CustomerId };
         }
-        catch (Exception ex) { StatusMessage = "DB保存に失敗したため一覧のみへ追加しました: " + ex.Message; }
+        catch (Exception ex) { saveError = "DB保存に失敗したため一覧のみへ追加しました: " + ex.Message; }
         // New clients go to the top of both Customers and GroupMembers, so the two lists stay in
         // the same order.
         Customers.Insert(0, item);
         GroupMembers.Insert(0, new SelectableMember(item));
         SelectedCustomer = item;
-        // The success text is assigned only when StatusMessage is null, so a save-failure message
-        // set above is kept.
-        StatusMessage ??= $"顧客「{req.DisplayName}」を登録しました。";
+        // A save failure is reported instead of the success text.
+        StatusMessage = saveError ?? $"顧客「{req.DisplayName}」を登録しました。";
     }
 
     /// <summary>

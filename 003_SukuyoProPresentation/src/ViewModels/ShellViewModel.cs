@@ -109,6 +109,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private const string TrialTextFooterNotice = "\n\n────────\n※体験版では、命式と鑑定文の閲覧までをお試しいただけます。PDF鑑定書・運勢（年運/月運/日運）・相性鑑定・開運カレンダーは製品版の機能です。";
 
     private string? _previewKind;
+    private bool _previewThemeChangedWhileBusy;
 
     public ShellViewModel(
         ExecuteReadingUseCase executeReading,
@@ -242,13 +243,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // the same Exports folder under Documents.
             Directory.CreateDirectory(dir);
 
-            // The body prefers ReadingEditorText over PreviewText. Because ?? only tests for null,
-            // an empty editor text still wins over a filled preview.
+            // The body prefers ReadingEditorText over PreviewText; an empty editor falls back to the
+            // preview.
             var request = new TextReportExportRequest(
                 LastChart.Profile.DisplayName,
                 IntakeThemeText,
                 SelectedRuleSetName,
-                ReadingEditorText ?? PreviewText ?? "",
+                string.IsNullOrEmpty(ReadingEditorText) ? PreviewText ?? "" : ReadingEditorText,
                 BuildReportLines(LastChart),
                 dir,
                 rich ? TextReportFormat.Rtf : TextReportFormat.Txt,

@@ -102,9 +102,10 @@ public static class LecturerKitContentBuilder
             chart.TaiShuku.Name,
             "胎宿は三九循環上のk=19の位置にある宿です。通常時は吉の扱いとされます。"));
 
-        var kPool = Enumerable.Range(1, 27).Select(k => k.ToString(CultureInfo.InvariantCulture)).ToList();
+        var kPool = Enumerable.Range(1, 27).Except(ShukuTables.RokugaiK).Select(k => k.ToString(CultureInfo.InvariantCulture)).ToList();
         // The answer is one entry of ShukuTables.RokugaiK, picked by (dayNumber + 5) modulo its
-        // count. The distractors come from every k value from 1 to 27, as strings.
+        // count. The distractors come from the k values from 1 to 27 that are not rokugai
+        // positions, as strings.
         var rokugaiAnswer = ShukuTables.RokugaiK[Math.Abs(dayNumber + 5) % ShukuTables.RokugaiK.Count];
         quiz.Add(new LecturerKitQuizDto("5",
             "六害宿の位置（三九循環上のk）に該当するのはどれ？",

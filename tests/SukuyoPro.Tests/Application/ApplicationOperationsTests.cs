@@ -46,6 +46,16 @@ public sealed class ApplicationOperationsTests : IDisposable
     }
 
     [Fact]
+    public void Lecturer_kit_rokugai_question_offers_one_rokugai_position()
+    {
+        var chart = Reading().ComputeChart(Hanako with { BirthDate = new DateOnly(1980, 3, 1) });
+
+        var question = LecturerKitContentBuilder.BuildQuiz(chart, LecturerKitLevel.Intermediate)[4];
+
+        Assert.Equal(question.AnswerText, Assert.Single(question.Choices, c => ShukuTables.RokugaiK.Contains(int.Parse(c.Text))).Text);
+    }
+
+    [Fact]
     public void Json_stores_keep_what_was_saved_and_fall_back_to_defaults()
     {
         var layout = new JsonReportLayoutStore(PathOf("report-layout.json"));

@@ -57,6 +57,17 @@ public sealed class ReadingTextTests
         Assert.Contains(SukuyoReadingMaster.Work(result.Chart.Honmei.Id), result.ReadingText);
     }
 
+    [Fact]
+    public void Money_theme_reads_the_honmei_mansions_own_money_text()
+    {
+        ReadingResult result = WithPremium(false, () => UseCase().Execute(
+            new ReadingRequest("検証 花子", new DateOnly(1985, 8, 1), null, Gender.Female, "SUKUYO_STANDARD", "金運")));
+
+        // 女宿 is the sincere, reserved mansion in every other reading, and so in its money text.
+        Assert.Equal("女宿", result.Chart.Honmei.Name);
+        Assert.Contains("金運面では、誠実に役割を果たす", result.ReadingText);
+    }
+
     [Theory]
     [InlineData("SUKUYO_KUYO_NENUN", "本命宿|六害宿|今年の年運|特殊日|日運（週）|テーマ別", "が巡る年のテーマです")]
     [InlineData("SUKUYO_SIMPLE", "本命宿|今年の年運|日運（週）|テーマ別", "が巡る年は、")]
