@@ -634,6 +634,9 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
             return "総合";
         }
 
+        // The intake list names two themes by words that neither contain nor are contained in
+        // their labels.
+        theme = theme switch { "人間関係" => "対人", "開運行動" => "開運・択日", _ => theme };
         foreach (string candidate in ReadingThemes.All)
         {
             // Matching is ordinal in both directions, and the first candidate in list order wins.

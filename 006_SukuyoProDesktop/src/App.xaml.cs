@@ -1407,7 +1407,7 @@ public partial class App : System.Windows.Application
         var initUseCase = provider.GetRequiredService<InitializeCustomerStoreUseCase>();
         initUseCase.ExecuteAsync().GetAwaiter().GetResult();
         var searchUseCase = provider.GetRequiredService<SearchCustomersUseCase>();
-        var customers = searchUseCase.ExecuteAsync(new CustomerSearchQuery(string.Empty, PageSize: 500, PageIndex: 0)).GetAwaiter().GetResult();
+        var customers = searchUseCase.ExecuteAsync(new CustomerSearchQuery(string.Empty, PageSize: int.MaxValue, PageIndex: 0)).GetAwaiter().GetResult();
 
         var scannable = customers.Where(c => c.BirthDate != default).ToList();
         var unscannableNames = customers.Where(c => c.BirthDate == default).Select(c => c.DisplayName).ToList();
@@ -1513,7 +1513,7 @@ public partial class App : System.Windows.Application
         var allAppointments = provider.GetRequiredService<ListAppointmentsUseCase>().ExecuteAsync(limit: 2000).GetAwaiter().GetResult();
         var targetAppointments = allAppointments.Where(a => DateOnly.FromDateTime(a.ScheduledAt.LocalDateTime) == targetDate).ToList();
 
-        var customers = provider.GetRequiredService<SearchCustomersUseCase>().ExecuteAsync(new CustomerSearchQuery(string.Empty, PageSize: 500, PageIndex: 0)).GetAwaiter().GetResult();
+        var customers = provider.GetRequiredService<SearchCustomersUseCase>().ExecuteAsync(new CustomerSearchQuery(string.Empty, PageSize: int.MaxValue, PageIndex: 0)).GetAwaiter().GetResult();
         var listReadingSessions = provider.GetRequiredService<ListReadingSessionsUseCase>();
         var noteStore = provider.GetRequiredService<ICockpitNoteStore>();
         var engine = provider.GetRequiredService<ISukuyoCalculationEngine>();
@@ -1748,7 +1748,7 @@ public partial class App : System.Windows.Application
         var initUseCase = provider.GetRequiredService<InitializeCustomerStoreUseCase>();
         initUseCase.ExecuteAsync().GetAwaiter().GetResult();
         var searchUseCase = provider.GetRequiredService<SearchCustomersUseCase>();
-        var customers = searchUseCase.ExecuteAsync(new CustomerSearchQuery(string.Empty, PageSize: 500, PageIndex: 0)).GetAwaiter().GetResult();
+        var customers = searchUseCase.ExecuteAsync(new CustomerSearchQuery(string.Empty, PageSize: int.MaxValue, PageIndex: 0)).GetAwaiter().GetResult();
 
         var plan = PremiumBatchPlanner.SelectTargets(
             customers.Select(c => (c.CustomerId, c.DisplayName, c.BirthDate, c.BirthTime, c.Gender)),

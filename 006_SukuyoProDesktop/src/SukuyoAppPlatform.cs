@@ -69,46 +69,19 @@ internal static class SukuyoAppPlatform
         // Only the folder can be configured; the database file name stays fixed.
         var databasePath = Path.Combine(dataDir, "sukuyo-pro.db");
         var configuredKey = Environment.GetEnvironmentVariable("SUKUYO_PRO_DB_KEY");
-        // The key follows the same rule: a value given in the environment wins, and otherwise the
-        // random key kept for this Windows user is used.
+        // The key follows the same rule: a value given in the environment wins, and otherwise one
+        // is derived from the machine.
         var databaseKey = string.IsNullOrWhiteSpace(configuredKey)
-            ? LoadOrCreateDatabaseKey(databasePath)
+            ? DeriveLocalDevelopmentKey()
             : configuredKey.Trim();
         return new SqliteDataOptions(databasePath, databaseKey);
-    }
-
-    private static string DatabaseKeyPath => Path.Combine(
-        LocalAppDataRoot,
-        "database-key.bin");
-
-    /// <summary>
-    /// The key is 32 random bytes, hex-encoded, made once and kept in DatabaseKeyPath encrypted with
-    /// DPAPI for the current Windows user, so the database file alone cannot be opened.
-    /// </summary>
-    private static string LoadOrCreateDatabaseKey(string databasePath)
-    {
-        if (File.Exists(DatabaseKeyPath))
-        {
-            return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(DatabaseKeyPath), null, DataProtectionScope.CurrentUser));
-        }
-        // A database made before the key file existed keeps the key it was encrypted with, so it
-        // and its backups still open.
-        if (File.Exists(databasePath))
-        {
-            return DeriveLocalDevelopmentKey();
-        }
-        var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-        Directory.CreateDirectory(LocalAppDataRoot);
-        File.WriteAllBytes(DatabaseKeyPath, ProtectedData.Protect(Encoding.UTF8.GetBytes(key), null, DataProtectionScope.CurrentUser));
-        return key;
     }
 
     private static string DeriveLocalDevelopmentKey()
     {
         // SHA-256 of user name, machine name and a fixed suffix, hex-encoded to 64 uppercase
-        // characters: the key of databases made before DatabaseKeyPath. It is the same on every
-        // run for the same user on the same machine, and different under another account or on
-        // another PC.
+        // characters. It is the same on every run for the same user on the same machine, and
+        // different under another account or on another PC.
         var seed = Environment.UserName + "|" + Environment.MachineName + "|SukuyoPro";
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(seed)));
     }

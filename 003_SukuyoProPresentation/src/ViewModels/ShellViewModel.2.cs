@@ -277,8 +277,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // Recording the key lets RecomputeChart tell later whether the editor text still
             // belongs to the same subject.
             _readingSubjectKey = MakeReadingSubjectKey(request);
-            // Every explicit run rebuilds the comparison, whereas RecomputeChart only fills it
-            // when it is empty.
+            // Every explicit run rebuilds the comparison, whereas RecomputeChart rebuilds it only
+            // when it is empty or the reading subject changed.
             RebuildRuleSetComparison(request);
 
             if (SelectedCustomer is not null)
@@ -355,15 +355,17 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             string subjectKey = MakeReadingSubjectKey(request);
             // Editing the theme changes the key and discards manual edits in the editor. Changing
             // only the birth time keeps them, while the preview is always refreshed.
-            if (string.IsNullOrEmpty(ReadingEditorText) || subjectKey != _readingSubjectKey)
+            bool subjectChanged = subjectKey != _readingSubjectKey;
+            if (string.IsNullOrEmpty(ReadingEditorText) || subjectChanged)
             {
                 ReadingEditorText = ApplyTrialTextCap(output.ReadingText);
             }
 
             _readingSubjectKey = subjectKey;
-            // After the first build, later birth-date edits do not update the comparison rows.
-            // ExecuteReadingAsync rebuilds them.
-            if (RuleSetComparisonRows.Count == 0)
+            // The comparison rows follow a change of the reading subject (name, birth date, gender,
+            // rule set or theme); a birth-time edit alone keeps them until ExecuteReadingAsync
+            // rebuilds them.
+            if (RuleSetComparisonRows.Count == 0 || subjectChanged)
             {
                 RebuildRuleSetComparison(request);
             }

@@ -378,7 +378,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
             // Waits synchronously, first on store initialization and then on the search. Any
             // exception leaves Customers with whatever was added before it.
             _initializeCustomerStore.ExecuteAsync().GetAwaiter().GetResult();
-            var list = _searchCustomers.ExecuteAsync(new FortuneKit.Application.Customers.CustomerSearchQuery("", 100, 0)).GetAwaiter().GetResult();
+            var list = _searchCustomers.ExecuteAsync(new FortuneKit.Application.Customers.CustomerSearchQuery("", int.MaxValue, 0)).GetAwaiter().GetResult();
             foreach (var dto in list)
             {
                 Customers.Add(new CustomerListItem(

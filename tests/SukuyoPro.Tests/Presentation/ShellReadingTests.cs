@@ -51,6 +51,10 @@ public sealed class ShellReadingTests
         var sessions = await ShellHost.Services.GetRequiredService<ListReadingSessionsUseCase>().ExecuteAsync(customer.CustomerId, 5);
         Assert.Equal("仕事", Assert.Single(sessions).Theme);
         Assert.Equal("仕事", ShellHost.NewShell().Customers.First(c => c.CustomerId == customer.CustomerId).LastReadingTheme);
+
+        // Selecting another client recomputes the chart, and the rule-set comparison follows it.
+        Register(shell, "読取 二子", "1990/05/05");
+        Assert.All(shell.RuleSetComparisonRows, r => Assert.Equal($"{shell.LastChart!.Honmei.ShortName}宿", r.HonmeiShuku));
     }
 
     [Fact]
@@ -136,13 +140,20 @@ public sealed class ShellReadingTests
         Register(shell, "顧客 後続", "1984/04/04");
         Assert.Equal("顧客「顧客 後続」を登録しました。", shell.StatusMessage);
 
-        while (shell.Customers.Count < ShellViewModel.TrialCustomerLimit) Register(shell, $"顧客 補充{shell.Customers.Count}", "1984/04/04");
+        while (ShellHost.NewShell().Customers.Count < ShellViewModel.TrialCustomerLimit) Register(shell, $"顧客 補充{shell.Customers.Count}", "1984/04/04");
         var trial = ShellHost.NewShell();
         var count = trial.Customers.Count;
         trial.IntakeDisplayName = "顧客 体験";
         trial.CreateCustomerCommand.Execute(null);
         Assert.Equal(count, ShellHost.NewShell().Customers.Count);
         Assert.StartsWith("体験版では顧客登録は5件までです。", trial.StatusMessage);
+
+        // Every stored client is listed, not only the newest hundred.
+        var oldest = ShellHost.NewShell().Customers[^1];
+        var create = ShellHost.Services.GetRequiredService<CreateCustomerUseCase>();
+        for (int i = 0; i < 100; i++)
+            create.ExecuteAsync(new CreateCustomerRequest($"顧客 多数{i}", "", new DateOnly(1984, 4, 4), null, FortuneKit.Domain.Gender.Female, "", "")).GetAwaiter().GetResult();
+        Assert.Contains(ShellHost.NewShell().Customers, c => c.CustomerId == oldest.CustomerId);
     }
 
     [Fact]

@@ -68,6 +68,15 @@ public sealed class ReadingTextTests
         Assert.Contains("金運面では、誠実に役割を果たす", result.ReadingText);
     }
 
+    [Fact]
+    public void Intake_theme_human_relations_reads_the_interpersonal_theme()
+    {
+        ReadingResult result = WithPremium(false, () => UseCase().Execute(
+            new ReadingRequest("検証 花子", new DateOnly(1985, 8, 1), null, Gender.Female, "SUKUYO_STANDARD", "人間関係")));
+
+        Assert.Contains("テーマ別の深掘り（対人）", Headings(result.ReadingText));
+    }
+
     [Theory]
     [InlineData("SUKUYO_KUYO_NENUN", "本命宿|六害宿|今年の年運|特殊日|日運（週）|テーマ別", "が巡る年のテーマです")]
     [InlineData("SUKUYO_SIMPLE", "本命宿|今年の年運|日運（週）|テーマ別", "が巡る年は、")]
