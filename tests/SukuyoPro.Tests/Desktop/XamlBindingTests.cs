@@ -23,7 +23,7 @@ public sealed class XamlBindingTests
     public static TheoryData<string> XamlFiles()
     {
         var data = new TheoryData<string>();
-        foreach (var folder in new[] { Path.Combine("006_SukuyoProDesktop", "src"), "FortuneKit.Wpf" })
+        foreach (var folder in new[] { Path.Combine("SukuyoPro.Desktop", "src"), "FortuneKit.Wpf" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(Root, folder), "*.xaml", SearchOption.AllDirectories).Order())
                 data.Add(Path.GetRelativePath(Root, file));
         return data;
@@ -117,8 +117,8 @@ public sealed class XamlBindingTests
     [Fact]
     public void Every_screen_has_a_view_route_and_a_button_in_the_main_window()
     {
-        var resolve = File.ReadAllText(Path.Combine(Root, "006_SukuyoProDesktop", "src", "__.g.cs"));
-        var window = File.ReadAllText(Path.Combine(Root, "006_SukuyoProDesktop", "src", "MainWindow.xaml"));
+        var resolve = File.ReadAllText(Path.Combine(Root, "SukuyoPro.Desktop", "src", "__.g.cs"));
+        var window = File.ReadAllText(Path.Combine(Root, "SukuyoPro.Desktop", "src", "MainWindow.xaml"));
         var routed = Regex.Matches(resolve, @"AppScreen\.(\w+) =>").Select(m => m.Groups[1].Value).ToHashSet();
         var buttons = Regex.Matches(window, @"Command=""\{Binding NavigateCommand\}"" CommandParameter=""\{x:Static nav:AppScreen\.(\w+)\}""").Select(m => m.Groups[1].Value).ToHashSet();
 
