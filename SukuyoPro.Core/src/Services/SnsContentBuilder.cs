@@ -6,6 +6,8 @@
  * SpecialDayLabel. Only the monthly card also calls SearchKaiunDays, and the intro card reads
  * ShukuTables.All directly without the engine.
  */
+using SukuyoPro.Core.Domain;
+
 namespace SukuyoPro.Core.Services;
 
 /// <summary>
@@ -22,7 +24,7 @@ public static class SnsContentBuilder
         var shuku = engine.GetDayShuku(date);
         // The special-day kind depends on both the weekday and the shuku Id, so the same shuku can
         // be special on one weekday and not on another.
-        var special = global::SukuyoPro.Core.Services.ShukuTables.SpecialDayOf(date.DayOfWeek, shuku.Id);
+        var special = ShukuTables.SpecialDayOf(date.DayOfWeek, shuku.Id);
         return new SnsTodayShukuCard(
             Date: date,
             ShukuName: shuku.Name,
@@ -43,7 +45,7 @@ public static class SnsContentBuilder
             // six days.
             var d = weekStart.AddDays(i);
             var shuku = engine.GetDayShuku(d);
-            var special = global::SukuyoPro.Core.Services.ShukuTables.SpecialDayOf(d.DayOfWeek, shuku.Id);
+            var special = ShukuTables.SpecialDayOf(d.DayOfWeek, shuku.Id);
             rows.Add(new SnsWeekShukuRow(
                 Date: d,
                 ShukuShortName: shuku.ShortName,
@@ -55,7 +57,7 @@ public static class SnsContentBuilder
     /// <summary>
     /// 月間凌犯カードを組み立てる。指定月に重なる凌犯期間と、その月の甘露日・金剛峯日・羅刹日を取り出す。
     /// </summary>
-    public static SnsMonthlyRyohanCard BuildMonthlyRyohan(ISukuyoCalculationEngine engine, global::SukuyoPro.Core.Domain.SukuyoChart referenceChart, DateOnly monthAnchor)
+    public static SnsMonthlyRyohanCard BuildMonthlyRyohan(ISukuyoCalculationEngine engine, SukuyoChart referenceChart, DateOnly monthAnchor)
     {
         var monthStart = new DateOnly(monthAnchor.Year, monthAnchor.Month, 1);
         // DaysInMonth gives the last day, so a February 2024 anchor yields the range 2024-02-01 to
@@ -75,9 +77,9 @@ public static class SnsContentBuilder
         for (var d = monthStart; d <= monthEnd; d = d.AddDays(1))
         {
             var shuku = engine.GetDayShuku(d);
-            var special = global::SukuyoPro.Core.Services.ShukuTables.SpecialDayOf(d.DayOfWeek, shuku.Id);
+            var special = ShukuTables.SpecialDayOf(d.DayOfWeek, shuku.Id);
             // Ordinary days are skipped, so the list holds only special days and may be empty.
-            if (special == global::SukuyoPro.Core.Domain.SpecialDayKind.None) continue;
+            if (special == SpecialDayKind.None) continue;
             specialInMonth.Add(new SnsSpecialDayRow(d, shuku.ShortName, SpecialDayLabel(special)));
         }
 
@@ -108,11 +110,11 @@ public static class SnsContentBuilder
     /// <summary>
     /// None and any other kind produce an empty label.
     /// </summary>
-    private static string SpecialDayLabel(global::SukuyoPro.Core.Domain.SpecialDayKind kind) => kind switch
+    private static string SpecialDayLabel(SpecialDayKind kind) => kind switch
     {
-        global::SukuyoPro.Core.Domain.SpecialDayKind.Kanro => "甘露日",
-        global::SukuyoPro.Core.Domain.SpecialDayKind.Kongobu => "金剛峯日",
-        global::SukuyoPro.Core.Domain.SpecialDayKind.Rasetsu => "羅刹日",
+        SpecialDayKind.Kanro => "甘露日",
+        SpecialDayKind.Kongobu => "金剛峯日",
+        SpecialDayKind.Rasetsu => "羅刹日",
         _ => ""
     };
 }
