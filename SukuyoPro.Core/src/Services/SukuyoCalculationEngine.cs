@@ -350,8 +350,8 @@ public sealed class SukuyoCalculationEngine : ISukuyoCalculationEngine
     /// </summary>
     private static DateOnly NextMonthEndFallback(DateOnly start)
     {
-        var honsuu = start.AddDays(29);
-        return honsuu > LunarCalendar.MaxDate ? LunarCalendar.MaxDate : honsuu;
+        var end = start.AddDays(29);
+        return end > LunarCalendar.MaxDate ? LunarCalendar.MaxDate : end;
     }
 
     /// <summary>

@@ -30,11 +30,11 @@ public static class SukuyoChangeTimelineBuilder
         var shuku27 = engine.Calculate(chart.Profile, chart.Calculation with { YearFortune = YearFortuneMethod.YearShuku27 });
         var kuyo = engine.Calculate(chart.Profile, chart.Calculation with { YearFortune = YearFortuneMethod.KuyoRyunen });
 
-        foreach (var st in engine.BuildAnnualRange(shuku27, startYear, count))
+        foreach (var row in engine.BuildAnnualRange(shuku27, startYear, count))
         {
             // A change falling exactly on fromDate is skipped, while one on toDate is kept.
-            if (st.StartDate <= fromDate || st.StartDate > toDate) continue;
-            events.Add(new SukuyoChangeEvent(st.StartDate, "年運（27宿year方式）", $"年宿が{st.YearShuku?.ShortName}宿へ切り替わり", $"{st.DisplayYear}年・{st.Relation?.Label}（{st.Symbol}）"));
+            if (row.StartDate <= fromDate || row.StartDate > toDate) continue;
+            events.Add(new SukuyoChangeEvent(row.StartDate, "年運（27宿year方式）", $"年宿が{row.YearShuku?.ShortName}宿へ切り替わり", $"{row.DisplayYear}年・{row.Relation?.Label}（{row.Symbol}）"));
         }
         foreach (var row in engine.BuildAnnualRange(kuyo, startYear, count))
         {
@@ -47,10 +47,10 @@ public static class SukuyoChangeTimelineBuilder
         // toDate's, since lunar months do not line up with Gregorian years.
         var lunarYearStart = engine.ToLunar(fromDate).LunarYear - 1;
         var lunarYearEnd = engine.ToLunar(toDate).LunarYear + 1;
-        var months = new HashSet<int>();
-        for (var ly = lunarYearStart; ly <= lunarYearEnd; ly++) months.Add(ly);
+        var lunarYears = new HashSet<int>();
+        for (var ly = lunarYearStart; ly <= lunarYearEnd; ly++) lunarYears.Add(ly);
 
-        foreach (var ly in months)
+        foreach (var ly in lunarYears)
         {
             foreach (var row in engine.BuildMonthlyFortunes(chart, ly))
             {
