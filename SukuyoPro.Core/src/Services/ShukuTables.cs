@@ -388,7 +388,7 @@ public static class ShukuTables
         // Adding 27 before the last % brings negative remainders back into 0..26 for years before
         // the anchor. For example, delta=-21 gives -2, then 25, so the result is 26, and delta=1
         // gives 21.
-        return ((YearAnchorShukuId - 1 + delta) % 27 % 27 + 27) % 27 + 1;
+        return ((YearAnchorShukuId - 1 + delta) % 27 + 27) % 27 + 1;
     }
 
     /// <summary>

@@ -463,11 +463,10 @@ public sealed class SukuyoCalculationEngine : ISukuyoCalculationEngine
             var (score, grade, reason) = ScoreDailyRow(
                 relation, inverted, ryohan.IsRyohan, ryohan.IsRyohan, isRokugai, isRokugaiKyo, special);
 
-            var row = new DailyFortuneRow(
+            scored.Add(new DailyFortuneRow(
                 d, lunar, shuku, d.DayOfWeek, relation, special,
                 ryohan.IsRyohan, ryohan.IsRyohan, inverted, isRokugai, isRokugaiKyo,
-                score, grade, reason);
-            scored.Add(row);
+                score, grade, reason));
         }
 
         // Keeps rows flagged EffectiveKichi and not IsRokugaiKyo that are either Kanro or Kongobu
