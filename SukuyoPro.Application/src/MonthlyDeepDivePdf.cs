@@ -1,2 +1,0 @@
-using SukuyoPro.Application.Readings;
-using SukuyoPro.Core.Domain;
