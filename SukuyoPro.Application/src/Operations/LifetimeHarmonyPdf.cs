@@ -1,5 +1,0 @@
-using SukuyoPro.Application.Readings;
-using SukuyoPro.Core.Domain;
-using SukuyoPro.Core.Intelligence;
-
-namespace SukuyoPro.Application.Operations;
