@@ -14,7 +14,7 @@ using SukuyoPro.Core.Services;
 namespace SukuyoPro.Application.Learning;
 
 /// <summary>
-/// 宿曜講師キット（組込版・WE-P1-4）の教材本文を生成する。
+/// 宿曜講師キット（組込版）の教材本文を生成する。
 /// 計算手順（生年月日→旧暦→本命宿→業宿・胎宿→六害宿）と、三九関係・特殊日を含むクイズを作る。
 /// </summary>
 public static class LecturerKitContentBuilder

@@ -7,7 +7,7 @@ using SukuyoPro.Core.Services;
 
 namespace SukuyoPro.Application.Operations;
 
-/// <summary>家族関係表の対象人数（WE-P1-2。最小3・最大6）。</summary>
+/// <summary>家族関係表の対象人数（最小3・最大6）。</summary>
 public static class FamilyMatrixLimits
 {
     public const int MinMembers = 3;

@@ -8,7 +8,7 @@ using SukuyoPro.Core.Services;
 
 namespace SukuyoPro.Application.Operations;
 
-/// <summary>講師キット（組込版・WE-P1-4）の初級/中級。</summary>
+/// <summary>講師キット（組込版）の初級/中級。</summary>
 public enum LecturerKitLevel
 {
     Beginner,
