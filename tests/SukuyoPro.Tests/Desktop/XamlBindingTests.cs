@@ -117,7 +117,7 @@ public sealed class XamlBindingTests
     [Fact]
     public void Every_screen_has_a_view_route_and_a_button_in_the_main_window()
     {
-        var resolve = File.ReadAllText(Path.Combine(Root, "SukuyoPro.Desktop", "src", "__.g.cs"));
+        var resolve = File.ReadAllText(Path.Combine(Root, "SukuyoPro.Desktop", "src", "MainWindow.xaml.cs"));
         var window = File.ReadAllText(Path.Combine(Root, "SukuyoPro.Desktop", "src", "MainWindow.xaml"));
         var routed = Regex.Matches(resolve, @"AppScreen\.(\w+) =>").Select(m => m.Groups[1].Value).ToHashSet();
         var buttons = Regex.Matches(window, @"Command=""\{Binding NavigateCommand\}"" CommandParameter=""\{x:Static nav:AppScreen\.(\w+)\}""").Select(m => m.Groups[1].Value).ToHashSet();
