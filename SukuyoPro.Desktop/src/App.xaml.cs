@@ -401,7 +401,7 @@ public partial class App : System.Windows.Application
 
     private static void ConfigureServices(IServiceCollection services)
     {
-        services.AddSingleton<IEnvironmentProbe>(_ => new SystemEnvironmentProbe("SukuyoPro"));
+        services.AddSingleton<IEnvironmentProbe>(_ => new SystemEnvironmentProbe(SukuyoAppPlatform.AppDataFolderName));
         services.AddSingleton<IDiagnosticsService, DiagnosticsService>();
         services.AddSingleton<ILicenseService, LicenseService>();
         services.AddSingleton<ILicenseManager>(sp => new LicenseManager(
@@ -425,11 +425,11 @@ public partial class App : System.Windows.Application
         services.AddSingleton<FortuneKit.LocalAi.LlamaServerHost>(_ => new FortuneKit.LocalAi.LlamaServerHost(SukuyoAppPlatform.LocalAi));
         services.AddSingleton<ILocalTextPolisher>(sp => new FortuneKit.LocalAi.LlamaServerTextPolisher(
             sp.GetRequiredService<FortuneKit.LocalAi.LlamaServerHost>(),
-            "あなたは宿曜占星術の鑑定文を整える日本語の編集者です。渡された鑑定文を、意味・事実・占いの判断を一切変えずに、より自然で読みやすい敬体の日本語へ整えてください。本命宿・三九の秘法・業宿・胎宿・六害宿・凌犯期間・甘露日・金剛峯日・羅刹日・七科分宿・躍動-破壊-再生・九曜流年法などの占い専門用語は意味を解釈し直さず、そのままの表記で残すこと。27宿の宿名（昴宿・畢宿など）の表記も変えないこと。新しい主張・断定・運勢の予言・誇張は決して追加しないこと。同じ内容を繰り返さないこと。セクション見出し【...】と文章の構成はそのまま保つこと。出力は整えた鑑定文の本文のみとし、説明や前置き・箇条書き化は行わないこと。",
-            new FortuneKit.LocalAi.OfflineTextPolisher("本鑑定は宿曜占星術上の傾向整理としてお読みください。")));
+            SukuyoAppPlatform.PolisherSystemPrompt,
+            new FortuneKit.LocalAi.OfflineTextPolisher(SukuyoAppPlatform.OfflinePolisherTrailer)));
         services.AddSingleton<ILocalAiChat>(sp => new FortuneKit.LocalAi.LocalAiChatService(
             sp.GetRequiredService<FortuneKit.LocalAi.LlamaServerHost>(),
-            "このPCでは軽量AIが利用できないため、AIによる回答はできません。操作方法は「お読みください」ガイド、宿曜占星術の用語（本命宿・三九の秘法・業宿・胎宿・六害宿・凌犯期間・甘露日など）は「流派・マスタ」→「用語辞典」をご覧ください。"));
+            SukuyoAppPlatform.ChatUnavailableGuidance));
         services.AddTransient<AskAiAssistantUseCase>();
         services.AddSingleton<FortuneKit.LocalAi.OfflineSocialPostComposer>();
         services.AddSingleton<ISocialPostGenerator>(sp => new FortuneKit.LocalAi.LlamaServerSocialPostGenerator(
