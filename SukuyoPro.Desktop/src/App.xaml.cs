@@ -1350,8 +1350,8 @@ public partial class App : System.Windows.Application
 
         var steps = LecturerKitContentBuilder.BuildSteps(chart, level);
         var quiz = LecturerKitContentBuilder.BuildQuiz(chart, level);
-        var glossaryLabels = (level == LecturerKitLevel.Beginner ? MasterCatalog.Glossary.Take(15).ToList() : (IReadOnlyList<GlossaryEntry>)MasterCatalog.Glossary);
-        var faq = glossaryLabels.Select(g => new LecturerKitFaqDto(g.Label + "とは？", g.Value)).ToList();
+        var glossaryEntries = (level == LecturerKitLevel.Beginner ? MasterCatalog.Glossary.Take(15).ToList() : (IReadOnlyList<GlossaryEntry>)MasterCatalog.Glossary);
+        var faq = glossaryEntries.Select(g => new LecturerKitFaqDto(g.Label + "とは？", g.Value)).ToList();
 
         var exporter = provider.GetRequiredService<ILecturerKitPdfExporter>();
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
@@ -1468,7 +1468,7 @@ public partial class App : System.Windows.Application
         }, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
 
         var exporter = provider.GetRequiredService<IFollowUpCenterPdfExporter>();
-        var profileStore = provider.GetRequiredService<IPractitionerProfileStore>().Load();
+        var practitionerProfile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
         var result = exporter.Export(new FollowUpCenterPdfRequest(
             today,
             thru,
@@ -1478,7 +1478,7 @@ public partial class App : System.Windows.Application
             unscannableNames,
             Fill(templates.Disclaimer, ""),
             fullDirectory,
-            profileStore));
+            practitionerProfile));
 
         File.WriteAllText(Path.Combine(fullDirectory, "followup-letter-result.json"), JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
         if (!string.IsNullOrEmpty(result.OutputPath))
@@ -1532,11 +1532,11 @@ public partial class App : System.Windows.Application
                 ? null
                 : listReadingSessions.ExecuteAsync(matchedCustomer.CustomerId, limit: 1).GetAwaiter().GetResult().FirstOrDefault();
 
-            var lastMonthBugEntry = matchedCustomer is null
+            var lastNote = matchedCustomer is null
                 ? null
                 : noteStore.Load(matchedCustomer.CustomerId).OrderByDescending(n => n.SavedAt).FirstOrDefault();
 
-            return PrepSheetContentBuilder.Build(engine, a, customerLookup, targetDate, lastSession, lastMonthBugEntry, null, isAmbiguous);
+            return PrepSheetContentBuilder.Build(engine, a, customerLookup, targetDate, lastSession, lastNote, null, isAmbiguous);
         }).ToList();
 
         var exporter = provider.GetRequiredService<IPrepSheetPdfExporter>();
@@ -1895,8 +1895,8 @@ public partial class App : System.Windows.Application
         Check("範囲外(1899-12-31)で例外", "True", rangeException.ToString());
 
         var rokugai = Chart(1985, 3, 24).RokugaiShuku.Select(s => s.ShortName).OrderBy(x => x).ToArray();
-        var joyful = new[] { "亢", "参", "女", "昴", "心", "翼" }.OrderBy(x => x).ToArray();
-        Check("六害宿(本命昴)", string.Join(",", joyful), string.Join(",", rokugai));
+        var expectedRokugai = new[] { "亢", "参", "女", "昴", "心", "翼" }.OrderBy(x => x).ToArray();
+        Check("六害宿(本命昴)", string.Join(",", expectedRokugai), string.Join(",", rokugai));
 
         var kindJoyful = ShukuTables.SankuKindOf(ShukuTables.SankuK(1, 8));
         var kindBad = ShukuTables.SankuKindOf(ShukuTables.SankuK(8, 1));

@@ -179,23 +179,23 @@ public sealed class FortuneGraph : Control
             // Each point owns an equal slot, and the bar is the slot minus 8 but at least 8,
             // centred in the slot. For 12 months with plotW = 608, the slot is about 50.7, the bar
             // about 42.7 and the offset 4.
-            var barWidth = plotW / points.Count;
-            var barWidthMax = Math.Max(8, barWidth - 8);
+            var slotWidth = plotW / points.Count;
+            var barWidth = Math.Max(8, slotWidth - 8);
             for (var i = 0; i < points.Count; i++)
             {
                 var pt = points[i];
-                var x = padL + (i * barWidth) + ((barWidth - barWidthMax) / 2);
+                var x = padL + (i * slotWidth) + ((slotWidth - barWidth) / 2);
                 var y = Y(pt.Score);
                 // The bar runs from the score's y down to the plot bottom; the minimum height of 1
                 // keeps a score of 0 visible.
                 var bar = new Rectangle
                 {
-                    Width  = barWidthMax,
+                    Width  = barWidth,
                     Height = Math.Max(1, padT + plotH - y),
                     Fill = pt.IsCurrent ? ChartColors.Current : ChartColors.Accent,
                 };
                 _canvas.Children.Add(Positioned(bar, x, y));
-                AddLabel(pt, padL + (i * barWidth) + (barWidth / 2), y - 20, h - padB + 10, w);
+                AddLabel(pt, padL + (i * slotWidth) + (slotWidth / 2), y - 20, h - padB + 10, w);
             }
 
             return;
