@@ -1350,7 +1350,7 @@ public partial class App : System.Windows.Application
 
         var steps = LecturerKitContentBuilder.BuildSteps(chart, level);
         var quiz = LecturerKitContentBuilder.BuildQuiz(chart, level);
-        var glossaryEntries = (level == LecturerKitLevel.Beginner ? MasterCatalog.Glossary.Take(15).ToList() : (IReadOnlyList<GlossaryEntry>)MasterCatalog.Glossary);
+        var glossaryEntries = level == LecturerKitLevel.Beginner ? MasterCatalog.Glossary.Take(15).ToList() : MasterCatalog.Glossary;
         var faq = glossaryEntries.Select(g => new LecturerKitFaqDto(g.Label + "とは？", g.Value)).ToList();
 
         var exporter = provider.GetRequiredService<ILecturerKitPdfExporter>();
