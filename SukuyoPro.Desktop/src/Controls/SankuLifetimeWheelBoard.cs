@@ -191,17 +191,17 @@ public sealed class SankuLifetimeWheelBoard : Control
             var textColor = IsDarkGroup(rel.Kind) ? Brushes.White : ChartColors.Ink;
 
             // A ratio of 0.775 is midway between the band's 0.55 and 1.0. The name sits 5 above
-            // that point and the kind label Pad below it.
+            // that point and the kind label 10 below it.
             var (mx, my) = PointAtRadiusRatio(Cx, Cy, OuterR, 0.775, sectorMid);
             AddCenteredText(shuku.ShortName, mx, my - 5, 13, textColor, FontWeights.Bold);
             // The birth sector is always labelled 命, not with its kind's display name.
             var kindLabel = isHonmei ? "命" : ShukuTables.KindDisplayName(rel.Kind);
-            AddCenteredText(kindLabel, mx, my + Pad, 11, textColor, FontWeights.Normal);
+            AddCenteredText(kindLabel, mx, my + 10, 11, textColor, FontWeights.Normal);
 
             if (isCurrent)
             {
                 var (cmx, cmy) = PointAtRadiusRatio(Cx, Cy, OuterR, 1.09, sectorMid);
-                AddCenteredText("今年", cmx, cmy, Pad, ChartColors.Ink, FontWeights.Bold);
+                AddCenteredText("今年", cmx, cmy, 10, ChartColors.Ink, FontWeights.Bold);
             }
 
             if (rokugaiIds.Contains(shukuId) && !isHonmei)
