@@ -401,7 +401,7 @@ public partial class App : System.Windows.Application
 
     private static void ConfigureServices(IServiceCollection services)
     {
-        services.AddSingleton<IEnvironmentProbe>(_ => new SystemEnvironmentProbe("SukuyoPro"));
+        services.AddSingleton<IEnvironmentProbe>(_ => new SystemEnvironmentProbe(SukuyoAppPlatform.AppDataFolderName));
         services.AddSingleton<IDiagnosticsService, DiagnosticsService>();
         services.AddSingleton<ILicenseService, LicenseService>();
         services.AddSingleton<ILicenseManager>(sp => new LicenseManager(
@@ -425,11 +425,11 @@ public partial class App : System.Windows.Application
         services.AddSingleton<FortuneKit.LocalAi.LlamaServerHost>(_ => new FortuneKit.LocalAi.LlamaServerHost(SukuyoAppPlatform.LocalAi));
         services.AddSingleton<ILocalTextPolisher>(sp => new FortuneKit.LocalAi.LlamaServerTextPolisher(
             sp.GetRequiredService<FortuneKit.LocalAi.LlamaServerHost>(),
-            "あなたは宿曜占星術の鑑定文を整える日本語の編集者です。渡された鑑定文を、意味・事実・占いの判断を一切変えずに、より自然で読みやすい敬体の日本語へ整えてください。本命宿・三九の秘法・業宿・胎宿・六害宿・凌犯期間・甘露日・金剛峯日・羅刹日・七科分宿・躍動-破壊-再生・九曜流年法などの占い専門用語は意味を解釈し直さず、そのままの表記で残すこと。27宿の宿名（昴宿・畢宿など）の表記も変えないこと。新しい主張・断定・運勢の予言・誇張は決して追加しないこと。同じ内容を繰り返さないこと。セクション見出し【...】と文章の構成はそのまま保つこと。出力は整えた鑑定文の本文のみとし、説明や前置き・箇条書き化は行わないこと。",
-            new FortuneKit.LocalAi.OfflineTextPolisher("本鑑定は宿曜占星術上の傾向整理としてお読みください。")));
+            SukuyoAppPlatform.PolisherSystemPrompt,
+            new FortuneKit.LocalAi.OfflineTextPolisher(SukuyoAppPlatform.OfflinePolisherTrailer)));
         services.AddSingleton<ILocalAiChat>(sp => new FortuneKit.LocalAi.LocalAiChatService(
             sp.GetRequiredService<FortuneKit.LocalAi.LlamaServerHost>(),
-            "このPCでは軽量AIが利用できないため、AIによる回答はできません。操作方法は「お読みください」ガイド、宿曜占星術の用語（本命宿・三九の秘法・業宿・胎宿・六害宿・凌犯期間・甘露日など）は「流派・マスタ」→「用語辞典」をご覧ください。"));
+            SukuyoAppPlatform.ChatUnavailableGuidance));
         services.AddTransient<AskAiAssistantUseCase>();
         services.AddSingleton<FortuneKit.LocalAi.OfflineSocialPostComposer>();
         services.AddSingleton<ISocialPostGenerator>(sp => new FortuneKit.LocalAi.LlamaServerSocialPostGenerator(
@@ -1350,8 +1350,8 @@ public partial class App : System.Windows.Application
 
         var steps = LecturerKitContentBuilder.BuildSteps(chart, level);
         var quiz = LecturerKitContentBuilder.BuildQuiz(chart, level);
-        var glossaryLabels = (level == LecturerKitLevel.Beginner ? MasterCatalog.Glossary.Take(15).ToList() : (IReadOnlyList<GlossaryEntry>)MasterCatalog.Glossary);
-        var faq = glossaryLabels.Select(g => new LecturerKitFaqDto(g.Label + "とは？", g.Value)).ToList();
+        var glossaryEntries = level == LecturerKitLevel.Beginner ? MasterCatalog.Glossary.Take(15).ToList() : MasterCatalog.Glossary;
+        var faq = glossaryEntries.Select(g => new LecturerKitFaqDto(g.Label + "とは？", g.Value)).ToList();
 
         var exporter = provider.GetRequiredService<ILecturerKitPdfExporter>();
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
@@ -1468,7 +1468,7 @@ public partial class App : System.Windows.Application
         }, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
 
         var exporter = provider.GetRequiredService<IFollowUpCenterPdfExporter>();
-        var profileStore = provider.GetRequiredService<IPractitionerProfileStore>().Load();
+        var practitionerProfile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
         var result = exporter.Export(new FollowUpCenterPdfRequest(
             today,
             thru,
@@ -1478,7 +1478,7 @@ public partial class App : System.Windows.Application
             unscannableNames,
             Fill(templates.Disclaimer, ""),
             fullDirectory,
-            profileStore));
+            practitionerProfile));
 
         File.WriteAllText(Path.Combine(fullDirectory, "followup-letter-result.json"), JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
         if (!string.IsNullOrEmpty(result.OutputPath))
@@ -1532,11 +1532,11 @@ public partial class App : System.Windows.Application
                 ? null
                 : listReadingSessions.ExecuteAsync(matchedCustomer.CustomerId, limit: 1).GetAwaiter().GetResult().FirstOrDefault();
 
-            var lastMonthBugEntry = matchedCustomer is null
+            var lastNote = matchedCustomer is null
                 ? null
                 : noteStore.Load(matchedCustomer.CustomerId).OrderByDescending(n => n.SavedAt).FirstOrDefault();
 
-            return PrepSheetContentBuilder.Build(engine, a, customerLookup, targetDate, lastSession, lastMonthBugEntry, null, isAmbiguous);
+            return PrepSheetContentBuilder.Build(engine, a, customerLookup, targetDate, lastSession, lastNote, null, isAmbiguous);
         }).ToList();
 
         var exporter = provider.GetRequiredService<IPrepSheetPdfExporter>();
@@ -1895,8 +1895,8 @@ public partial class App : System.Windows.Application
         Check("範囲外(1899-12-31)で例外", "True", rangeException.ToString());
 
         var rokugai = Chart(1985, 3, 24).RokugaiShuku.Select(s => s.ShortName).OrderBy(x => x).ToArray();
-        var joyful = new[] { "亢", "参", "女", "昴", "心", "翼" }.OrderBy(x => x).ToArray();
-        Check("六害宿(本命昴)", string.Join(",", joyful), string.Join(",", rokugai));
+        var expectedRokugai = new[] { "亢", "参", "女", "昴", "心", "翼" }.OrderBy(x => x).ToArray();
+        Check("六害宿(本命昴)", string.Join(",", expectedRokugai), string.Join(",", rokugai));
 
         var kindJoyful = ShukuTables.SankuKindOf(ShukuTables.SankuK(1, 8));
         var kindBad = ShukuTables.SankuKindOf(ShukuTables.SankuK(8, 1));
