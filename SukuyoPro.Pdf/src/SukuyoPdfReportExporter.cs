@@ -206,8 +206,8 @@ public sealed class SukuyoPdfReportExporter : IReadingReportExporter, IReadingRe
     private ReportLayoutSettings? LoadLayoutSettings() => _layoutStore?.Load();
 
     /// <summary>保存済みの章設定の順に有効な章を並べ、設定にない章は既定の順で末尾に加えます。</summary>
-    private static SukuyoPdfReportExporter.ChapterDescriptor[] ApplyChapterLayout(
-        IReadOnlyList<SukuyoPdfReportExporter.ChapterDescriptor> all,
+    private static ChapterDescriptor[] ApplyChapterLayout(
+        IReadOnlyList<ChapterDescriptor> all,
         IReadOnlyList<ReportChapterSetting>? settings)
     {
         // With no saved settings, or an empty list, every chapter is kept in its default order.
@@ -222,7 +222,7 @@ public sealed class SukuyoPdfReportExporter : IReadingReportExporter, IReadingRe
         // Records every key seen in the settings, whether enabled or not. A disabled chapter
         // therefore stays out of the result instead of being re-added by the second loop.
         var seen = new HashSet<string>(StringComparer.Ordinal);
-        var ordered = new List<SukuyoPdfReportExporter.ChapterDescriptor>(all.Count);
+        var ordered = new List<ChapterDescriptor>(all.Count);
         foreach (var s in settings)
         {
             // seen.Add is evaluated first, so only the first setting for a key counts. For
@@ -362,7 +362,7 @@ public sealed class SukuyoPdfReportExporter : IReadingReportExporter, IReadingRe
     }
 
     /// <summary>章の並びを一箇所に集約し、行追加漏れとドリフトを防ぐ（SSOT）。</summary>
-    private static IReadOnlyList<SukuyoPdfReportExporter.ChapterDescriptor> BuildStandardChapterDescriptors(ReportExportRequest request, PdfReportContext ctx)
+    private static IReadOnlyList<ChapterDescriptor> BuildStandardChapterDescriptors(ReportExportRequest request, PdfReportContext ctx)
     {
         // Group tables in this list read request.SummaryLines directly. Chart pages in this list
         // use ChartSvgs index 0 for the chart, 1 and 2 for the graphs, 3 for the monthly calendar
@@ -374,16 +374,16 @@ public sealed class SukuyoPdfReportExporter : IReadingReportExporter, IReadingRe
         // disabled state and is appended in default order.
         return
         [
-            new SukuyoPdfReportExporter.ChapterDescriptor("basic-info", c => AddBasicInfoPage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor("chart", c => AddChartPage(c, request, ctx, "宿曜盤", "本命宿を中心とした27宿の巡り（三九の秘法・六害宿の位置）", 0)),
-            new SukuyoPdfReportExporter.ChapterDescriptor("sansho-rokugai", c => PdfReportComponents.AddGroupTablePage(c, ctx, "三生の宿と六害宿", "本命宿・業宿・胎宿の因縁と、注意を要する六害宿", lines, "三生の宿", "本命宿", "六害宿", "七科分宿")),
-            new SukuyoPdfReportExporter.ChapterDescriptor("fortune-graph", c => AddFortuneGraphPage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor("kaiun-calendar", c => AddKaiunCalendarPage(c, request, ctx, 3, "開運カレンダー（当月）", "本命宿から見た当月の吉日・注意日")),
-            new SukuyoPdfReportExporter.ChapterDescriptor("sanku-lifetime-wheel", c => AddSankuLifetimeWheelPage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor("domain-reading", c => AddDomainReadingPage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor("ryohan-full-guide", c => AddRyohanFullGuidePage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor("rokugai-full-guide", c => AddRokugaiFullGuidePage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor("narrative", c => PdfReportComponents.AddReadingNarrativePages(
+            new ChapterDescriptor("basic-info", c => AddBasicInfoPage(c, request, ctx)),
+            new ChapterDescriptor("chart", c => AddChartPage(c, request, ctx, "宿曜盤", "本命宿を中心とした27宿の巡り（三九の秘法・六害宿の位置）", 0)),
+            new ChapterDescriptor("sansho-rokugai", c => PdfReportComponents.AddGroupTablePage(c, ctx, "三生の宿と六害宿", "本命宿・業宿・胎宿の因縁と、注意を要する六害宿", lines, "三生の宿", "本命宿", "六害宿", "七科分宿")),
+            new ChapterDescriptor("fortune-graph", c => AddFortuneGraphPage(c, request, ctx)),
+            new ChapterDescriptor("kaiun-calendar", c => AddKaiunCalendarPage(c, request, ctx, 3, "開運カレンダー（当月）", "本命宿から見た当月の吉日・注意日")),
+            new ChapterDescriptor("sanku-lifetime-wheel", c => AddSankuLifetimeWheelPage(c, request, ctx)),
+            new ChapterDescriptor("domain-reading", c => AddDomainReadingPage(c, request, ctx)),
+            new ChapterDescriptor("ryohan-full-guide", c => AddRyohanFullGuidePage(c, request, ctx)),
+            new ChapterDescriptor("rokugai-full-guide", c => AddRokugaiFullGuidePage(c, request, ctx)),
+            new ChapterDescriptor("narrative", c => PdfReportComponents.AddReadingNarrativePages(
                 c,
                 ctx,
                 request.ReadingText,
@@ -681,31 +681,31 @@ public sealed class SukuyoPdfReportExporter : IReadingReportExporter, IReadingRe
     /// helpers as in the standard list but are set independently, because each report reads its own
     /// settings list.
     /// </summary>
-    private static IReadOnlyList<SukuyoPdfReportExporter.ChapterDescriptor> BuildLifetimeChapterDescriptors(
+    private static IReadOnlyList<ChapterDescriptor> BuildLifetimeChapterDescriptors(
         ReportExportRequest request, PdfReportContext ctx)
     {
         return
         [
-            new SukuyoPdfReportExporter.ChapterDescriptor(
+            new ChapterDescriptor(
                 "lifetime-overview",
                 c => AddLifetimeOverviewPage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor(
+            new ChapterDescriptor(
                 "lifetime-annual-methods",
                 c => AddLifetimeAnnualMethodsPage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor(
+            new ChapterDescriptor(
                 "lifetime-decade-blocks",
                 c => AddLifetimeDecadeBlockPages(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor(
+            new ChapterDescriptor(
                 "lifetime-rokugai-guide",
                 c => PdfReportComponents.AddGroupTablePage(c, ctx, "六害宿と特殊日の生涯指針", "六害宿6宿・凌犯期間・甘露日/金剛峯日/羅刹日の意味づけ", request.SummaryLines, "生涯六害宿指針")),
-            new SukuyoPdfReportExporter.ChapterDescriptor(
+            new ChapterDescriptor(
                 "sanku-lifetime-wheel",
                 c => AddSankuLifetimeWheelPage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor("domain-reading", c => AddDomainReadingPage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor(
+            new ChapterDescriptor("domain-reading", c => AddDomainReadingPage(c, request, ctx)),
+            new ChapterDescriptor(
                 "ryohan-full-guide",
                 c => AddRyohanFullGuidePage(c, request, ctx)),
-            new SukuyoPdfReportExporter.ChapterDescriptor("rokugai-full-guide", c => AddRokugaiFullGuidePage(c, request, ctx)),
+            new ChapterDescriptor("rokugai-full-guide", c => AddRokugaiFullGuidePage(c, request, ctx)),
         ];
     }
 
@@ -864,7 +864,7 @@ public sealed class SukuyoPdfReportExporter : IReadingReportExporter, IReadingRe
                             {
                                 foreach (var h in new[] { "年齢（西暦）", "27宿year方式", "九曜流年法" })
                                 {
-                                    header.Cell().Background(p.Navy).Padding(5).Text(h).FontColor(QuestPDF.Helpers.Colors.White).FontSize(9).SemiBold();
+                                    header.Cell().Background(p.Navy).Padding(5).Text(h).FontColor(Colors.White).FontSize(9).SemiBold();
                                 }
                             });
 
@@ -1238,7 +1238,7 @@ public sealed class SukuyoPdfReportExporter : IReadingReportExporter, IReadingRe
                         {
                             foreach (var h in new[] { "旧暦月・朔日の曜日", "凌犯期間（旧暦日）", "補足" })
                             {
-                                header.Cell().Background(p.Navy).Padding(5).Text(h).FontColor(QuestPDF.Helpers.Colors.White).FontSize(9).SemiBold();
+                                header.Cell().Background(p.Navy).Padding(5).Text(h).FontColor(Colors.White).FontSize(9).SemiBold();
                             }
                         });
                         var n = 0;
