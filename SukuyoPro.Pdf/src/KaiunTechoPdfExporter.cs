@@ -82,7 +82,7 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
         var yearRow = _engine.BuildAnnualRange(chart, year, 1)[0];
 
         // 月ごとに、その暦月と重なる月運宿と日別運勢をあらかじめ算出する。
-        var monthDates = new List<(int Month, IReadOnlyList<MonthlyFortuneRow> Overlaps, IReadOnlyList<DailyFortuneRow> Days)>(12);
+        var months = new List<(int Month, IReadOnlyList<MonthlyFortuneRow> Overlaps, IReadOnlyList<DailyFortuneRow> Days)>(12);
         for (var m = 1; m <= 12; m++)
         {
             var first = new DateOnly(year, m, 1);
@@ -93,7 +93,7 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
             // and each comes back with its own symbol.
             var overlaps = MonthlyRowsOverlapping(chart, first, last);
             var days = _engine.BuildDailyFortunes(chart, year, m);
-            monthDates.Add((m, overlaps, days));
+            months.Add((m, overlaps, days));
         }
 
         // Page order is fixed: cover, usage, overview, months 1 to 12 in loop order, closing page.
@@ -102,7 +102,7 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
             AddCoverPage(container, ctx, request);
             AddUsagePage(container, ctx);
             AddYearOverviewPage(container, ctx, request, chart, yearRow);
-            foreach (var (m, overlaps, days) in monthDates)
+            foreach (var (m, overlaps, days) in months)
             {
                 AddMonthPage(container, ctx, request, m, overlaps, days);
             }
@@ -130,13 +130,13 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
     private List<MonthlyFortuneRow> MonthlyRowsOverlapping(SukuyoChart chart, DateOnly monthStart, DateOnly monthEnd)
     {
         // 対象暦月の両端の旧暦年を含めて計算する（年末年始をまたぐ暦月での取りこぼし防止）。
-        var readings = new HashSet<int> { _engine.ToLunar(monthStart).LunarYear, _engine.ToLunar(monthEnd).LunarYear };
+        var lunarYears = new HashSet<int> { _engine.ToLunar(monthStart).LunarYear, _engine.ToLunar(monthEnd).LunarYear };
         // When a month's first and last days fall in the same lunar year, the set holds one value
         // and the monthly rows are built once; at a lunar new year boundary both years are built.
         var all = new List<MonthlyFortuneRow>();
-        foreach (var reading in readings)
+        foreach (var lunarYear in lunarYears)
         {
-            all.AddRange(_engine.BuildMonthlyFortunes(chart, reading));
+            all.AddRange(_engine.BuildMonthlyFortunes(chart, lunarYear));
         }
 
         // The inclusive overlap test keeps a row that starts on or before the month's last day and

@@ -91,8 +91,8 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
         // The whole name, extension included, goes through MakeSafeFileName; the timestamp is to
         // the second, so two exports of the same material and level within one second get the same
         // name.
-        var safeMaterial = PdfReportComponents.MakeSafeFileName($"{request.MaterialLabel}_{levelLabel}_{DateTime.Now:yyyyMMdd_HHmmss}_講師キット.pdf");
-        var filePath = Path.Combine(request.OutputDirectory, safeMaterial);
+        var safeFileName = PdfReportComponents.MakeSafeFileName($"{request.MaterialLabel}_{levelLabel}_{DateTime.Now:yyyyMMdd_HHmmss}_講師キット.pdf");
+        var filePath = Path.Combine(request.OutputDirectory, safeFileName);
         document.GeneratePdf(filePath);
 
         // One container.Page can flow over several physical pages when its column overflows, so

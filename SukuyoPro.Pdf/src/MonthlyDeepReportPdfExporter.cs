@@ -80,8 +80,8 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
         // Counted age: the year itself counts as the first year, so birth in 1990 and a report for
         // 2025 give 2025 − 1990 + 1 = 36; a report year before the birth year is clamped to 1.
         int age = Math.Max(request.Year - chart.Profile.BirthDate.Year + 1, 1);
-        Kuyo kuyoSel = ShukuTables.KuyoOf(age);
-        string kuyoName = ShukuTables.KuyoDisplayName(kuyoSel);
+        Kuyo kuyo = ShukuTables.KuyoOf(age);
+        string kuyoName = ShukuTables.KuyoDisplayName(kuyo);
 
         // Set of the chart's Rokugai shuku ids, so each month's overlap rows can be tested with a
         // constant-time lookup.

@@ -82,11 +82,11 @@ public sealed class RuleSetComparisonPdfExporter : IRuleSetComparisonPdfExporter
 
         // A request without its own profile falls back to the default profile, whose Disclaimer is
         // printed on the closing page.
-        var customerBranch = request.Profile ?? SukuyoBranding.DefaultProfile;
+        var profile = request.Profile ?? SukuyoBranding.DefaultProfile;
         var designTheme = SukuyoPremiumDesignThemes.Resolve(request.DesignThemeId);
         // The two trial strings and request.IsTrial go into the context together. This method does
         // not read them again; every page reaches them only through ctx.
-        var ctx = new PdfReportContext(customerBranch, request.IsTrial, FontName, designTheme, "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var ctx = new PdfReportContext(profile, request.IsTrial, FontName, designTheme, "体験版　SAMPLE", "【体験版・SAMPLE】 ");
 
         var entries = request.Entries;
         // Every highlight and every explanation block is measured against this first entry, so the

@@ -244,12 +244,12 @@ public sealed class TakujitsuReportPdfExporter : ITakujitsuReportPdfExporter
                     // spills over.
                     table.Header(header =>
                     {
-                        foreach (var title2 in new[] { "日付", "曜日", "日宿", "記号", "補足" })
+                        foreach (var columnTitle in new[] { "日付", "曜日", "日宿", "記号", "補足" })
                         {
                             header.Cell()
                                 .Background(p.Navy)
                                 .Padding(4)
-                                .Text(title2)
+                                .Text(columnTitle)
                                 .FontSize(8.8f)
                                 .SemiBold()
                                 .FontColor(Colors.White);

@@ -44,8 +44,8 @@ public sealed class TextReportExporter : ITextReportExporter
         var extension = isRtf ? "rtf" : "txt";
         // The timestamp is to the second: the same customer twice within one second yields the
         // same name, and File.WriteAllText replaces an existing file.
-        var safeCustomer = PdfReportComponents.MakeSafeFileName($"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_鑑定文.{extension}");
-        var filePath = Path.Combine(request.OutputDirectory, safeCustomer);
+        var safeFileName = PdfReportComponents.MakeSafeFileName($"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_鑑定文.{extension}");
+        var filePath = Path.Combine(request.OutputDirectory, safeFileName);
 
         // RTFはBOMなしのUTF-8で書き出す。
         // .txtはUTF-8 BOM付きにして、メモ帳等でも文字化けさせない。
