@@ -26,7 +26,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
     /// </summary>
     private const string FontName = "SukuyoMincho";
 
-    /// <summary>本PR時点ではプレミアム版ビルド。</summary>
+    /// <summary>プレミアム版ビルド。</summary>
     private const bool IsPremiumBuild = true;
 
     /// <summary>

@@ -15,7 +15,7 @@ namespace SukuyoPro.Pdf;
 /// </summary>
 public sealed class TextReportExporter : ITextReportExporter
 {
-    /// <summary>本PR時点ではプレミアム版ビルド。</summary>
+    /// <summary>プレミアム版ビルド。</summary>
     private const bool IsPremiumBuild = true;
 
     public TextReportExportResult Export(TextReportExportRequest request)
