@@ -3,8 +3,8 @@
  * steps with the chart's own values, and BuildQuiz builds seven multiple-choice questions from the
  * chart and ShukuTables. Every varying choice comes from the birth date's DayNumber plus a
  * per-question offset, which MakeChoices uses to pick distractors and Shuffle uses to order them,
- * so the output depends only on the chart and the level. The level decides which steps are marked
- * as focus and whether four or seven questions are returned.
+ * so the output depends only on the chart and the level. The level decides which steps are masked
+ * on the worksheet and whether four or seven questions are returned.
  */
 using System.Globalization;
 using SukuyoPro.Application.Operations;
@@ -20,8 +20,8 @@ namespace SukuyoPro.Application.Learning;
 public static class LecturerKitContentBuilder
 {
     /// <summary>
-    /// Returns the same five steps in calculation order at both levels. Step 3 is always the focus,
-    /// while steps 4 and 5 are the focus only for Intermediate.
+    /// Returns the same five steps in calculation order at both levels. Step 3 is always masked,
+    /// while steps 4 and 5 are masked only for Intermediate.
     /// </summary>
     public static IReadOnlyList<LecturerKitStepDto> BuildSteps(SukuyoChart chart, LecturerKitLevel level)
     {
