@@ -16,7 +16,7 @@ public sealed partial class ProfessionalReadingTextGenerator
         // Special days mean nothing under a school setting that does not use them.
         if (!chart.Calculation.UseSpecialDays) return;
 
-        string domain = DomainForTheme4(themeLabel);
+        string domain = DayDomainForTheme(themeLabel);
         var bodies = new[] { SpecialDayKind.Kanro, SpecialDayKind.Kongobu, SpecialDayKind.Rasetsu }
             .Select(kind => SpecialDayLibrary.Find(kind, domain))
             .Where(e => e is not null)

@@ -323,9 +323,9 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
     {
         if (!PremiumReadingLibrary.Enabled) return;
 
-        // Uses DomainForTheme4, whose mapping differs from DomainForTheme, so the week and theme
+        // Uses DayDomainForTheme, whose mapping differs from DomainForTheme, so the week and theme
         // premium sections may read different domains.
-        string domain = DomainForTheme4(themeLabel);
+        string domain = DayDomainForTheme(themeLabel);
         // The three weeks are queried in fixed order; weeks without an entry for the domain are
         // dropped.
         var bodies = new[] { SankuWeek.Yakudo, SankuWeek.Hakai, SankuWeek.Saisei }
@@ -344,7 +344,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
     /// Here "恋愛・結婚" maps to "personality", and "金運", "開運・択日" and "総合" all fall through to
     /// "general".
     /// </summary>
-    private static string DomainForTheme4(string themeLabel) => themeLabel switch
+    private static string DayDomainForTheme(string themeLabel) => themeLabel switch
     {
         "恋愛・結婚" => "personality",
         "仕事・転職" => "work",
@@ -398,7 +398,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
     {
         if (!PremiumReadingLibrary.Enabled) return;
 
-        // DomainForTheme gives romance "love" and money "money", unlike DomainForTheme4.
+        // DomainForTheme gives romance "love" and money "money", unlike DayDomainForTheme.
         string domain = DomainForTheme(themeLabel);
 
         // The lookup is keyed by the honmei id plus the domain; a missing pair omits the section.
