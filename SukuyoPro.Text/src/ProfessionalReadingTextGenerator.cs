@@ -278,13 +278,13 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         // Counting age is the calendar-year difference plus one: born 1990 and read in 2025 gives
         // 2025 − 1990 + 1 = 36. A birth year after the current year gives a value below 1, and
         // nothing is written.
-        int senzai = currentYear - chart.Profile.BirthDate.Year + 1;
-        if (senzai < 1) return;
+        int kazoeAge = currentYear - chart.Profile.BirthDate.Year + 1;
+        if (kazoeAge < 1) return;
 
         // KuyoOf maps the counting age to a kuyo; the same value feeds both the display name and
         // the meaning text.
-        Kuyo kuyo = ShukuTables.KuyoOf(senzai);
-        sb.AppendLine($"{currentYear}年の{name}様は数え{senzai}歳で、九曜流年法では「{ShukuTables.KuyoDisplayName(kuyo)}」の年にあたります。");
+        Kuyo kuyo = ShukuTables.KuyoOf(kazoeAge);
+        sb.AppendLine($"{currentYear}年の{name}様は数え{kazoeAge}歳で、九曜流年法では「{ShukuTables.KuyoDisplayName(kuyo)}」の年にあたります。");
         sb.AppendLine(SukuyoReadingMaster.KuyoYearMeaning(kuyo));
     }
 
@@ -306,9 +306,9 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         {
             // Any other method repeats the counting-age formula and skips the section when the age
             // is below 1; the passage is looked up under "theme".
-            int senzai = currentYear - chart.Profile.BirthDate.Year + 1;
-            if (senzai < 1) return;
-            Kuyo kuyo = ShukuTables.KuyoOf(senzai);
+            int kazoeAge = currentYear - chart.Profile.BirthDate.Year + 1;
+            if (kazoeAge < 1) return;
+            Kuyo kuyo = ShukuTables.KuyoOf(kazoeAge);
             body = KuyoLibrary.Find(kuyo, "theme")?.Body;
         }
         // A missing library entry on either branch omits the section.
@@ -507,7 +507,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         // Five fixed perspective keys are queried in this order; perspectives without an entry for
         // AtoB.Kind are dropped.
         var bodies = new[] { "friend", "romance", "colleague", "family", "longterm" }
-            .Select(vk => CompatGroupLibrary.Find(atoB.Kind, vk))
+            .Select(perspective => CompatGroupLibrary.Find(atoB.Kind, perspective))
             .Where(e => e is not null)
             .Select(e => e!.Body)
             .ToList();
