@@ -7,6 +7,9 @@
  * lookup, which returns an empty string for an unmatched distance. A few methods insert the Name,
  * Keywords or group display name of the passed-in values into the text.
  */
+using SukuyoPro.Core.Domain;
+using SukuyoPro.Core.Services;
+
 namespace SukuyoPro.Text;
 
 /// <summary>
@@ -38,20 +41,20 @@ public static class SukuyoReadingMaster
         "六害日は、六害宿にあたる日が凌犯期間と重なったときに生じる、特に注意が必要とされる日です。凌犯期間外の六害宿の日には、特別な凶意はありません。六害日にあたる日は、大きな決断・契約・勝負ごとを可能な範囲で見送り、心身のコンディションを整えることに意識を向けるとよいでしょう。過度に恐れる必要はなく、あくまで「慎重に構える日」として付き合うことをおすすめします。";
 
     /// <summary>業宿（前世からの因縁・過去性）の自由文コメント。</summary>
-    public static string GyoShukuMeaning(SukuyoPro.Core.Domain.ShukuInfo gyoShuku) =>
+    public static string GyoShukuMeaning(ShukuInfo gyoShuku) =>
         $"業宿は、本命宿から数えて三九循環の10番目にあたる宿で、前世からの因縁を映すとされる宿です。{gyoShuku.Name}が示すのは「{gyoShuku.Keywords}」といった資質で、意識せずとも自然と身についている、いわば生まれる前から備わっていた課題や得意分野の傾向として読みます。" +
         $"業宿が持つ性質は、本人にとって当たり前すぎて自覚しにくいことが多いのですが、人生の節目で繰り返し向き合うテーマとして表れやすいとされます。過去を悔やむための材料ではなく、すでに乗り越える力を備えている領域として捉えると、前向きな道しるべになります。";
 
     /// <summary>胎宿（来世への因縁・未来性）の自由文コメント。</summary>
-    public static string TaiShukuMeaning(SukuyoPro.Core.Domain.ShukuInfo taiShuku) =>
+    public static string TaiShukuMeaning(ShukuInfo taiShuku) =>
         $"胎宿は、本命宿から数えて三九循環の19番目にあたる宿で、来世へとつながる運命的な縁を映すとされる宿です。{taiShuku.Name}が示すのは「{taiShuku.Keywords}」といった資質で、これから先の人生でじっくりと育てていく、将来性や可能性の種として読みます。" +
         $"胎宿にまつわる人やものごととの出会いは、単なる偶然ではなく運命的な縁として意識されることが多いとされます。焦らず気長に向き合うことで、この先の人生に深い意味を与えてくれる関係へと育っていく力を持っています。";
 
     /// <summary>三生（命業胎）を総合した概要。</summary>
     public static string SanshoOverview(
-        SukuyoPro.Core.Domain.ShukuInfo honmei,
-        SukuyoPro.Core.Domain.ShukuInfo gyo,
-        SukuyoPro.Core.Domain.ShukuInfo tai) =>
+        ShukuInfo honmei,
+        ShukuInfo gyo,
+        ShukuInfo tai) =>
         $"宿曜占星術では、本命宿（{honmei.Name}）を「命」、業宿（{gyo.Name}）を「業」、胎宿（{tai.Name}）を「胎」とし、この3つを合わせて「三生」と呼びます。" +
         "命は現世でのあなた自身を、業は前世から引き継いだ課題や資質を、胎は来世へとつながる縁や可能性を表すとされ、過去・現在・未来を貫く一つの物語として自分自身を読み解く視点を与えてくれます。三生はいずれも優劣を示すものではなく、それぞれ異なる時間軸からあなたを照らす鏡です。三つの宿が示す性質を重ね合わせることで、単一の本命宿だけでは見えてこない、多層的な人物像が浮かび上がります。";
 
@@ -85,48 +88,48 @@ public static class SukuyoReadingMaster
     };
 
     /// <summary>三九一組の関係性で互いにどういう性質を持ちやすいか（kind一律の導入）。</summary>
-    public static string SankuPairOverview(SukuyoPro.Core.Domain.SankuKind kind) => kind switch
+    public static string SankuPairOverview(SankuKind kind) => kind switch
     {
-        SukuyoPro.Core.Domain.SankuKind.Mei =>
+        SankuKind.Mei =>
             "「命」は、本命宿が同じ、あるいは自分自身との関係を示す特別な位置です。同質であるがゆえに深く共感し合える一方、似た者同士ゆえに張り合いになりやすい側面も併せ持ちます。",
-        SukuyoPro.Core.Domain.SankuKind.Gyo =>
+        SankuKind.Gyo =>
             "「業」は前世からの因縁を映す位置とされ、意識せずとも繰り返し向き合うことになる、強い宿縁を表します。距離という概念を超えた、運命的なつながりとして読みます。",
-        SukuyoPro.Core.Domain.SankuKind.Tai =>
+        SankuKind.Tai =>
             "「胎」は来世へとつながる縁を映す位置とされ、これから先じっくりと育てていく可能性を表します。距離という概念を超えた、運命的な出会いとして読みます。",
-        SukuyoPro.Core.Domain.SankuKind.Ei =>
+        SankuKind.Ei =>
             "「栄」は繁栄・発展を象徴する位置で、対になる「親」とともに宿曜六相性の中でも最良とされる組み合わせです。互いを引き立て合い、自然と良い流れが生まれやすい関係です。",
-        SukuyoPro.Core.Domain.SankuKind.Shin =>
+        SankuKind.Shin =>
             "「親」は親愛・親しみを象徴する位置で、対になる「栄」とともに宿曜六相性の中でも最良とされる組み合わせです。安心感を持って心を開き合える関係です。",
-        SukuyoPro.Core.Domain.SankuKind.Sui =>
+        SankuKind.Sui =>
             "「衰」は一見控えめな響きを持ちますが、対になる「友」とともに友情や癒やしを象徴する組み合わせです。飾らず穏やかに支え合える、心地よい関係とされます。",
-        SukuyoPro.Core.Domain.SankuKind.Yu =>
+        SankuKind.Yu =>
             "「友」は友情を象徴する位置で、対になる「衰」とともに、気を張らずに付き合える癒やしの関係を表します。長く続く友人関係や、恋人としての安心感につながりやすいとされます。",
-        SukuyoPro.Core.Domain.SankuKind.An =>
+        SankuKind.An =>
             "「安」は安定を象徴する位置ですが、対になる「壊」とともに、強く惹かれ合いながらも刺激的で振れ幅の大きい、両義的な関係を表します。名コンビにも試練にもなり得る組み合わせです。",
-        SukuyoPro.Core.Domain.SankuKind.Kai =>
+        SankuKind.Kai =>
             "「壊」は変革・破壊を象徴する位置で、対になる「安」とともに、強い引力と刺激を伴う両義的な関係を表します。互いに変化を促し合う、濃密な関係になりやすいとされます。",
-        SukuyoPro.Core.Domain.SankuKind.Ki =>
+        SankuKind.Ki =>
             "「危」は危うさを象徴する位置ですが、対になる「成」とともに、異質な者同士が刺激し合う関係を表します。緊張感がありながらも、互いを高め合う仕事相性としてよく参照されます。",
-        SukuyoPro.Core.Domain.SankuKind.Sei =>
+        SankuKind.Sei =>
             "「成」は達成を象徴する位置で、対になる「危」とともに、異質な者同士が刺激し合う関係を表します。時に緊張を伴いながらも、大きな成果につながりやすい組み合わせとされます。",
         _ => "この関係ならではの特徴があります。"
     };
 
     /// <summary>距離（近/中/遠）の性質に沿った1文。</summary>
-    public static string SankuDistanceNuance(SukuyoPro.Core.Domain.SankuKind kind, SukuyoPro.Core.Domain.SankuDistance distance) => distance switch
+    public static string SankuDistanceNuance(SankuKind kind, SankuDistance distance) => distance switch
     {
-        SukuyoPro.Core.Domain.SankuDistance.Near => "近距離では感情や反応がストレートに伝わりやすく、勢いのある関係になりやすい傾向があります。",
-        SukuyoPro.Core.Domain.SankuDistance.Middle => "中距離ではほどよい客観性を保ちながら関わることができ、落ち着いた付き合い方がしやすい傾向があります。",
-        SukuyoPro.Core.Domain.SankuDistance.Far => "遠距離では違いが際立ちやすい反面、その違いが新鮮な刺激や学びとして働きやすい傾向があります。",
+        SankuDistance.Near => "近距離では感情や反応がストレートに伝わりやすく、勢いのある関係になりやすい傾向があります。",
+        SankuDistance.Middle => "中距離ではほどよい客観性を保ちながら関わることができ、落ち着いた付き合い方がしやすい傾向があります。",
+        SankuDistance.Far => "遠距離では違いが際立ちやすい反面、その違いが新鮮な刺激や学びとして働きやすい傾向があります。",
         _ => ""
     };
 
     /// <summary>三九の周期での週の性質（躍動／破壊／再生）の1文。</summary>
-    public static string WeekMeaning(SukuyoPro.Core.Domain.SankuWeek week) => week switch
+    public static string WeekMeaning(SankuWeek week) => week switch
     {
-        SukuyoPro.Core.Domain.SankuWeek.Yakudo => "「躍動の週」（三九循環の1〜9番目）は、命を起点とする最初の9日間で、新しいことを始める勢いが生まれやすい期間とされます。行動を起こす後押しを受けやすいタイミングです。",
-        SukuyoPro.Core.Domain.SankuWeek.Hakai => "「破壊の週」（三九循環の10〜18番目）は、業を起点とする次の9日間で、これまでの物事が一度崩れたり、大きく作り変えられたりしやすい期間とされます。変化を恐れず受け止める姿勢が助けになります。",
-        SukuyoPro.Core.Domain.SankuWeek.Saisei => "「再生の週」（三九循環の19〜27番目）は、胎を起点とする最後の9日間で、崩れたものが新しい形で生まれ変わっていく期間とされます。次の躍動の週に向けた準備を整えるタイミングです。",
+        SankuWeek.Yakudo => "「躍動の週」（三九循環の1〜9番目）は、命を起点とする最初の9日間で、新しいことを始める勢いが生まれやすい期間とされます。行動を起こす後押しを受けやすいタイミングです。",
+        SankuWeek.Hakai => "「破壊の週」（三九循環の10〜18番目）は、業を起点とする次の9日間で、これまでの物事が一度崩れたり、大きく作り変えられたりしやすい期間とされます。変化を恐れず受け止める姿勢が助けになります。",
+        SankuWeek.Saisei => "「再生の週」（三九循環の19〜27番目）は、胎を起点とする最後の9日間で、崩れたものが新しい形で生まれ変わっていく期間とされます。次の躍動の週に向けた準備を整えるタイミングです。",
         _ => "この週ならではの流れがあります。"
     };
 
@@ -135,13 +138,13 @@ public static class SukuyoReadingMaster
     // ----------------------------------------------------------------
 
     /// <summary>特別日種別ごとの意味。</summary>
-    public static string SpecialDayMeaning(SukuyoPro.Core.Domain.SpecialDayKind kind) => kind switch
+    public static string SpecialDayMeaning(SpecialDayKind kind) => kind switch
     {
-        SukuyoPro.Core.Domain.SpecialDayKind.Kanro =>
+        SpecialDayKind.Kanro =>
             "甘露日は、その日の曜日と宿の組み合わせから生まれる、宿曜経における大吉の日とされます。新しいことを始める、大切な決断をする、人に会うなど、前向きな行動全般に向く日として読みます。",
-        SukuyoPro.Core.Domain.SpecialDayKind.Kongobu =>
+        SpecialDayKind.Kongobu =>
             "金剛峯日は、その日の曜日と宿の組み合わせから生まれる、宿曜経における吉の日とされます。特に勝負ごとや交渉、祈願といった「ここぞ」という場面に向く日として読みます。",
-        SukuyoPro.Core.Domain.SpecialDayKind.Rasetsu =>
+        SpecialDayKind.Rasetsu =>
             "羅刹日は、その日の曜日と宿の組み合わせから生まれる、宿曜経における注意日とされます。無理に物事を進めるより、慎重に見直しや準備にあてることをおすすめする日です。大きな決断や新規の契約は、可能であれば別の日に見直すと安心です。",
         _ => "特別な意味を持たない、通常の日運で読む日です。"
     };
@@ -151,25 +154,25 @@ public static class SukuyoReadingMaster
     // ----------------------------------------------------------------
 
     /// <summary>九曜 (羅睺・土曜・水曜・金曜・日曜・火曜・計都・月曜・木曜) ごとの解説。</summary>
-    public static string KuyoYearMeaning(SukuyoPro.Core.Domain.Kuyo kuyo) => kuyo switch
+    public static string KuyoYearMeaning(Kuyo kuyo) => kuyo switch
     {
-        SukuyoPro.Core.Domain.Kuyo.Rago =>
+        Kuyo.Rago =>
             "羅睺星の年は、9年周期の始まりにあたる、大きな切り替わりの年とされます。伝統的には最も慎重に過ごすべき年と位置づけられており、新規の大きな契約や勝負ごとを積極的に仕掛けるより、守りを固めて次の周期への準備に向く年として読みます。見通しが立ちにくいと感じる場面があっても、それはこれまでの9年を一度リセットし、新しい土台を整えるための助走期間だからです。健康管理と生活基盤の点検、身の回りの整理に力を注ぐことで、この年を次の飛躍に向けた実りある準備の年に変えることができます。",
-        SukuyoPro.Core.Domain.Kuyo.Doyo =>
+        Kuyo.Doyo =>
             "土曜星の年は、大地のようにどっしりと構えて積み重ねる、中吉の年とされます。派手な追い風ではないものの、地道な努力が着実に根を張っていく安定の年回りです。コツコツと続けてきた物事の基盤が固まりやすく、貯蓄や学び、体づくりなど、時間をかけて育てる取り組みと相性の良いタイミングです。この年に築いた土台は、後の年回りで大きな実りを支える柱になります。焦って結果を求めるより、丁寧に足場を固めることに専念すると、この年の落ち着いた運気を最大限に活かせます。",
-        SukuyoPro.Core.Domain.Kuyo.Suiyo =>
+        Kuyo.Suiyo =>
             "水曜星の年は、水の流れのように知恵と対話が巡る、吉の年とされます。学び・情報収集・コミュニケーションに追い風が吹きやすく、新しい知識の習得や、人との対話を通じた問題解決に向くタイミングです。資格の勉強や読書、専門分野の掘り下げなど、頭を使う取り組みを始めるのにも適した年回りです。流れに乗ることが得意な年である一方、流されるままでは成果が散漫になることもあります。取り組むテーマを一つか二つに絞り、知恵を集中して注ぎ込むことで、この年の柔らかな追い風をしっかり形にすることができます。",
-        SukuyoPro.Core.Domain.Kuyo.Kinyo =>
+        Kuyo.Kinyo =>
             "金曜星の年は、豊かさと楽しみに縁のある、小吉の年とされます。人間関係や趣味、身の回りの彩りに恵まれやすく、日々の暮らしに潤いを感じやすいタイミングです。新しい趣味との出会いや、気の合う仲間との交流が広がりやすく、心の栄養を蓄えるのに適した年回りといえます。穏やかな追い風の年だからこそ、楽しみに流れすぎて出費や予定が膨らみやすい面もあります。楽しみと節度のバランスを意識しながら、人との縁を丁寧に育てることで、この年の心地よい運気を長く手元に残すことができます。",
-        SukuyoPro.Core.Domain.Kuyo.Nichiyo =>
+        Kuyo.Nichiyo =>
             "日曜星の年は、太陽が高く昇るように運気が輝く、大吉の年とされます。9年周期の中でも特に恵まれた年回りで、新しい挑戦・昇進・独立・発表など、表舞台に立つ行動と相性の良いタイミングです。これまで積み重ねてきた努力が評価され、注目を集めやすい年ですので、遠慮して機会を見送るより、堂々と前に出る姿勢が実りにつながります。温めてきた計画があるなら、この年に動かすことを検討する価値があります。好調なときほど周囲への感謝を忘れないことが、この年の輝きをさらに大きく育てます。",
-        SukuyoPro.Core.Domain.Kuyo.Kayo =>
+        Kuyo.Kayo =>
             "火曜星の年は、火のような勢いと摩擦が同居する、注意深く過ごしたい年とされます。エネルギー自体は強い年回りですが、その力が衝動や対立として表れやすいため、勢い任せの決断や感情的なやり取りには注意が必要です。一方で、この年の強いエネルギーは、使い道を選べば大きな推進力になります。体を動かす習慣や、集中力を要する取り組みに力を振り向け、大事な交渉ごとでは一呼吸置いてから臨むことで、火の勢いを建設的な前進に変えることができます。",
-        SukuyoPro.Core.Domain.Kuyo.Keito =>
+        Kuyo.Keito =>
             "計都星の年は、羅睺星と並ぶ大きな節目の年とされ、伝統的には慎重に過ごすべき年と位置づけられています。新しく広げるよりも、手放すこと・見直すことに向く年回りで、これまで抱えてきた不要な荷物を整理する絶好のタイミングとして読みます。予定外の変化が起きやすい年だからこそ、身軽さが何よりの備えになります。人間関係や持ち物、働き方を一度棚卸しし、本当に大切なものだけを残す一年にすることで、この年を次の周期に向けた深い充電期間に変えることができます。",
-        SukuyoPro.Core.Domain.Kuyo.Getsuyo =>
+        Kuyo.Getsuyo =>
             "月曜星の年は、月の光のように穏やかな安らぎに包まれる、中吉の年とされます。家庭や身近な人との関係、心の充実に縁のある年回りで、外へ大きく打って出るより、足元の暮らしを豊かに整えることと相性の良いタイミングです。感受性が高まりやすい年でもあるため、疲れを感じたときは無理をせず、休息を優先することが運気の安定につながります。大切な人と過ごす時間を意識的に増やすことで、この年の柔らかな運気をじっくり味わうことができます。",
-        SukuyoPro.Core.Domain.Kuyo.Mokuyo =>
+        Kuyo.Mokuyo =>
             "木曜星の年は、大樹が枝を広げるように発展する、大吉の年とされます。9年周期の締めくくりにあたる実りの年回りで、これまで育ててきた物事が大きく花開きやすいタイミングです。拡大・成長・良縁に恵まれやすく、新しい分野への挑戦にも追い風が吹きやすい年ですので、チャンスが巡ってきたら前向きに受け取る姿勢が実りを大きくします。同時に、次の周期の始まりが近いことを意識し、得られた実りを次の9年の土台として蓄えておくことも、この年を締めくくる大切な過ごし方です。",
         _ => "この九曜ならではの年運の流れがあります。"
     };
@@ -207,80 +210,80 @@ public static class SukuyoReadingMaster
     /// 相性の関係性ごとの「こう接するとよい」という実践的なアドバイス文。
     /// </summary>
     public static string CompatibilityAdvice(
-        SukuyoPro.Core.Domain.SankuKind kind,
+        SankuKind kind,
         string aspect) =>
         (kind, aspect) switch
         {
             // 命（同宿・自分との関係）
-            (Core.Domain.SankuKind.Mei, "恋愛") =>
+            (SankuKind.Mei, "恋愛") =>
                 "同じ本命宿同士の恋愛は、価値観が近く、深く共感し合える関係です。似ているからこそ、意見がぶつかったときに意地を張りやすいので、早めに歩み寄る意識を持つとよいでしょう。",
-            (Core.Domain.SankuKind.Mei, "結婚") =>
+            (SankuKind.Mei, "結婚") =>
                 "同じ本命宿同士の結婚は、生活リズムや価値観が合いやすく、安定した家庭を築きやすい組み合わせです。似た者同士ゆえのマンネリ化には、新しい体験を共有する工夫が助けになります。",
-            (Core.Domain.SankuKind.Mei, "仕事") =>
+            (SankuKind.Mei, "仕事") =>
                 "同じ本命宿同士の仕事の関係は、考え方が似ているため役割分担がスムーズです。発想の幅が偏らないよう、あえて異なる視点を意識的に取り入れるとよいでしょう。",
-            (Core.Domain.SankuKind.Mei, "友情") =>
+            (SankuKind.Mei, "友情") =>
                 "同じ本命宿同士の友情は、感覚が似ているため言葉少なでも通じ合いやすい関係です。似ているからこそ張り合いも生まれやすいため、素直に認め合う姿勢が長続きの鍵です。",
-            (Core.Domain.SankuKind.Mei, "家族") =>
+            (SankuKind.Mei, "家族") =>
                 "同じ本命宿同士の家族関係は、生活習慣が合いやすく、ストレスの少ない同居生活を送れる組み合わせです。遠慮が薄れやすい分、感謝の言葉を意識的に増やすとよいでしょう。",
 
             // 業（前世からの因縁・運命的な縁）
-            (Core.Domain.SankuKind.Gyo, "恋愛") or (Core.Domain.SankuKind.Tai, "恋愛") =>
+            (SankuKind.Gyo, "恋愛") or (SankuKind.Tai, "恋愛") =>
                 "業胎の関係にある二人の恋愛は、運命的な巡り合わせを感じやすい、強い宿縁で結ばれた関係です。出会った経緯や絆の深さに特別な意味を感じることが多く、大切に育てる価値のある関係です。",
-            (Core.Domain.SankuKind.Gyo, "結婚") or (Core.Domain.SankuKind.Tai, "結婚") =>
+            (SankuKind.Gyo, "結婚") or (SankuKind.Tai, "結婚") =>
                 "業胎の関係にある二人の結婚は、単なる相性を超えた深い縁として意識されやすい組み合わせです。前世・来世という物語性はあくまで象徴として捉え、日々の対話を大切にする姿勢が関係を長く支えます。",
-            (Core.Domain.SankuKind.Gyo, "仕事") or (Core.Domain.SankuKind.Tai, "仕事") =>
+            (SankuKind.Gyo, "仕事") or (SankuKind.Tai, "仕事") =>
                 "業胎の関係にある二人の仕事の関係は、互いに強く影響を与え合う組み合わせです。良い刺激になる一方で、依存や衝突も起きやすいため、適度な距離感を意識するとよいでしょう。",
-            (Core.Domain.SankuKind.Gyo, "友情") or (Core.Domain.SankuKind.Tai, "友情") =>
+            (SankuKind.Gyo, "友情") or (SankuKind.Tai, "友情") =>
                 "業胎の関係にある二人の友情は、腐れ縁のように長く続きやすい、深いつながりを持つ組み合わせです。時に距離ができても、自然と関係が戻ってくる強さを持っています。",
-            (Core.Domain.SankuKind.Gyo, "家族") or (Core.Domain.SankuKind.Tai, "家族") =>
+            (SankuKind.Gyo, "家族") or (SankuKind.Tai, "家族") =>
                 "業胎の関係にある二人の家族関係は、切っても切れない強い結びつきを感じやすい組み合わせです。深い縁であるからこそ、互いを尊重する丁寧なコミュニケーションが関係をより豊かにします。",
 
             // 栄・親（最良の相性）
-            (Core.Domain.SankuKind.Ei, "恋愛") or (Core.Domain.SankuKind.Shin, "恋愛") =>
+            (SankuKind.Ei, "恋愛") or (SankuKind.Shin, "恋愛") =>
                 "栄親の関係にある二人の恋愛は、宿曜における最良の相性の一つとされ、自然に惹かれ合い、安心して心を開ける関係です。与えられることに慣れすぎず、時には自分からも歩み寄る姿勢を持つとより対等な関係になります。",
-            (Core.Domain.SankuKind.Ei, "結婚") or (Core.Domain.SankuKind.Shin, "結婚") =>
+            (SankuKind.Ei, "結婚") or (SankuKind.Shin, "結婚") =>
                 "栄親の関係にある二人の結婚は、支え合いながら穏やかな家庭を築きやすい、結婚に向いた組み合わせです。良い流れに甘えすぎず、互いの役割を大切にすることでより良いパートナーシップになります。",
-            (Core.Domain.SankuKind.Ei, "仕事") or (Core.Domain.SankuKind.Shin, "仕事") =>
+            (SankuKind.Ei, "仕事") or (SankuKind.Shin, "仕事") =>
                 "栄親の関係にある二人の仕事の関係は、互いに良い影響を与え合いやすい組み合わせです。素直に協力し合う姿勢を大切にすると、大きな成果につながりやすくなります。",
-            (Core.Domain.SankuKind.Ei, "友情") or (Core.Domain.SankuKind.Shin, "友情") =>
+            (SankuKind.Ei, "友情") or (SankuKind.Shin, "友情") =>
                 "栄親の関係にある二人の友情は、自然体で長く付き合える、心地よい関係です。感謝の言葉を惜しまず伝えることで、この良い流れがさらに長続きします。",
-            (Core.Domain.SankuKind.Ei, "家族") or (Core.Domain.SankuKind.Shin, "家族") =>
+            (SankuKind.Ei, "家族") or (SankuKind.Shin, "家族") =>
                 "栄親の関係にある二人の家族関係は、互いを自然に支え合える、調和のとれた組み合わせです。当たり前と思わず、日頃の感謝を言葉にする習慣が関係をより温かくします。",
 
             // 衰・友（癒しの相性）
-            (Core.Domain.SankuKind.Sui, "恋愛") or (Core.Domain.SankuKind.Yu, "恋愛") =>
+            (SankuKind.Sui, "恋愛") or (SankuKind.Yu, "恋愛") =>
                 "友衰の関係にある二人の恋愛は、気を張らずに付き合える、癒やしの関係です。刺激よりも安心感を重視する関係になりやすく、穏やかな時間を積み重ねることで深まっていきます。",
-            (Core.Domain.SankuKind.Sui, "結婚") or (Core.Domain.SankuKind.Yu, "結婚") =>
+            (SankuKind.Sui, "結婚") or (SankuKind.Yu, "結婚") =>
                 "友衰の関係にある二人の結婚は、友人のような穏やかな夫婦関係を築きやすい組み合わせです。時にはマンネリを感じることもあるため、意識的に新しい共有体験を作るとよいでしょう。",
-            (Core.Domain.SankuKind.Sui, "仕事") or (Core.Domain.SankuKind.Yu, "仕事") =>
+            (SankuKind.Sui, "仕事") or (SankuKind.Yu, "仕事") =>
                 "友衰の関係にある二人の仕事の関係は、対等な立場で協力し合いやすい組み合わせです。気を遣いすぎず、率直な意見交換を心がけると、より良いチームワークになります。",
-            (Core.Domain.SankuKind.Sui, "友情") or (Core.Domain.SankuKind.Yu, "友情") =>
+            (SankuKind.Sui, "友情") or (SankuKind.Yu, "友情") =>
                 "友衰の関係にある二人の友情は、まさに友人関係の理想形とされる、居心地の良い組み合わせです。飾らない付き合いを大切にすることで、長く続く友情になります。",
-            (Core.Domain.SankuKind.Sui, "家族") or (Core.Domain.SankuKind.Yu, "家族") =>
+            (SankuKind.Sui, "家族") or (SankuKind.Yu, "家族") =>
                 "友衰の関係にある二人の家族関係は、家族というより気の合う仲間のような、ほどよい距離感を保ちやすい組み合わせです。適度な距離感を尊重しながら、必要なときには支え合う意識を持つとよいでしょう。",
 
             // 安・壊（ライバル同士の相性）
-            (Core.Domain.SankuKind.An, "恋愛") or (Core.Domain.SankuKind.Kai, "恋愛") =>
+            (SankuKind.An, "恋愛") or (SankuKind.Kai, "恋愛") =>
                 "安壊の関係にある二人の恋愛は、強く惹かれ合いながらも刺激的で振れ幅の大きい、両義的な関係です。情熱的になりやすい反面、衝突も起きやすいため、感情的になったときほど一度距離を置く冷静さが助けになります。",
-            (Core.Domain.SankuKind.An, "結婚") or (Core.Domain.SankuKind.Kai, "結婚") =>
+            (SankuKind.An, "結婚") or (SankuKind.Kai, "結婚") =>
                 "安壊の関係にある二人の結婚は、刺激的で濃密な家庭生活になりやすい組み合わせです。良くも悪くも影響し合う関係のため、あらかじめ役割や価値観についてよく話し合っておくと安心です。",
-            (Core.Domain.SankuKind.An, "仕事") or (Core.Domain.SankuKind.Kai, "仕事") =>
+            (SankuKind.An, "仕事") or (SankuKind.Kai, "仕事") =>
                 "安壊の関係にある二人の仕事の関係は、緊張感を伴いながらも互いを高め合う組み合わせです。摩擦を恐れず率直に意見を交わすことで、大きな成果につながることがあります。",
-            (Core.Domain.SankuKind.An, "友情") or (Core.Domain.SankuKind.Kai, "友情") =>
+            (SankuKind.An, "友情") or (SankuKind.Kai, "友情") =>
                 "安壊の関係にある二人の友情は、良いときも悪いときも振れ幅の大きい、濃い付き合いになりやすい組み合わせです。距離感を保ちながら付き合うことで、長続きしやすくなります。",
-            (Core.Domain.SankuKind.An, "家族") or (Core.Domain.SankuKind.Kai, "家族") =>
+            (SankuKind.An, "家族") or (SankuKind.Kai, "家族") =>
                 "安壊の関係にある二人の家族関係は、互いに強く影響を与え合う、密度の濃い組み合わせです。ぶつかることを恐れず、その分だけ仲直りの時間も大切にする姿勢が関係を育てます。",
 
             // 危・成（ライバル同士の相性）
-            (Core.Domain.SankuKind.Ki, "恋愛") or (Core.Domain.SankuKind.Sei, "恋愛") =>
+            (SankuKind.Ki, "恋愛") or (SankuKind.Sei, "恋愛") =>
                 "危成の関係にある二人の恋愛は、異質な者同士が惹かれ合う、刺激的な関係です。価値観の違いを楽しめる相手との相性が良く、違いを認め合う姿勢が関係を長続きさせます。",
-            (Core.Domain.SankuKind.Ki, "結婚") or (Core.Domain.SankuKind.Sei, "結婚") =>
+            (SankuKind.Ki, "結婚") or (SankuKind.Sei, "結婚") =>
                 "危成の関係にある二人の結婚は、異なる個性が組み合わさることで新しい可能性が生まれやすい組み合わせです。価値観の違いを前提に、丁寧な対話を重ねることが安定した家庭につながります。",
-            (Core.Domain.SankuKind.Ki, "仕事") or (Core.Domain.SankuKind.Sei, "仕事") =>
+            (SankuKind.Ki, "仕事") or (SankuKind.Sei, "仕事") =>
                 "危成の関係にある二人の仕事の関係は、異なる強みを掛け合わせて大きな成果を生みやすい組み合わせです。緊張感を伴うこともありますが、それが互いの成長を促す刺激になります。",
-            (Core.Domain.SankuKind.Ki, "友情") or (Core.Domain.SankuKind.Sei, "友情") =>
+            (SankuKind.Ki, "友情") or (SankuKind.Sei, "友情") =>
                 "危成の関係にある二人の友情は、意外な組み合わせながら刺激し合える関係です。違いを楽しむ姿勢を持つことで、新鮮な発見の多い友情になります。",
-            (Core.Domain.SankuKind.Ki, "家族") or (Core.Domain.SankuKind.Sei, "家族") =>
+            (SankuKind.Ki, "家族") or (SankuKind.Sei, "家族") =>
                 "危成の関係にある二人の家族関係は、個性の違いが際立ちやすい組み合わせです。違いを否定せず、それぞれの持ち味として尊重し合う姿勢が良い関係を育てます。",
 
             _ =>
@@ -292,8 +295,8 @@ public static class SukuyoReadingMaster
     /// 同じグループ内は気質が共通していること、異なるグループ同士は組み合わせの補完性を説明する。
     /// </summary>
     public static string GroupCompatibilityNote(
-        SukuyoPro.Core.Domain.ShukuGroup a,
-        SukuyoPro.Core.Domain.ShukuGroup b)
+        ShukuGroup a,
+        ShukuGroup b)
     {
         // The two groups are compared with the equality operator defined for the group type. Equal
         // groups select the shared-temperament sentence, which needs only one display name; any
@@ -303,12 +306,12 @@ public static class SukuyoReadingMaster
         {
             // The display name is looked up from a only, because a equals b on this branch.
             // Looking up b would give the same result.
-            return $"お二人とも「{SukuyoPro.Core.Services.ShukuTables.GroupDisplayName(a)}」に属しており、根底にある気質の傾向が似通っています。似た者同士だからこそ理解し合いやすい反面、同じ弱点も共有しやすいため、互いの成長を後押しし合う意識を持つとよいでしょう。";
+            return $"お二人とも「{ShukuTables.GroupDisplayName(a)}」に属しており、根底にある気質の傾向が似通っています。似た者同士だからこそ理解し合いやすい反面、同じ弱点も共有しやすいため、互いの成長を後押しし合う意識を持つとよいでしょう。";
         }
         // The names appear in argument order, first a and then b. Calling the method with (x, y)
         // and with (y, x) therefore gives the same sentence with the two names swapped. Callers
         // that need a fixed order must pass the groups in that order.
-        return $"{SukuyoPro.Core.Services.ShukuTables.GroupDisplayName(a)}と{SukuyoPro.Core.Services.ShukuTables.GroupDisplayName(b)}という異なる気質のグループの組み合わせです。異なる持ち味が補い合うことで、単独では出せない幅の広さが生まれる関係といえます。";
+        return $"{ShukuTables.GroupDisplayName(a)}と{ShukuTables.GroupDisplayName(b)}という異なる気質のグループの組み合わせです。異なる持ち味が補い合うことで、単独では出せない幅の広さが生まれる関係といえます。";
     }
 
     // ================================================================
