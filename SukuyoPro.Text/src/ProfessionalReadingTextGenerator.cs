@@ -278,13 +278,13 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         // Counting age is the calendar-year difference plus one: born 1990 and read in 2025 gives
         // 2025 − 1990 + 1 = 36. A birth year after the current year gives a value below 1, and
         // nothing is written.
-        int senzai = currentYear - chart.Profile.BirthDate.Year + 1;
-        if (senzai < 1) return;
+        int kazoeAge = currentYear - chart.Profile.BirthDate.Year + 1;
+        if (kazoeAge < 1) return;
 
         // KuyoOf maps the counting age to a kuyo; the same value feeds both the display name and
         // the meaning text.
-        Kuyo kuyo = ShukuTables.KuyoOf(senzai);
-        sb.AppendLine($"{currentYear}年の{name}様は数え{senzai}歳で、九曜流年法では「{ShukuTables.KuyoDisplayName(kuyo)}」の年にあたります。");
+        Kuyo kuyo = ShukuTables.KuyoOf(kazoeAge);
+        sb.AppendLine($"{currentYear}年の{name}様は数え{kazoeAge}歳で、九曜流年法では「{ShukuTables.KuyoDisplayName(kuyo)}」の年にあたります。");
         sb.AppendLine(SukuyoReadingMaster.KuyoYearMeaning(kuyo));
     }
 
@@ -306,9 +306,9 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         {
             // Any other method repeats the counting-age formula and skips the section when the age
             // is below 1; the passage is looked up under "theme".
-            int senzai = currentYear - chart.Profile.BirthDate.Year + 1;
-            if (senzai < 1) return;
-            Kuyo kuyo = ShukuTables.KuyoOf(senzai);
+            int kazoeAge = currentYear - chart.Profile.BirthDate.Year + 1;
+            if (kazoeAge < 1) return;
+            Kuyo kuyo = ShukuTables.KuyoOf(kazoeAge);
             body = KuyoLibrary.Find(kuyo, "theme")?.Body;
         }
         // A missing library entry on either branch omits the section.
@@ -323,9 +323,9 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
     {
         if (!PremiumReadingLibrary.Enabled) return;
 
-        // Uses DomainForTheme4, whose mapping differs from DomainForTheme, so the week and theme
+        // Uses DayDomainForTheme, whose mapping differs from DomainForTheme, so the week and theme
         // premium sections may read different domains.
-        string domain = DomainForTheme4(themeLabel);
+        string domain = DayDomainForTheme(themeLabel);
         // The three weeks are queried in fixed order; weeks without an entry for the domain are
         // dropped.
         var bodies = new[] { SankuWeek.Yakudo, SankuWeek.Hakai, SankuWeek.Saisei }
@@ -344,7 +344,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
     /// Here "恋愛・結婚" maps to "personality", and "金運", "開運・択日" and "総合" all fall through to
     /// "general".
     /// </summary>
-    private static string DomainForTheme4(string themeLabel) => themeLabel switch
+    private static string DayDomainForTheme(string themeLabel) => themeLabel switch
     {
         "恋愛・結婚" => "personality",
         "仕事・転職" => "work",
@@ -398,7 +398,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
     {
         if (!PremiumReadingLibrary.Enabled) return;
 
-        // DomainForTheme gives romance "love" and money "money", unlike DomainForTheme4.
+        // DomainForTheme gives romance "love" and money "money", unlike DayDomainForTheme.
         string domain = DomainForTheme(themeLabel);
 
         // The lookup is keyed by the honmei id plus the domain; a missing pair omits the section.
@@ -507,7 +507,7 @@ public sealed partial class ProfessionalReadingTextGenerator : IProfessionalRead
         // Five fixed perspective keys are queried in this order; perspectives without an entry for
         // AtoB.Kind are dropped.
         var bodies = new[] { "friend", "romance", "colleague", "family", "longterm" }
-            .Select(vk => CompatGroupLibrary.Find(atoB.Kind, vk))
+            .Select(perspective => CompatGroupLibrary.Find(atoB.Kind, perspective))
             .Where(e => e is not null)
             .Select(e => e!.Body)
             .ToList();
