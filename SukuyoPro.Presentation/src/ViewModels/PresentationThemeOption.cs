@@ -2,7 +2,6 @@
  * Pairs a presentation theme value with the label shown for choosing it.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
-using FortuneKit.Presentation;
 
 namespace SukuyoPro.Presentation.ViewModels;
 

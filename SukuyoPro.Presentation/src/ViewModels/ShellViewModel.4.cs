@@ -8,7 +8,6 @@
  * BuildReadingRequestFromIntake later parses those fields into a ReadingRequest, or returns null
  * with an error message.
  */
-using SukuyoPro.Application.Exporting;
 using SukuyoPro.Application.Readings;
 using SukuyoPro.Core.Domain;
 using SukuyoPro.Core.Services;

@@ -23,8 +23,6 @@ using SukuyoPro.Core.Domain;
 using SukuyoPro.Core.Services;
 using SukuyoPro.Presentation.Models;
 using SukuyoPro.Presentation.Navigation;
-using SukuyoPro.Presentation.Themes;
-using SukuyoPro.Presentation.Views;
 using SukuyoPro.Rulesets;
 using SukuyoPro.Text;
 using SukuyoPro.Text.Library;
