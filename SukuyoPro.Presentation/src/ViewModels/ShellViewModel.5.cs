@@ -5,11 +5,6 @@
  * are static and read only the chart plus the ShukuTables, PremiumLibrary and RyohanLibrary
  * lookups, so they can run without any view state.
  */
-using System.CodeDom.Compiler;
-using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Customers;
@@ -17,7 +12,6 @@ using FortuneKit.Application.Operations;
 using FortuneKit.Application.Readings;
 using FortuneKit.Domain;
 using FortuneKit.Presentation.ViewModels;
-using Microsoft.Win32;
 using SukuyoPro.Application.Readings;
 using SukuyoPro.Core.Domain;
 using SukuyoPro.Core.Services;
