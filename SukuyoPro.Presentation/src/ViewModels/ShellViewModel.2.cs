@@ -735,14 +735,14 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         if (kind == ReportExportKind.Compatibility)
             return LastCompatibility is null ? null : SukuyoSvgBuilder.BuildCompatibilitySvgs(LastCompatibility);
 
-        int today = DateTime.Now.Year;
+        int thisYear = DateTime.Now.Year;
         var list = new List<string>
         {
             SukuyoSvgBuilder.BuildMandalaSvg(_lastChart!),
             SukuyoSvgBuilder.BuildAnnualGraphSvg(AnnualFortunes),
             SukuyoSvgBuilder.BuildMonthlyGraphSvg(MonthlyFortunes),
             // 今月（＝今日の属する月）のカレンダー
-            SukuyoSvgBuilder.BuildDailyCalendarSvg(_engine.BuildDailyFortunes(_lastChart!, today, DateTime.Now.Month), today, DateTime.Now.Month),
+            SukuyoSvgBuilder.BuildDailyCalendarSvg(_engine.BuildDailyFortunes(_lastChart!, thisYear, DateTime.Now.Month), thisYear, DateTime.Now.Month),
         };
         if (kind == ReportExportKind.Koyomi)
         {

@@ -98,7 +98,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // The special-day kind wins first, then the rokugai flag, then ryohan. A Kanro day that
         // also lies in a ryohan period shows only the Kanro label, and a day with neither special
         // kind nor flags gets an empty marker.
-        var markers = d.SpecialDay switch
+        var marker = d.SpecialDay switch
         {
             SpecialDayKind.Kanro => "甘露日",
             SpecialDayKind.Kongobu => "金剛峯日",
@@ -110,7 +110,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             WeekdayName(d.Weekday),
             d.DayShuku.ShortName + "宿",
             d.Relation.Label,
-            markers,
+            marker,
             d.Score,
             d.Symbol,
             isCaution);

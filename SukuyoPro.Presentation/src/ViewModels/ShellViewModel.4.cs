@@ -80,14 +80,14 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
             // Maps the kind to its table and reads the selected and opposite keys for this
             // weekday. It prints one value when the two are equal and both, joined by ・,
             // otherwise.
-            string lv(SpecialDayKind kind)
+            string SpecialDayKeys(SpecialDayKind kind)
             {
                 var map = SukuyoLifeReadingMaster.SpecialKindToMap(kind);
                 var (sel, opp) = SukuyoLifeReadingMaster.DayPairKeys(map, weekday);
                 return sel == opp ? $"{sel}" : $"{sel}・{opp}";
             }
             lines.Add(new("特殊日", jp[(int)weekday],
-                $"甘露日={lv(SpecialDayKind.Kanro)}・金剛峯日={lv(SpecialDayKind.Kongobu)}・羅刹日={lv(SpecialDayKind.Rasetsu)}", ""));
+                $"甘露日={SpecialDayKeys(SpecialDayKind.Kanro)}・金剛峯日={SpecialDayKeys(SpecialDayKind.Kongobu)}・羅刹日={SpecialDayKeys(SpecialDayKind.Rasetsu)}", ""));
         }
         return lines;
     }
@@ -179,12 +179,12 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
             // "40歳〜49歳".
             int decadeIdx = Math.Min(age / 10, 9);
             string decadeLabel = DecadeRangeLabel(decadeIdx);
-            var r9 = annuals[age];
-            var k9 = kuyoAnnuals[age];
+            var yearRow = annuals[age];
+            var kuyoRow = kuyoAnnuals[age];
             // Shows a dash when the year has no KuyoStar.
-            string kuyoText = k9.KuyoStar is { } kuyoLbl ? ShukuTables.KuyoDisplayName(kuyoLbl) + "（" + k9.Symbol + "）" : "—";
-            lines.Add(new("生涯年代ブロック", $"{decadeLabel}｜{age}歳（{r9.DisplayYear}年）",
-                r9.YearShuku?.ShortName + "宿・" + r9.Relation?.Label + "（" + r9.Symbol + "）",
+            string kuyoText = kuyoRow.KuyoStar is { } kuyoStar ? ShukuTables.KuyoDisplayName(kuyoStar) + "（" + kuyoRow.Symbol + "）" : "—";
+            lines.Add(new("生涯年代ブロック", $"{decadeLabel}｜{age}歳（{yearRow.DisplayYear}年）",
+                yearRow.YearShuku?.ShortName + "宿・" + yearRow.Relation?.Label + "（" + yearRow.Symbol + "）",
                 $"九曜流年法: {kuyoText}"));
         }
 

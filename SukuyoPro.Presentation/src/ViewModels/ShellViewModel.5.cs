@@ -2,7 +2,7 @@
  * Fills the reading-history and birthday-alert lists, registers clients from the intake form, and
  * assembles report chapters from a client's chart. Calls to the database-backed use cases block on
  * their tasks, and failures end in a status message rather than an exception. The report builders
- * are static and read only the chart plus the ShukuTables, PremiumLibrary and RyohanLibrary
+ * are static and read only the chart plus the ShukuTables, SukuyoReadingMaster and RyohanLibrary
  * lookups, so they can run without any view state.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -20,7 +20,6 @@ using SukuyoPro.Presentation.Navigation;
 using SukuyoPro.Rulesets;
 using SukuyoPro.Text;
 using SukuyoPro.Text.Library;
-using PremiumLibrary = SukuyoPro.Text.SukuyoReadingMaster;
 
 namespace SukuyoPro.Presentation.ViewModels;
 
@@ -164,7 +163,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             var targets = chart.RelationMap.Values.Where(r => r.Kind == kind).OrderBy(r => r.TargetShukuId)
                 .Select(r => ShukuTables.Get(r.TargetShukuId).Name).ToList();
             if (targets.Count == 0) continue;
-            list.Add(new ReadingLineDto("領域リーディング", domain + "｜" + ShukuTables.KindDisplayName(kind), string.Join("・", targets), PremiumLibrary.SankuPairOverview(kind)));
+            list.Add(new ReadingLineDto("領域リーディング", domain + "｜" + ShukuTables.KindDisplayName(kind), string.Join("・", targets), SukuyoReadingMaster.SankuPairOverview(kind)));
         }
         return list;
     }
@@ -228,7 +227,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             ShukuInfo rokugaiShuku = chart.RokugaiShuku[i];
             PremiumReadingEntry? guide = RyohanLibrary.FindRokugai(k);
             // Uses RokugaiMeaning when RyohanLibrary has no entry for k.
-            list.Add(new ReadingLineDto("六害宿完全ガイド", ShukuTables.RokugaiName[k] + "｜" + rokugaiShuku.Name, rokugaiShuku.Name, guide?.Body ?? PremiumLibrary.RokugaiMeaning(k)));
+            list.Add(new ReadingLineDto("六害宿完全ガイド", ShukuTables.RokugaiName[k] + "｜" + rokugaiShuku.Name, rokugaiShuku.Name, guide?.Body ?? SukuyoReadingMaster.RokugaiMeaning(k)));
         }
         return list;
     }
