@@ -41,8 +41,8 @@ public sealed class ChartPresenter
                 // from RokugaiName falls back to an empty string, giving "…宿（）" instead of
                 // throwing.
                 var k = ShukuTables.SankuK(chart.Honmei.Id, s.Id);
-                var rog = ShukuTables.RokugaiName.GetValueOrDefault(k, "");
-                return s.ShortName + "宿（" + rog + "）";
+                var rokugaiName = ShukuTables.RokugaiName.GetValueOrDefault(k, "");
+                return s.ShortName + "宿（" + rokugaiName + "）";
             }));
         // The harmful-mansion row reuses RokugaiText so both displays stay identical. The k values
         // in the third column are fixed text, not read from the chart.

@@ -234,7 +234,7 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
 
         // A label that matches nothing yields the default tuple, whose Keywords is null, so the ??
         // falls back to the first theme's keywords.
-        var theme = ThemeFilters.FirstOrDefault(t => t.Label == SelectedTheme).Keywords ?? ThemeFilters[0].Keywords;
+        var keywords = ThemeFilters.FirstOrDefault(t => t.Label == SelectedTheme).Keywords ?? ThemeFilters[0].Keywords;
         // A section is kept only if its body is not blank and its heading contains at least one
         // keyword as an ordinal substring; for example, the 対人 theme keeps any heading containing
         // 六害宿.
@@ -245,7 +245,7 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
                 continue;
             }
 
-            if (!theme.Any(k => heading.Contains(k, StringComparison.Ordinal)))
+            if (!keywords.Any(k => heading.Contains(k, StringComparison.Ordinal)))
             {
                 continue;
             }

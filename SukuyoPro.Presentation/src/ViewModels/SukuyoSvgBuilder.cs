@@ -44,14 +44,14 @@ public static class SukuyoSvgBuilder
         const double innerR = 142.6;     // 内輪境界
         const double innerLabelR = 101.2;// 内輪帯の外周
 
-        const double azScale = 480;       // 盤領域の基準幅（x）
+        const double boardSize = 480;     // 盤領域の基準幅（x）
         const double ySub = 26;           // 下部注釈帯
-        var svgW = azScale;
-        var svgH = azScale + ySub;
+        var svgW = boardSize;
+        var svgH = boardSize + ySub;
 
         // These ids decide which wedges get the shade fill and the small label. The array is
         // searched once per wedge.
-        int[] sixDeficiency = chart.RokugaiShuku.Select(s => s.Id).ToArray();   // 六害宿の集合
+        int[] rokugaiIds = chart.RokugaiShuku.Select(s => s.Id).ToArray();   // 六害宿の集合
 
         var sb = new StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(svgW)} {F(svgH)}' font-family='sans-serif'>");
@@ -72,7 +72,7 @@ public static class SukuyoSvgBuilder
             var azFrom = -90.0 + i * step;
             var azTo = azFrom + step;
 
-            var isRokugai = sixDeficiency.Contains(sid);
+            var isRokugai = rokugaiIds.Contains(sid);
             var isHonmei = sid == chart.Honmei.Id;
 
             // 外輪の塗り分け
@@ -180,11 +180,11 @@ public static class SukuyoSvgBuilder
         const double cx = 220, cy = 246;
         const double outerR = 210;
         const double innerR = 115.5;
-        const double azScale = 440;
+        const double boardSize = 440;
         const double ySub = 26;
         const double yLegend = 120;
-        var svgW = azScale;
-        var svgH = azScale + ySub + yLegend;
+        var svgW = boardSize;
+        var svgH = boardSize + ySub + yLegend;
 
         var rokugaiIds = chart.RokugaiShuku.Select(s => s.Id).ToHashSet();
         // This is null when no year row is passed or the row carries no year mansion. A null never
@@ -262,28 +262,28 @@ public static class SukuyoSvgBuilder
         sb.Append($"<text x='{F(cx)}' y='{F(cy + 16)}' text-anchor='middle' font-size='20' font-weight='bold' fill='{Ink}'>{Esc(chart.Honmei.ShortName)}宿</text>");
 
         // 凡例（色帯＝三九関係6グループ＋当年マーカー）
-        const double mLeft = 10, mRight = 10;
+        const double legendLeft = 10, legendRight = 10;
         // The first legend line is at 440+26+20 = 486, below the ring's lowest point at 456.
-        const double mYLine1 = azScale + ySub + 20;
-        sb.Append($"<text x='{F(mLeft)}' y='{F(mYLine1)}' font-size='11' font-weight='bold' fill='{Ink}'>凡例 三九関係6グループ</text>");
+        const double legendY1 = boardSize + ySub + 20;
+        sb.Append($"<text x='{F(legendLeft)}' y='{F(legendY1)}' font-size='11' font-weight='bold' fill='{Ink}'>凡例 三九関係6グループ</text>");
         string[] groupLabels = ["命", "栄親", "友衰", "安壊", "危成", "業胎"];
         // This array runs parallel to groupLabels. One representative kind per group is enough
         // because GroupShade colors by the pair name, so each swatch matches the wedges of that
         // group.
         SankuKind[] groupKinds = [SankuKind.Mei, SankuKind.Ei, SankuKind.Yu, SankuKind.An, SankuKind.Ki, SankuKind.Gyo];
-        const double mSwatch = 14;
+        const double swatchSize = 14;
         for (var gi = 0; gi < groupLabels.Length; gi++)
         {
             // Each legend entry gets (440-20)/6 = 70 units, so the swatch for gi=2 starts at x
             // 150.
-            var gx = mLeft + gi * ((440 - mLeft - mRight) / groupLabels.Length);
-            sb.Append($"<rect x='{F(gx)}' y='{F(mYLine1 + 10)}' width='{F(mSwatch)}' height='{F(mSwatch)}' fill='{GroupShade(groupKinds[gi])}' stroke='{Line}' stroke-width='0.6'/>");
-            sb.Append($"<text x='{F(gx + mSwatch + 4)}' y='{F(mYLine1 + 21)}' font-size='10.5' fill='{Ink}'>{Esc(groupLabels[gi])}</text>");
+            var gx = legendLeft + gi * ((440 - legendLeft - legendRight) / groupLabels.Length);
+            sb.Append($"<rect x='{F(gx)}' y='{F(legendY1 + 10)}' width='{F(swatchSize)}' height='{F(swatchSize)}' fill='{GroupShade(groupKinds[gi])}' stroke='{Line}' stroke-width='0.6'/>");
+            sb.Append($"<text x='{F(gx + swatchSize + 4)}' y='{F(legendY1 + 21)}' font-size='10.5' fill='{Ink}'>{Esc(groupLabels[gi])}</text>");
         }
-        const double mYLine2 = mYLine1 + 42;
-        const double mYLine3 = mYLine2 + 20;
-        sb.Append($"<circle cx='{F(mLeft + 5)}' cy='{F(mYLine2)}' r='3' fill='{Ink}'/>");
-        sb.Append($"<text x='{F(mLeft + 14)}' y='{F(mYLine2 + 3)}' font-size='10' fill='{Sub}'>黒点＝六害宿　太枠＝当年の年宿（27宿year方式のみ）</text>");
+        const double legendY2 = legendY1 + 42;
+        const double legendY3 = legendY2 + 20;
+        sb.Append($"<circle cx='{F(legendLeft + 5)}' cy='{F(legendY2)}' r='3' fill='{Ink}'/>");
+        sb.Append($"<text x='{F(legendLeft + 14)}' y='{F(legendY2 + 3)}' font-size='10' fill='{Sub}'>黒点＝六害宿　太枠＝当年の年宿（27宿year方式のみ）</text>");
         // Three cases are covered: no year row, a year row without a year mansion, and a year row
         // with a mansion whose name is written out.
         var yearLine = "年運データ未計算のため、当年マーカーは表示されていません。";
@@ -293,8 +293,8 @@ public static class SukuyoSvgBuilder
                 ? "現在選択中の年運方式（九曜流年法）は年宿を用いないため、当年マーカーは表示されません。27宿year方式のときに表示されます。"
                 : $"当年（{currentYear.DisplayYear}年）の年宿は{currentYear.YearShuku.ShortName}宿です。";
         }
-        sb.Append($"<text x='{F(mLeft)}' y='{F(mYLine3)}' font-size='9.5' fill='{Sub}'>{Esc(yearLine)}</text>");
-        sb.Append($"<text x='{F(mLeft)}' y='{F(mYLine3 + 14)}' font-size='9' fill='{Sub}'>本図は既存の三九の秘法・年運計算の組み合わせによる本ソフト独自の可視化であり、特定流派固有の図法ではありません。</text>");
+        sb.Append($"<text x='{F(legendLeft)}' y='{F(legendY3)}' font-size='9.5' fill='{Sub}'>{Esc(yearLine)}</text>");
+        sb.Append($"<text x='{F(legendLeft)}' y='{F(legendY3 + 14)}' font-size='9' fill='{Sub}'>本図は既存の三九の秘法・年運計算の組み合わせによる本ソフト独自の可視化であり、特定流派固有の図法ではありません。</text>");
 
         sb.Append("</svg>");
         return sb.ToString();
@@ -330,10 +330,10 @@ public static class SukuyoSvgBuilder
 
         // These are the left x positions of the five columns. The headers and every row use them,
         // so a column moves as a whole when one value changes.
-        const double xDate = 16, xScore = 106, xRel = 206, xSpecial = 396, xSymbol = 576;
+        const double xDate = 16, xShuku = 106, xRel = 206, xSpecial = 396, xSymbol = 576;
         sb.Append($"<line x1='{F(16)}' y1='{F(70)}' x2='{F(644)}' y2='{F(70)}' stroke='{Ink}' stroke-width='1'/>");
         sb.Append($"<text x='{F(xDate)}' y='{F(64)}' font-size='11' fill='{Sub}'>日付</text>");
-        sb.Append($"<text x='{F(xScore)}' y='{F(64)}' font-size='11' fill='{Sub}'>日宿</text>");
+        sb.Append($"<text x='{F(xShuku)}' y='{F(64)}' font-size='11' fill='{Sub}'>日宿</text>");
         sb.Append($"<text x='{F(xRel)}' y='{F(64)}' font-size='11' fill='{Sub}'>関係</text>");
         sb.Append($"<text x='{F(xSpecial)}' y='{F(64)}' font-size='11' fill='{Sub}'>特記</text>");
         sb.Append($"<text x='{F(xSymbol)}' y='{F(64)}' font-size='11' fill='{Sub}'>吉凶</text>");
@@ -362,7 +362,7 @@ public static class SukuyoSvgBuilder
                 sb.Append($"<rect x='{F(16)}' y='{F(y + 2)}' width='{F(628)}' height='{F(24)}' fill='none' stroke='{Ink}' stroke-width='1'/>");
 
             sb.Append($"<text x='{F(xDate)}' y='{F(y + 18)}' font-size='11' fill='{Ink}'>{Esc(WeekdayShort(r.Weekday))}曜 {r.Date.Day}日</text>");
-            sb.Append($"<text x='{F(xScore)}' y='{F(y + 18)}' font-size='11' fill='{Ink}'>{Esc(r.DayShuku.ShortName)}宿</text>");
+            sb.Append($"<text x='{F(xShuku)}' y='{F(y + 18)}' font-size='11' fill='{Ink}'>{Esc(r.DayShuku.ShortName)}宿</text>");
             sb.Append($"<text x='{F(xRel)}' y='{F(y + 18)}' font-size='11' fill='{Ink}'>{Esc(Trunc(r.Relation.Label, 14))}</text>");
             // A named special day wins the column. Only when there is none does the column fall
             // back to the six-harm or ryohan note, or to empty text.
@@ -524,18 +524,18 @@ public static class SukuyoSvgBuilder
         sb.Append($"<text x='16' y='24' font-size='14' font-weight='bold' fill='{Ink}'>相性　{Esc(Trunc(result.A.Profile.DisplayName, 10))} と {Esc(Trunc(result.B.Profile.DisplayName, 10))}</text>");
 
         const double personY = 40, personH = 100;
-        const double a1X = 16, b1X = 404;
+        const double personAX = 16, personBX = 404;
         // Both cards are 220 wide. A covers x 16–236 and B covers x 404–624, which leaves a
         // 168-unit gap for the arrows.
-        DrawPersonCard(sb, a1X, personY, 220, personH, result.A.Profile.DisplayName, result.A.Honmei);
-        DrawPersonCard(sb, b1X, personY, 220, personH, result.B.Profile.DisplayName, result.B.Honmei);
+        DrawPersonCard(sb, personAX, personY, 220, personH, result.A.Profile.DisplayName, result.A.Honmei);
+        DrawPersonCard(sb, personBX, personY, 220, personH, result.B.Profile.DisplayName, result.B.Honmei);
 
         const double midY = 90;
         // The upper, heavier accent line stands for the A-to-B relation, and the lighter line
         // below it for B to A. Both span the gap from x 236 to 404, whose midpoint 320 is where
         // the labels are centered.
-        sb.Append($"<line x1='{F(a1X + 220)}' y1='{F(midY - 12)}' x2='{F(b1X)}' y2='{F(midY - 12)}' stroke='{Accent}' stroke-width='2'/>");
-        sb.Append($"<line x1='{F(b1X)}' y1='{F(midY + 12)}' x2='{F(a1X + 220)}' y2='{F(midY + 12)}' stroke='{Sub}' stroke-width='1.4'/>");
+        sb.Append($"<line x1='{F(personAX + 220)}' y1='{F(midY - 12)}' x2='{F(personBX)}' y2='{F(midY - 12)}' stroke='{Accent}' stroke-width='2'/>");
+        sb.Append($"<line x1='{F(personBX)}' y1='{F(midY + 12)}' x2='{F(personAX + 220)}' y2='{F(midY + 12)}' stroke='{Sub}' stroke-width='1.4'/>");
         sb.Append($"<text x='{F(320)}' y='{F(midY - 18)}' text-anchor='middle' font-size='12' font-weight='bold' fill='{Accent}'>行き {Esc(ShortRelation(result.AtoB.Label))}</text>");
         sb.Append($"<text x='{F(320)}' y='{F(midY + 26)}' text-anchor='middle' font-size='11' fill='{Sub}'>戻り {Esc(ShortRelation(result.BtoA.Label))}</text>");
 
@@ -588,13 +588,13 @@ public static class SukuyoSvgBuilder
         sb.Append($"<text x='16' y='24' font-size='14' font-weight='bold' fill='{Ink}'>{Esc(Trunc(result.A.Profile.DisplayName, 10))} と {Esc(Trunc(result.B.Profile.DisplayName, 10))}</text>");
 
         const double personY = 40, personH = 100;
-        const double a1X = 16, b1X = 404;
-        DrawPersonCard(sb, a1X, personY, 220, personH, result.A.Profile.DisplayName, result.A.Honmei);
-        DrawPersonCard(sb, b1X, personY, 220, personH, result.B.Profile.DisplayName, result.B.Honmei);
+        const double personAX = 16, personBX = 404;
+        DrawPersonCard(sb, personAX, personY, 220, personH, result.A.Profile.DisplayName, result.A.Honmei);
+        DrawPersonCard(sb, personBX, personY, 220, personH, result.B.Profile.DisplayName, result.B.Honmei);
 
         const double midY = 90;
-        sb.Append($"<line x1='{F(a1X + 220)}' y1='{F(midY - 12)}' x2='{F(b1X)}' y2='{F(midY - 12)}' stroke='{Accent}' stroke-width='2'/>");
-        sb.Append($"<line x1='{F(b1X)}' y1='{F(midY + 12)}' x2='{F(a1X + 220)}' y2='{F(midY + 12)}' stroke='{Sub}' stroke-width='1.4'/>");
+        sb.Append($"<line x1='{F(personAX + 220)}' y1='{F(midY - 12)}' x2='{F(personBX)}' y2='{F(midY - 12)}' stroke='{Accent}' stroke-width='2'/>");
+        sb.Append($"<line x1='{F(personBX)}' y1='{F(midY + 12)}' x2='{F(personAX + 220)}' y2='{F(midY + 12)}' stroke='{Sub}' stroke-width='1.4'/>");
         sb.Append($"<text x='{F(320)}' y='{F(midY - 18)}' text-anchor='middle' font-size='12' font-weight='bold' fill='{Accent}'>行き {Esc(ShortRelation(result.AtoB.Label))}</text>");
         sb.Append($"<text x='{F(320)}' y='{F(midY + 26)}' text-anchor='middle' font-size='11' fill='{Sub}'>戻り {Esc(ShortRelation(result.BtoA.Label))}</text>");
 
@@ -683,8 +683,8 @@ public static class SukuyoSvgBuilder
     {
         // This finds the first full-width opening parenthesis. A label such as "X（Y）" becomes "X".
         // A parenthesis at index 0, or none at all, leaves the label unchanged.
-        var close = label.IndexOf('（');
-        return close > 0 ? label[..close] : label;
+        var open = label.IndexOf('（');
+        return open > 0 ? label[..open] : label;
     }
 
     /// <summary>
