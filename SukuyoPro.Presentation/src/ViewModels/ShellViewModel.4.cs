@@ -72,8 +72,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         // A placeholder row, so the section never appears empty.
         if (no == 0) lines.Add(new("凌犯期間", "今後12ヶ月", "該当期間なし", ""));
 
-        // Indexed by (int)DayOfWeek, where Sunday is 0 and Saturday is 6.
-        string[] jp = { "日曜", "月曜", "火曜", "水曜", "木曜", "金曜", "土曜" };
+        // WeekdayNamesJa is indexed by (int)DayOfWeek, where Sunday is 0 and Saturday is 6.
         for (var wd = DayOfWeek.Sunday; wd <= DayOfWeek.Saturday; wd++)
         {
             var weekday = wd;
@@ -86,7 +85,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
                 var (sel, opp) = SukuyoLifeReadingMaster.DayPairKeys(map, weekday);
                 return sel == opp ? $"{sel}" : $"{sel}・{opp}";
             }
-            lines.Add(new("特殊日", jp[(int)weekday],
+            lines.Add(new("特殊日", WeekdayNamesJa[(int)weekday],
                 $"甘露日={SpecialDayKeys(SpecialDayKind.Kanro)}・金剛峯日={SpecialDayKeys(SpecialDayKind.Kongobu)}・羅刹日={SpecialDayKeys(SpecialDayKind.Rasetsu)}", ""));
         }
         return lines;

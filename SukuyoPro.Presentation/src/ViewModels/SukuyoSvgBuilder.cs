@@ -208,8 +208,7 @@ public static class SukuyoSvgBuilder
             bool isYearThis = yearShukuId == sid;
             // The wedge color depends only on the relation kind. The own mansion and the six-harm
             // mansions do not override it here; the latter are marked with dots instead.
-            var fillRaw = GroupShade(rel.Kind);
-            var fill = fillRaw;
+            var fill = GroupShade(rel.Kind);
 
             // 外輪の扇（6グループ色）
             var wedge = SectorPathD(cx, cy, innerR, outerR, azFrom, azTo);
@@ -226,7 +225,7 @@ public static class SukuyoSvgBuilder
             // This compares the string that GroupShade returned, so these literals must stay equal
             // to GroupShade's three darkest colors. Otherwise labels on those wedges would be
             // drawn dark on dark.
-            var isDarkFill = fillRaw is Accent or "#3D4A52" or "#6B7280"; // 濃色の帯は文字を白にする
+            var isDarkFill = fill is Accent or "#3D4A52" or "#6B7280"; // 濃色の帯は文字を白にする
             var textColor = isDarkFill ? "#FFFFFF" : Ink;
             var (tx, ty) = PointAtRadiusRatio(cx, cy, outerR, 0.775, azMid);
             sb.Append($"<text x='{F(tx)}' y='{F(ty - 5)}' text-anchor='middle' font-size='13' font-weight='bold' fill='{textColor}'>{Esc(info.ShortName)}</text>");
@@ -276,7 +275,7 @@ public static class SukuyoSvgBuilder
         {
             // Each legend entry gets (440-20)/6 = 70 units, so the swatch for gi=2 starts at x
             // 150.
-            var gx = legendLeft + gi * ((440 - legendLeft - legendRight) / groupLabels.Length);
+            var gx = legendLeft + gi * ((boardSize - legendLeft - legendRight) / groupLabels.Length);
             sb.Append($"<rect x='{F(gx)}' y='{F(legendY1 + 10)}' width='{F(swatchSize)}' height='{F(swatchSize)}' fill='{GroupShade(groupKinds[gi])}' stroke='{Line}' stroke-width='0.6'/>");
             sb.Append($"<text x='{F(gx + swatchSize + 4)}' y='{F(legendY1 + 21)}' font-size='10.5' fill='{Ink}'>{Esc(groupLabels[gi])}</text>");
         }
