@@ -8,7 +8,6 @@
  * BuildReadingRequestFromIntake later parses those fields into a ReadingRequest, or returns null
  * with an error message.
  */
-using SukuyoPro.Application.Exporting;
 using SukuyoPro.Application.Readings;
 using SukuyoPro.Core.Domain;
 using SukuyoPro.Core.Services;
@@ -73,22 +72,21 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         // A placeholder row, so the section never appears empty.
         if (no == 0) lines.Add(new("凌犯期間", "今後12ヶ月", "該当期間なし", ""));
 
-        // Indexed by (int)DayOfWeek, where Sunday is 0 and Saturday is 6.
-        string[] jp = { "日曜", "月曜", "火曜", "水曜", "木曜", "金曜", "土曜" };
+        // WeekdayNamesJa is indexed by (int)DayOfWeek, where Sunday is 0 and Saturday is 6.
         for (var wd = DayOfWeek.Sunday; wd <= DayOfWeek.Saturday; wd++)
         {
             var weekday = wd;
             // Maps the kind to its table and reads the selected and opposite keys for this
             // weekday. It prints one value when the two are equal and both, joined by ・,
             // otherwise.
-            string lv(SpecialDayKind kind)
+            string SpecialDayKeys(SpecialDayKind kind)
             {
                 var map = SukuyoLifeReadingMaster.SpecialKindToMap(kind);
                 var (sel, opp) = SukuyoLifeReadingMaster.DayPairKeys(map, weekday);
                 return sel == opp ? $"{sel}" : $"{sel}・{opp}";
             }
-            lines.Add(new("特殊日", jp[(int)weekday],
-                $"甘露日={lv(SpecialDayKind.Kanro)}・金剛峯日={lv(SpecialDayKind.Kongobu)}・羅刹日={lv(SpecialDayKind.Rasetsu)}", ""));
+            lines.Add(new("特殊日", WeekdayNamesJa[(int)weekday],
+                $"甘露日={SpecialDayKeys(SpecialDayKind.Kanro)}・金剛峯日={SpecialDayKeys(SpecialDayKind.Kongobu)}・羅刹日={SpecialDayKeys(SpecialDayKind.Rasetsu)}", ""));
         }
         return lines;
     }
@@ -180,12 +178,12 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
             // "40歳〜49歳".
             int decadeIdx = Math.Min(age / 10, 9);
             string decadeLabel = DecadeRangeLabel(decadeIdx);
-            var r9 = annuals[age];
-            var k9 = kuyoAnnuals[age];
+            var yearRow = annuals[age];
+            var kuyoRow = kuyoAnnuals[age];
             // Shows a dash when the year has no KuyoStar.
-            string kuyoText = k9.KuyoStar is { } kuyoLbl ? ShukuTables.KuyoDisplayName(kuyoLbl) + "（" + k9.Symbol + "）" : "—";
-            lines.Add(new("生涯年代ブロック", $"{decadeLabel}｜{age}歳（{r9.DisplayYear}年）",
-                r9.YearShuku?.ShortName + "宿・" + r9.Relation?.Label + "（" + r9.Symbol + "）",
+            string kuyoText = kuyoRow.KuyoStar is { } kuyoStar ? ShukuTables.KuyoDisplayName(kuyoStar) + "（" + kuyoRow.Symbol + "）" : "—";
+            lines.Add(new("生涯年代ブロック", $"{decadeLabel}｜{age}歳（{yearRow.DisplayYear}年）",
+                yearRow.YearShuku?.ShortName + "宿・" + yearRow.Relation?.Label + "（" + yearRow.Symbol + "）",
                 $"九曜流年法: {kuyoText}"));
         }
 

@@ -2,14 +2,9 @@
  * Fills the reading-history and birthday-alert lists, registers clients from the intake form, and
  * assembles report chapters from a client's chart. Calls to the database-backed use cases block on
  * their tasks, and failures end in a status message rather than an exception. The report builders
- * are static and read only the chart plus the ShukuTables, PremiumLibrary and RyohanLibrary
+ * are static and read only the chart plus the ShukuTables, SukuyoReadingMaster and RyohanLibrary
  * lookups, so they can run without any view state.
  */
-using System.CodeDom.Compiler;
-using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Customers;
@@ -17,18 +12,14 @@ using FortuneKit.Application.Operations;
 using FortuneKit.Application.Readings;
 using FortuneKit.Domain;
 using FortuneKit.Presentation.ViewModels;
-using Microsoft.Win32;
 using SukuyoPro.Application.Readings;
 using SukuyoPro.Core.Domain;
 using SukuyoPro.Core.Services;
 using SukuyoPro.Presentation.Models;
 using SukuyoPro.Presentation.Navigation;
-using SukuyoPro.Presentation.Themes;
-using SukuyoPro.Presentation.Views;
 using SukuyoPro.Rulesets;
 using SukuyoPro.Text;
 using SukuyoPro.Text.Library;
-using PremiumLibrary = SukuyoPro.Text.SukuyoReadingMaster;
 
 namespace SukuyoPro.Presentation.ViewModels;
 
@@ -172,7 +163,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             var targets = chart.RelationMap.Values.Where(r => r.Kind == kind).OrderBy(r => r.TargetShukuId)
                 .Select(r => ShukuTables.Get(r.TargetShukuId).Name).ToList();
             if (targets.Count == 0) continue;
-            list.Add(new ReadingLineDto("領域リーディング", domain + "｜" + ShukuTables.KindDisplayName(kind), string.Join("・", targets), PremiumLibrary.SankuPairOverview(kind)));
+            list.Add(new ReadingLineDto("領域リーディング", domain + "｜" + ShukuTables.KindDisplayName(kind), string.Join("・", targets), SukuyoReadingMaster.SankuPairOverview(kind)));
         }
         return list;
     }
@@ -236,7 +227,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             ShukuInfo rokugaiShuku = chart.RokugaiShuku[i];
             PremiumReadingEntry? guide = RyohanLibrary.FindRokugai(k);
             // Uses RokugaiMeaning when RyohanLibrary has no entry for k.
-            list.Add(new ReadingLineDto("六害宿完全ガイド", ShukuTables.RokugaiName[k] + "｜" + rokugaiShuku.Name, rokugaiShuku.Name, guide?.Body ?? PremiumLibrary.RokugaiMeaning(k)));
+            list.Add(new ReadingLineDto("六害宿完全ガイド", ShukuTables.RokugaiName[k] + "｜" + rokugaiShuku.Name, rokugaiShuku.Name, guide?.Body ?? SukuyoReadingMaster.RokugaiMeaning(k)));
         }
         return list;
     }
